@@ -1,0 +1,9 @@
+namespace Services.ActiveDirectory
+{
+    /// <summary>
+    /// WIP - Active Directory Service
+    /// </summary>
+    public class ActiveDirectoryLdapService
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace WSM.Configuration
+{
+    public class DatabaseSettings
+    {
+        public string ConnectionString { get; set; }
+    }
+}

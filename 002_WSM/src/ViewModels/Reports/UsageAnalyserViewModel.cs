@@ -1,0 +1,11 @@
+using Models;
+
+namespace WSM.ViewModels.Reports;
+
+public class UsageAnalyserViewModel
+{
+    public List<Hours> Hours { get; set; }
+    public List<Hours> Recommendations { get; set; }
+
+    public bool DryRun { get; set; }
+}

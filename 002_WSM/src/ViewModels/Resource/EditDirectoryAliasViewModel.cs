@@ -1,0 +1,9 @@
+using Models;
+
+namespace WSM.ViewModels.Resource;
+
+public class EditDirectoryAliasViewModel
+{
+    public Directory? Directory { get; set; }
+    public string? Error { get; set; }
+}

@@ -1,0 +1,8 @@
+using Models.Dto;
+
+namespace WSM.ViewModels.Search;
+
+public class SearchViewModel
+{
+    public List<SearchItem> SearchItems { get; set; }
+}
