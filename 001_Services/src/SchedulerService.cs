@@ -1,7 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Models;
 using Models.Context;
-using Models.FileModels.ADModels;
 using Services.ActiveDirectory;
 using Services.AmazonWsm;
 using System.Text.Json;

@@ -9,7 +9,6 @@ using Models.Dto;
 using Services.AmazonWsm;
 using Amazon.S3.Model;
 using System.Text;
-using SPage = Models.PermissionPage;
 using Amazon.S3.Util;
 using Instance = Amazon.EC2.Model.Instance;
 using LaunchTemplate = Amazon.EC2.Model.LaunchTemplate;

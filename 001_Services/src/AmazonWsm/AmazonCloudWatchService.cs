@@ -5,7 +5,6 @@ using Microsoft.EntityFrameworkCore;
 using Models;
 using Models.Context;
 using Models.Dto;
-using Models.Dto.Client;
 using Models.Dto.WorkSpaceLogEvent;
 using Microsoft.AspNetCore.Http;
 

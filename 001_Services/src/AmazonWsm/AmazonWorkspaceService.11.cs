@@ -9,7 +9,6 @@ using Amazon.SecurityToken.Model;
 using Amazon.WorkSpaces;
 using Amazon.WorkSpaces.Model;
 using Models.Context;
-using Models.CostOptimizer;
 using Microsoft.EntityFrameworkCore;
 using System;
 using System.Collections.Generic;
@@ -17,22 +16,13 @@ using System.IO;
 using System.Linq;
 using System.Security;
 using System.Threading.Tasks;
-using Utilities.EnumsAndConstants;
-using Amazon.WorkSpaces.Model.Internal.MarshallTransformations;
 using Models;
 using LoggingSeverity = Models.LoggingSeverity;
-using Days = Utilities.EnumsAndConstants.Days;
-using static Utilities.EnumsAndConstants.Variables;
 using System.Text.Json.Serialization;
 using Newtonsoft.Json.Linq;
 using WorkspaceState = Amazon.WorkSpaces.WorkspaceState;
 using System.Text.Json;
-using Models.Constants;
-using Models.MISTypes;
-using ModelEnumsAndConstants = Models.Constants.ModelEnumsAndConstants;
 using Microsoft.Extensions.Primitives;
-using ModelEnums = Models.Constants.ModelEnumsAndConstants;
-using Event = Amazon.WorkSpaces.Model.Event;
 
 namespace Services.AmazonWsm
 {

@@ -13,16 +13,12 @@ using Microsoft.EntityFrameworkCore;
 using Models;
 using Models.Context;
 using Models.Dto;
-using Models.Events.Args;
-using Models.Handlers;
 using Newtonsoft.Json;
 using PreMailer.Net;
 using System.Net;
 using System.Net.Mail;
 using System.Security.Cryptography;
 using Services;
-using Services.Data;
-using Services.Identity;
 using Directory = Models.Directory;
 using ServiceQuota = Models.ServiceQuota;
 

@@ -22,7 +22,6 @@ using ClosedXML.Excel;
 using Microsoft.EntityFrameworkCore;
 using Models;
 using Models.Requests;
-using Quota = Models.Quota;
 using Task = System.Threading.Tasks.Task;
 
 namespace Services.AmazonWsm

@@ -12,15 +12,10 @@ using Amazon.WorkSpacesWeb.Model;
 using Hangfire;
 using Microsoft.EntityFrameworkCore;
 using Models;
-using Models.Amazon.AWSApi;
-using Models.Amazon.WS;
-using Models.ApiModels;
 using Models.Context;
-using Models.Entities;
 using System.Data;
 using System.Timers;
 using Utilities;
-using WorkspaceList = Models.APIEntities.WorkspaceList;
 
 namespace Services.AmazonWsm;
 public partial class AmazonWorkspaceService : IAmazonWorkspaceService

@@ -9,16 +9,12 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Localization;
 using Models;
-using Models.Connection;
 using Models.Context;
-using Models.DirectoryResolverDTO;
-using Models.Telemetry;
 using Newtonsoft.Json.Linq;
 using Services.ActiveDirectory;
-using Services.Logging;
 using System.Collections.Concurrent;
 using System.Net;
-using ILoggingService = Services.Logging.ILoggingService;
+using ILoggingService = Services.ILoggingService;
 namespace Services.AmazonWsm
 {
     /// <summary>

@@ -3,7 +3,6 @@ using Amazon.WorkSpaces.Model;
 using Microsoft.EntityFrameworkCore;
 using Models;
 using Models.Amazon;
-using Models.AWS;
 using System.DirectoryServices;
 using System.DirectoryServices.AccountManagement;
 using System.Net;

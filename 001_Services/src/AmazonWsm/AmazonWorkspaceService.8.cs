@@ -5,7 +5,6 @@ using Models.Context;
 using System.Text;
 using Microsoft.AspNetCore.Http;
 using Models;
-using Models.ApiResponse;
 using Models.Dto;
 using Models.Requests;
 using System.Text.Json;

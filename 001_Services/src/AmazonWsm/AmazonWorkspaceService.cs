@@ -1,7 +1,6 @@
 using Amazon;
 using Amazon.CostExplorer;
 using Amazon.CostExplorer.Model;
-using Amazon.CostExplorer.Model.Internal.MarshallTransformations;
 using Amazon.Runtime;
 using Amazon.Runtime.Internal;
 using Amazon.S3;

@@ -84,14 +84,12 @@ using Models.Dto;
     #nullable disable
     #nullable restore
 #line 20 "D:\Dev\GitHub\WorkSpaces-Manager\WSM\Views\_ViewImports.cshtml"
-using static Constants.ViewDataIdentifier;
 
 #line default
 #line hidden
     #nullable disable
     #nullable restore
 #line 21 "D:\Dev\GitHub\WorkSpaces-Manager\WSM\Views\_ViewImports.cshtml"
-using static Constants.Route;
 
 #line default
 #line hidden

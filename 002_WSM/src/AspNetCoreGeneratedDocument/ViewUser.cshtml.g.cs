@@ -21,7 +21,6 @@ using Microsoft.AspNetCore.Identity;
 #nullable disable
 #nullable restore
 #line 3 "/Users/builder/Websites/GitHub/WorkSpaces/WSM/Views/_ViewImports.cshtml"
-using WSM.Helper;
 
 #line default
 #line hidden
@@ -35,7 +34,6 @@ using WSM.Middleware;
 #nullable disable
 #nullable restore
 #line 5 "/Users/builder/Websites/GitHub/WorkSpaces/WSM/Views/_ViewImports.cshtml"
-using WSM.Views.Shared.Components;
 
 #line default
 #line hidden
@@ -49,7 +47,6 @@ using X.PagedList;
 #nullable disable
 #nullable restore
 #line 7 "/Users/builder/Websites/GitHub/WorkSpaces/WSM/Views/_ViewImports.cshtml"
-using WSM.Entities;
 
 #line default
 #line hidden

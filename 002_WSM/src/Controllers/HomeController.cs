@@ -9,7 +9,6 @@ using Services;
 using Services.AmazonWsm;
 using System.Diagnostics;
 using WSM.ViewModels.Home;
-using ControlPanel = WSM.ViewModels.ControlPanel;
 using Directory = Models.Directory;
 
 namespace WSM.Controllers;

@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc;
 using Models.Authentication;
-using Models.Constants;
 using Services;
 using Services.AmazonWsm;
 using System.Security.Claims;

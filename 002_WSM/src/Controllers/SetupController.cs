@@ -13,7 +13,6 @@ using System.DirectoryServices.Protocols;
 using System.Net;
 using WSM.Data;
 using WSM.Helpers;
-using WSM.Services;
 using WSM.ViewModels.Setup;
 
 namespace WSM.Controllers

@@ -1,6 +1,5 @@
 using Microsoft.AspNetCore.Mvc;
 using Services;
-using WSM.Services;
 using WSM.ViewModels.TaskQueue;
 
 namespace WSM.Controllers

@@ -1,8 +1,8 @@
 using System.Security.Claims;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
-using WSM.Services;
-using WSM.Services.AmazonWsm;
+using Services;
+using Services.AmazonWsm;
 
 namespace WSM.Controllers
 {

@@ -5,7 +5,7 @@ using Microsoft.EntityFrameworkCore;
 using Models;
 using Models.Context;
 using WSM.Configuration;
-using WSM.Services;
+using Services;
 
 namespace WSM.Controllers
 {

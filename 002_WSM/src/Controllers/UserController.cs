@@ -8,7 +8,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Models;
 using X.PagedList;
-using WSM.Services;
+using Services;
 using WSM.ViewModels.Setup;
 using WSM.ViewModels.User;
 

@@ -7,7 +7,7 @@
 using Microsoft.AspNetCore.Identity;
 using Microsoft.Extensions.Options;
 using System.Security.Claims;
-using WSM.Models;
+using Models;
 
 namespace WSM.Middleware
 {

@@ -6,7 +6,7 @@
 using Microsoft.AspNetCore.Routing;
 using Services;
 using WSM.Configuration;
-using WSM.Models;
+using Models;
 
 namespace WSM.Middleware
 {

@@ -11,8 +11,8 @@
 using Hangfire;
 using Microsoft.EntityFrameworkCore;
 using Services;
-using WSM.Models;
-using WSM.Models.Context;
+using Models;
+using Models.Context;
 
 namespace WSM.Startup
 {
