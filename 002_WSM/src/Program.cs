@@ -1,0 +1,150 @@
+/*
+ * The program's start: reads appsettings.json and the environment, registers the services,
+ * Identity, the permission policies, Hangfire, session and localization, then serves MVC and the
+ * Identity UI pages. DatabaseProvider picks SQL Server (the default) or PostgreSQL for both EF Core
+ * and Hangfire's storage. Once a portal configuration exists, the recurring jobs are registered and
+ * the default data seeded.
+ */
+using Hangfire;
+using Hangfire.PostgreSql;
+using Microsoft.AspNetCore.Authentication.OpenIdConnect;
+using Microsoft.AspNetCore.Identity;
+using Microsoft.AspNetCore.Identity.UI.Services;
+using Microsoft.EntityFrameworkCore;
+using Models;
+using Models.Authentication;
+using Models.Context;
+using Services;
+using Services.ActiveDirectory;
+using Services.AmazonWsm;
+using WSM.Configuration;
+using WSM.Data;
+using WSM.Helpers;
+using WSM.Middleware;
+using WSM.Startup;
+
+var builder = WebApplication.CreateBuilder(args);
+var connectionString = builder.Configuration.GetConnectionString("DefaultConnection");
+var usePostgreSql = builder.Configuration["DatabaseProvider"] == "PostgreSQL";
+if (usePostgreSql)
+{
+    // The code writes local DateTime.Now values into timestamp columns.
+    AppContext.SetSwitch("Npgsql.EnableLegacyTimestampBehavior", true);
+}
+
+var services = builder.Services;
+services.AddSingleton(new DatabaseSettings { ConnectionString = connectionString });
+services.AddDbContextFactory<WsmContext>(options =>
+{
+    if (usePostgreSql) options.UseNpgsql(connectionString);
+    else options.UseSqlServer(connectionString);
+});
+
+services.AddDefaultIdentity<WsmUser>()
+    .AddRoles<IdentityRole>()
+    .AddEntityFrameworkStores<WsmContext>()
+    .AddClaimsPrincipalFactory<AdditionalUserClaimsPrincipalFactory>();
+
+var permissions = new List<RoleClaimResponse>();
+permissions.GetAllPermissions();
+services.AddAuthorization(options =>
+{
+    foreach (var permission in permissions)
+    {
+        options.AddPolicy(permission.Value, policy => policy.RequireAssertion(context =>
+            context.User.IsInRole("SuperAdmin") || context.User.HasClaim("Permission", permission.Value)));
+    }
+});
+
+services.AddHangfire(configuration =>
+{
+    configuration.UseSimpleAssemblyNameTypeSerializer().UseRecommendedSerializerSettings();
+    if (usePostgreSql) configuration.UsePostgreSqlStorage(options => options.UseNpgsqlConnection(connectionString));
+    else configuration.UseSqlServerStorage(connectionString);
+});
+services.AddHangfireServer();
+
+services.AddMemoryCache();
+services.AddDistributedMemoryCache();
+services.AddSession();
+services.AddHttpContextAccessor();
+services.AddLocalization();
+services.AddControllersWithViews();
+services.AddRazorPages();
+
+// Services of 001_Services, as their constructors ask for them.
+services.AddTransient<IConfigurationService, ConfigurationService>();
+services.AddTransient<IUserService, UserService>();
+services.AddTransient<ILoggingService, LoggingService>();
+services.AddTransient<IWorkspacesService, WorkspacesService>();
+services.AddTransient<IServiceBundle, ServiceBundle>();
+services.AddTransient<IAuditService, AuditService>();
+services.AddTransient<IAppsService, AppsService>();
+services.AddTransient<IAuthConfigService, AuthConfigService>();
+services.AddTransient<ICommunicationService, CommunicationService>();
+services.AddTransient<ICostOptimiserService, CostOptimiserService>();
+services.AddTransient<Services.IActiveDirectoryService, ActiveDirectoryService>();
+services.AddTransient<IActiveDirectoryResolverFactory, ActiveDirectoryResolverFactory>();
+services.AddTransient<IResourcesService, ResourcesService>();
+services.AddTransient<ISchedulerService, SchedulerService>();
+services.AddTransient<IStatService, StatService>();
+services.AddTransient<ISyncService, SyncService>();
+services.AddTransient<ITaskService, TaskService>();
+services.AddTransient<IWorkspacesWebService, WorkspacesWebService>();
+services.AddTransient<TenantService>();
+services.AddTransient<ReportService>();
+services.AddTransient<LanguageService>();
+services.AddTransient<IEmailSender, WsmEmailService>();
+services.AddTransient<IAmazonCoreService, AmazonCoreService>();
+services.AddTransient<IAmazonAppStreamService, AmazonAppStreamService>();
+services.AddTransient<IAmazonCloudWatchService, AmazonCloudWatchService>();
+services.AddTransient<IAmazonCostOptimizerService, AmazonCostOptimizerService>();
+services.AddTransient<IAmazonEc2Service, AmazonEc2Service>();
+services.AddTransient<IAmazonS3Service, AmazonS3Service>();
+services.AddTransient<AmazonActiveDirectoryService>();
+services.AddTransient<AmazonWorkspaceService>();
+services.AddTransient<IAmazonWorkspaceService>(provider => provider.GetRequiredService<AmazonWorkspaceService>());
+
+var app = builder.Build();
+
+if (!app.Environment.IsDevelopment())
+{
+    app.UseExceptionHandler("/Home/Error");
+}
+app.UseStaticFiles();
+app.UseRouting();
+app.UseRequestLocalization(app.Configuration.GetSection("SupportedCultures").Get<string[]>() ?? ["en-GB"]);
+app.UseMiddleware<ConfigurationCheckMiddleware>();
+app.UseSession();
+app.UseAuthentication();
+app.UseAuthorization();
+app.MapControllerRoute("default", "{controller=Home}/{action=Index}/{id?}");
+app.MapRazorPages();
+
+await StartConfiguredPortal(app.Services);
+
+app.Run();
+
+// The recurring jobs and default data need the stored configuration: nothing runs before setup.
+static async Task StartConfiguredPortal(IServiceProvider provider)
+{
+    using var scope = provider.CreateScope();
+    var scoped = scope.ServiceProvider;
+    try
+    {
+        if (await scoped.GetRequiredService<IConfigurationService>().GetConfiguration() == null) return;
+    }
+    catch (Exception)
+    {
+        return;
+    }
+    scoped.GetRequiredService<JobStorage>();
+    var contextFactory = scoped.GetRequiredService<IDbContextFactory<WsmContext>>();
+    await HangfireScheduling.AddRecurringTasks(contextFactory, scoped.GetRequiredService<ISchedulerService>(), scoped.GetRequiredService<Services.IActiveDirectoryService>());
+    await ContextSeed.SeedTenant(contextFactory);
+    await ContextSeed.SeedBundleFilters(contextFactory);
+    await ContextSeed.SeedEmailTemplates(contextFactory);
+    await ContextSeed.SeedRegions(contextFactory);
+}
+
+public partial class Program { }
