@@ -1,0 +1,7 @@
+namespace WSM.ViewModels.Admin;
+
+public enum AdminTileType
+{
+    IconTile,
+    NumericWProgress
+}

@@ -1,0 +1,10 @@
+using Models;
+
+namespace WSM.ViewModels.User;
+
+public class IndexViewModel
+{
+    public int Pages { get; set; }
+    public string SearchUser { get; set; }
+    public IEnumerable<WsmUser> Users { get; set; }
+}
