@@ -13,6 +13,7 @@ using Utilities;
 using Amazon.CloudWatch;
 using Amazon.CloudWatch.Model;
 using Amazon.Runtime;
+using Metric = Amazon.CloudWatch.Model.Metric;
 using Amazon;
 using Newtonsoft.Json;
 using System;

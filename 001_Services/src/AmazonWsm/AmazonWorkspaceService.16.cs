@@ -21,9 +21,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Utilities;
 using CreateKeyRequest = Amazon.KeyManagementService.Model.CreateKeyRequest;
-using ListTagsForResourceRequest = Amazon.WorkSpacesWeb.Model.ListTagsForResourceRequest;
 using Tag = Amazon.WorkSpaces.Model.Tag;
-using TagResourceRequest = Amazon.WorkSpacesWeb.Model.TagResourceRequest;
 
 namespace Services.AmazonWsm;
 

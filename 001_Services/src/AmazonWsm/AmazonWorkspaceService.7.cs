@@ -32,7 +32,6 @@ using Newtonsoft.Json.Linq;
 using Amazon.SecretsManager;
 using Microsoft.Data.SqlClient;
 using Tag = Amazon.WorkSpaces.Model.Tag;
-using QuotaContext = Amazon.ServiceQuotas.Model.RequestedServiceQuotaChange;
 using System.DirectoryServices.Protocols;
 
 namespace Services.AmazonWsm

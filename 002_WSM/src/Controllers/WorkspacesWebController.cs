@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.Mvc;
 using Models.Filtering;
 using Models;
 using Services;
-using X.PagedList.Extensions;
 using WSM.ViewModels.WorkspaceWeb;
 using Models.Dto;
 
