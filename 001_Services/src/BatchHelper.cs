@@ -2,7 +2,10 @@
  * Splits a sequence into consecutive chunks of at most maxItems by grouping on index divided by
  * maxItems. For example, five items with maxItems 2 give [a,b], [c,d], [e].
  */
-namespace WSM.Helpers
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Services
 {
     public static class BatchHelper
     {

@@ -1,0 +1,3 @@
+namespace Models.Amazon;
+
+public class WorkspaceHoursAmazon { }

@@ -1,0 +1,6 @@
+namespace Models.Dto;
+
+public class PortalError
+{
+    public string RequestId { get; set; }
+}

@@ -1,0 +1,6 @@
+namespace Models.Dto.WorkSpaceLogEvent;
+
+public class logevent
+{
+    public Detail detail { get; set; }
+}

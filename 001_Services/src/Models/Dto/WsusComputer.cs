@@ -1,0 +1,3 @@
+namespace Models.Dto;
+
+public class WsusComputer { }

@@ -1,0 +1,7 @@
+namespace Models;
+
+public class EIMCredentials
+{
+    public string EIMClientId { get; set; }
+    public string EIMGrantType { get; set; }
+}

@@ -1,0 +1,8 @@
+namespace Models.Filtering;
+
+public class AuditLogDataRequest
+{
+    public WorkspaceDataFilterRequest Filter { get; set; }
+    public int PageNumber { get; set; }
+    public int RecordsDisplayed { get; set; }
+}

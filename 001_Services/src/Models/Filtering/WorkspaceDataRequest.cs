@@ -1,0 +1,9 @@
+namespace Models.Filtering;
+
+public class WorkspaceDataRequest
+{
+    public WorkspaceDataFilterRequest Filter { get; set; }
+    public int PageNumber { get; set; }
+    public int RecordsDisplayed { get; set; }
+    public string Username { get; set; }
+}

@@ -1,0 +1,3 @@
+namespace Models;
+
+public enum LoggingSeverity { Info, Information, Low, Medium, High, Warning, Error, Critical, Fatal }

@@ -1,0 +1,3 @@
+namespace Models.Resources;
+
+public class SharedResource { }

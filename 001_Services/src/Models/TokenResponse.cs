@@ -1,0 +1,6 @@
+namespace Models;
+
+public class TokenResponse
+{
+    public string access_token { get; set; }
+}
