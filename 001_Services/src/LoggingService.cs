@@ -1,3 +1,4 @@
+using Directory = System.IO.Directory;
 using Microsoft.EntityFrameworkCore;
 using Models;
 using Models.Context;

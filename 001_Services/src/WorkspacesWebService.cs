@@ -97,7 +97,7 @@ namespace Services
                         }
 
                         listRequest.ContinuationToken = listResponse.NextContinuationToken;
-                    } while (listResponse.IsTruncated);
+                    } while (listResponse.IsTruncated == true);
                 }
                 catch (Amazon.S3.AmazonS3Exception e)
                 {

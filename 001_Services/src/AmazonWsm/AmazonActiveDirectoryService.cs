@@ -546,7 +546,7 @@ namespace Services.AmazonWsm
                 aliases = kmskeys.Aliases.ToList();
                 // Aliases are fetched page by page, passing each NextMarker, until a response is
                 // no longer truncated.
-                while (kmskeys.Truncated)
+                while (kmskeys.Truncated == true)
                 {
                     kmskeys = await client.ListAliasesAsync(new ListAliasesRequest { Marker = kmskeys.NextMarker });
                     aliases.AddRange(kmskeys.Aliases.ToList());

@@ -1,3 +1,4 @@
+using Directory = System.IO.Directory;
 using Amazon;
 using Amazon.CloudWatch;
 using Amazon.CloudWatch.Model;

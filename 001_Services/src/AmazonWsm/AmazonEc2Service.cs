@@ -1,3 +1,4 @@
+using Directory = Models.Directory;
 using Amazon;
 using Amazon.EC2;
 using Amazon.EC2.Model;

@@ -9,7 +9,9 @@ using Amazon.SecurityToken.Model;
 using Amazon.WorkSpaces;
 using Amazon.WorkSpaces.Model;
 using Models.Context;
+using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
+using Services.ActiveDirectory;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -34,6 +36,48 @@ namespace Services.AmazonWsm
         private readonly IAmazonCostOptimizerService _amazonCostOptimizerService;
         private readonly IDbContextFactory<WsmContext> _contextFactory;
         private readonly ILoggingService _loggingService;
+        private readonly AmazonActiveDirectoryService _amazonActiveDirectoryService;
+        private readonly IAmazonCloudWatchService _amazonCloudWatchService;
+        private readonly ICommunicationService _communicationService;
+        private readonly IConfigurationService _configurationService;
+        private readonly IHttpContextAccessor _httpContextAccessor;
+        private readonly ReportService _reportService;
+        private readonly IActiveDirectoryResolverFactory _activeDirectoryResolverFactory;
+
+        public AmazonWorkspaceService(IAmazonCoreService amazonCoreService, IAmazonS3Service amazonS3Service,
+            IAmazonCostOptimizerService amazonCostOptimizerService, IDbContextFactory<WsmContext> contextFactory,
+            ILoggingService loggingService, AmazonActiveDirectoryService amazonActiveDirectoryService,
+            IAmazonCloudWatchService amazonCloudWatchService, ICommunicationService communicationService,
+            IConfigurationService configurationService, IHttpContextAccessor httpContextAccessor, ReportService reportService,
+            IActiveDirectoryResolverFactory activeDirectoryResolverFactory)
+        {
+            _amazonCoreService = amazonCoreService;
+            _amazonS3Service = amazonS3Service;
+            _amazonCostOptimizerService = amazonCostOptimizerService;
+            _contextFactory = contextFactory;
+            _loggingService = loggingService;
+            _amazonActiveDirectoryService = amazonActiveDirectoryService;
+            _amazonCloudWatchService = amazonCloudWatchService;
+            _communicationService = communicationService;
+            _configurationService = configurationService;
+            _httpContextAccessor = httpContextAccessor;
+            _reportService = reportService;
+            _activeDirectoryResolverFactory = activeDirectoryResolverFactory;
+            MaxRetries = _amazonCoreService.GetRetries();
+        }
+
+        public Task AlwaysOn(int id, string username = "") => ChangeToAllwaysOn(id);
+
+        public Task AutoStop(int id, string username = "") => ChangeToAutoStop(id);
+
+        public Task<List<DirectoryWorkspace>> UpdateOrphans(string username) => UpdateOrphanedAsync(username);
+
+        public async Task AutoRebootAll()
+        {
+            using WsmContext db = _contextFactory.CreateDbContext();
+            await BatchAutoRebootAllwaysOn(db);
+            await BatchAutoRebootAutoStop(db);
+        }
         public async Task UpdateAwsBundles(AmazonWorkSpacesClient client, string accountid)
         {
             var awsBundles = new List<Bundle>();

@@ -384,7 +384,7 @@ namespace Services.AmazonWsm
                                             }
                                             if (SendWorkSpaceCreated(task.Email, task.UserName, directory.DirectoryCode, task.workspaceid))
                                             {
-                                                _loggingService.CreateAudit("Service", $"Task complete, WorkSpace Created and email sent to " + task.Email, task.workspaceid);
+                                                _loggingService.CreateAudit("Service", $"Task complete, WorkSpace Created and email sent to " + task.Email, task.workspaceid, task.UserName);
                                                 task.WorkSpaceCreated = true;
                                                 task.EmailSent = true;
                                                 task.Completed = true;
@@ -418,7 +418,7 @@ namespace Services.AmazonWsm
                                         task.Completed = true;
                                         task.UpdateTime = DateTime.Now;
                                         db.SaveChanges();
-                                        _loggingService.CreateAudit("Service", $"Task complete, WorkSpace created", task.workspaceid);
+                                        _loggingService.CreateAudit("Service", $"Task complete, WorkSpace created", task.workspaceid, task.UserName);
                                     }
                                     else
                                     {

@@ -71,7 +71,7 @@ namespace Services.AmazonWsm
                     //add to audit log
                     string username = "System";
                     _amazonCoreService.AddAudit("Start WorkSpace ", ws.WorkSpId, ws.Username, username, "Bulk Process", false,
-                            LoggingSeverity.Info);
+                            (int)LoggingSeverity.Info);
 
                     // Returns the name of the HttpStatusCode value, for example "OK", not a
                     // number. The literal strings below mark the failure paths.
@@ -147,7 +147,7 @@ namespace Services.AmazonWsm
                         //add to audit log
                         _amazonCoreService.AddAudit("Start WorkSpace ", workspace.WorkSpId, workspace.Username, username, "Bulk Process",
                             false,
-                            LoggingSeverity.Info);
+                            (int)LoggingSeverity.Info);
 
                         return response.HttpStatusCode.ToString();
                     }
@@ -235,7 +235,7 @@ namespace Services.AmazonWsm
 
                             _amazonCoreService.AddAudit("Start WorkSpace to Reboot ", ws.WorkSpId, ws.Username, username, "Auto Reboot Start",
                                 false,
-                                LoggingSeverity.Info);
+                                (int)LoggingSeverity.Info);
                             _amazonCoreService.WriteToFile("Start WorkSpace to Reboot " + ws.WorkSpId + " " + DateTime.Now);
                             // A fresh jitter value is drawn after each successful start so that
                             // later backoff delays are spread out.
@@ -329,7 +329,7 @@ namespace Services.AmazonWsm
                     //add to audit log
                     string username = "System";
                     _amazonCoreService.AddAudit("Stop WorkSpace ", ws.WorkSpId, ws.Username, username, "Bulk Process", false,
-                        LoggingSeverity.Info);
+                        (int)LoggingSeverity.Info);
 
                     return response.HttpStatusCode.ToString();
                 }

@@ -53,7 +53,7 @@ namespace Services.AmazonWsm
         /// <param name="eventby">who set the event flag</param>
         /// <param name="eventtype">Enumeration of events to report</param>
         /// <param name="actionRequired">Attention needed?</param>
-        void AddAudit(string message, string workSpace, string username, string eventby, string eventName, bool actionRequired, int eventtype);
+        void AddAudit(string message, string workSpace, string username, string eventby, string eventName, bool actionRequired = false, int eventtype = 0);
 
         /// <summary>
         /// Add an error or a warning

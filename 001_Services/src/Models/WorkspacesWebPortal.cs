@@ -11,9 +11,13 @@ public class WorkspacesWebPortal
     public string EndPoint { get; set; }
     public int InstancePriceId { get; set; }
     public string InstanceType { get; set; }
+    public string IpAccessSettingsArn { get; set; }
+    public int MaxConcurrentSessions { get; set; }
+    public string NetworkSettingsArn { get; set; }
     [ForeignKey(nameof(InstancePriceId))]
     public WorkspacesWebInstancePrice Price { get; set; }
     public string Region { get; set; }
     public string Status { get; set; }
+    public string TrustStoreArn { get; set; }
     public string UserSettingsArn { get; set; }
 }

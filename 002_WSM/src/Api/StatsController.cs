@@ -21,7 +21,7 @@ namespace WSM.Api
         private readonly IStatService _statService;
 
         public StatsController(IServiceBundle serviceBundle, IAmazonWorkspaceService amazonWorkspaceService,
-            IStatService statService, ICommunicationService communicationService, ITaskService taskService)
+            IStatService statService, ICommunicationService communicationService, ITaskService taskService, IAmazonCoreService amazonCoreService)
         {
             _loggingService = serviceBundle.LoggingService;
             _configurationService = serviceBundle.ConfigurationService;
@@ -30,6 +30,7 @@ namespace WSM.Api
             _statService = statService;
             _communicationService = communicationService;
             _taskService = taskService;
+            _amazonCoreService = amazonCoreService;
         }
 
         private void AddAudit(string message, string workSpace, string username, string eventName, bool actionRequired)

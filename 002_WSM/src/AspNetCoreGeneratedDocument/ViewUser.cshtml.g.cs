@@ -7,6 +7,7 @@ namespace AspNetCoreGeneratedDocument
     using System.Linq.Expressions;
     using System.Net.NetworkInformation;
     using System.Threading.Tasks;
+    using Microsoft.AspNetCore.Authorization;
     using Microsoft.AspNetCore.Html;
     using Microsoft.AspNetCore.Http;
     using Microsoft.AspNetCore.Mvc;

@@ -1,3 +1,4 @@
+using Directory = Models.Directory;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Models;

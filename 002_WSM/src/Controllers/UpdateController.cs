@@ -18,10 +18,12 @@ namespace WSM.Controllers
 		public UpdateController(
 			IServiceBundle serviceBundle,
 			IAmazonWorkspaceService amazonWorkspaceService,
-			IAmazonEc2Service amazonEc2Service) : base(serviceBundle)
+			IAmazonEc2Service amazonEc2Service,
+			IAmazonAppStreamService amazonAppStreamService) : base(serviceBundle)
 		{
 			_amazonWorkspaceService = amazonWorkspaceService;
 			_amazonEc2Service = amazonEc2Service;
+			_amazonAppStreamService = amazonAppStreamService;
 		}
 
 		public IActionResult AutoProvision()

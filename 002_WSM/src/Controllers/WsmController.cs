@@ -171,7 +171,7 @@ namespace WSM.Controllers
             }
         }
 
-        public void AddAudit(string eventName, string message, string workSpace)
+        public void AddAudit(string eventName, string message, string workSpace = null)
         {
             _loggingService.CreateAudit(eventName, message, workSpace, User.Identity.Name, null, null);
         }

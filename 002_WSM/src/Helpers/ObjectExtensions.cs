@@ -1,6 +1,3 @@
-using System.DirectoryServices;
-using System.DirectoryServices.AccountManagement;
-
 namespace WSM
 {
     public static class ObjectExtensions
@@ -19,16 +16,6 @@ namespace WSM
                     targetProperty.SetValue(target, sourceProperty.GetValue(source));
                 }
             }
-        }
-
-        /// <summary>
-        /// Reads a directory attribute of the principal; null when the attribute has no value.
-        /// </summary>
-        public static string GetProperty(this UserPrincipal principal, string attribute)
-        {
-            var directoryEntry = (DirectoryEntry)principal.GetUnderlyingObject();
-            var values = directoryEntry.Properties[attribute];
-            return values.Count > 0 ? values[0]?.ToString() : null;
         }
     }
 }

@@ -1,4 +1,5 @@
 using Models;
+using Directory = Models.Directory;
 
 namespace WSM.ViewModels.Resource;
 

@@ -1,5 +1,6 @@
 using Amazon.WorkSpaces.Model;
 using Models;
+using Models.Dto;
 
 namespace WSM.ViewModels.Workspaces;
 
@@ -17,7 +18,7 @@ public class ViewWorkspaceDetailsViewModel
     public DateTime LastLogin { get; set; }
     public string LatencyImage { get; set; }
     public string LaunchTimeImage { get; set; }
-    public List<WorkSpaceLogEvent.logevent> LoginEvents { get; set; }
+    public List<Models.Dto.WorkSpaceLogEvent.logevent> LoginEvents { get; set; }
     public string MSRA { get; set; }
     public string Platform { get; set; }
     public bool Rdp { get; set; }
