@@ -24,6 +24,8 @@ public class PortalFixture : IAsyncLifetime
     public static readonly string MailDir = Environment.GetEnvironmentVariable("WSM_MAILDIR") ?? "/tmp/wsm-mail";
     public readonly string Database = "wsm_test_" + Guid.NewGuid().ToString("N")[..8];
 
+    public const string Server = "Host=127.0.0.1;Port=5432;Username=postgres;Password=postgres";
+
     public WebApplicationFactory<Program> Factory { get; private set; }
     public HttpClient Client { get; private set; }
     public HttpClient Anonymous { get; private set; }
@@ -31,14 +33,9 @@ public class PortalFixture : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        var server = "Host=127.0.0.1;Port=5432;Username=postgres;Password=postgres";
-        await using (var connection = new NpgsqlConnection(server + ";Database=postgres"))
-        {
-            await connection.OpenAsync();
-            await new NpgsqlCommand($"CREATE DATABASE {Database}", connection).ExecuteNonQueryAsync();
-        }
+        await CreateDatabase(Database);
         Environment.SetEnvironmentVariable("DatabaseProvider", "PostgreSQL");
-        Environment.SetEnvironmentVariable("ConnectionStrings__DefaultConnection", $"{server};Database={Database}");
+        Environment.SetEnvironmentVariable("ConnectionStrings__DefaultConnection", $"{Server};Database={Database}");
         Environment.SetEnvironmentVariable("AWS_ENDPOINT_URL", "http://127.0.0.1:5000");
         Environment.SetEnvironmentVariable("AWS_ACCESS_KEY_ID", "test");
         Environment.SetEnvironmentVariable("AWS_SECRET_ACCESS_KEY", "test");
@@ -52,6 +49,13 @@ public class PortalFixture : IAsyncLifetime
         await Anonymous.PostAsync("/Setup/CreateAdminAccount", Form(("FirstName", "Ada"), ("LastName", "Admin"), ("Email", AdminEmail), ("Password", AdminPassword)));
         Configuration = await WriteConfiguration();
         Client = await SignIn(AdminEmail, AdminPassword);
+    }
+
+    public async Task CreateDatabase(string name)
+    {
+        await using var connection = new NpgsqlConnection(Server + ";Database=postgres");
+        await connection.OpenAsync();
+        await new NpgsqlCommand($"CREATE DATABASE {name}", connection).ExecuteNonQueryAsync();
     }
 
     // The row CreateConfiguration writes once the licence server has accepted the key.
@@ -112,6 +116,10 @@ public class PortalFixture : IAsyncLifetime
     {
         Factory?.Dispose();
         NpgsqlConnection.ClearAllPools();
+        await using var connection = new NpgsqlConnection(Server + ";Database=postgres");
+        await connection.OpenAsync();
+        foreach (var name in new[] { Database, Database + "_empty" })
+            await new NpgsqlCommand($"DROP DATABASE IF EXISTS {name} WITH (FORCE)", connection).ExecuteNonQueryAsync();
     }
 }
 

@@ -1,0 +1,21 @@
+using System.Net;
+using Microsoft.AspNetCore.Mvc.Testing;
+
+namespace WSM.Tests;
+
+[Collection("portal")]
+public class StartTests(PortalFixture portal)
+{
+    [Fact]
+    public async Task UnconfiguredPortalRedirectsToSetup()
+    {
+        // A second host on a new database that has no configuration yet.
+        await portal.CreateDatabase(portal.Database + "_empty");
+        using var factory = new WebApplicationFactory<Program>().WithWebHostBuilder(b =>
+            b.UseSetting("ConnectionStrings:DefaultConnection", $"Host=127.0.0.1;Port=5432;Username=postgres;Password=postgres;Database={portal.Database}_empty"));
+        var client = factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+        var response = await client.GetAsync("/");
+        Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
+        Assert.Equal("/Setup/", response.Headers.Location.OriginalString);
+    }
+}
