@@ -91,6 +91,80 @@ public List<DirectoryWorkspace> WorkSpacesForSchedule(string account)
 
             return string.Join("&", encodedFormDataList);
         }
+        /// <summary>
+        /// Creates a desktop for a member of an AutoProvision profile's group, as SnowCreate does,
+        /// with the profile's tags on the request and its id on the new row (ApProfileId). Returns
+        /// an empty string on success, otherwise the reason.
+        /// </summary>
+        public async Task<string> AutoProvisionWorkSpace(string samaccount, string directoryid, string bundleid, string mode, bool root, bool user, int id, WsmContext db)
+        {
+            try
+            {
+                if (await GetWorkSpaceExists(directoryid, samaccount))
+                {
+                    return "WorkSpace Exists";
+                }
+                var dirRegion = db.Directories.FirstOrDefault(x => x.DirectoryId == directoryid);
+                if (dirRegion == null)
+                {
+                    _amazonCoreService.AddAudit("Auto Provision Suspended, Request for deleted Directory ", directoryid, samaccount);
+                    return "Error Provisiong WorkSpaces";
+                }
+                WorkspaceRequest request = new()
+                {
+                    BundleId = bundleid,
+                    DirectoryId = directoryid,
+                    UserName = samaccount.Substring(samaccount.LastIndexOf("\\") + 1),
+                    WorkspaceProperties = new WorkspaceProperties { RunningMode = mode },
+                    Tags = db.AutoProvisionTags.Where(x => x.ProfileId == id).AsEnumerable().Select(t => new Amazon.WorkSpaces.Model.Tag { Key = t.TagName, Value = t.TagValue == "{{date}}" ? DateTime.Today.ToShortDateString() : t.TagValue == "{{DD-MMM-YYYY}}" ? DateTime.Today.ToString("dd-MMM-yyyy") : t.TagValue }).ToList()
+                };
+                if (root || user)
+                {
+                    string kmskey = db.CustomSettings.FirstOrDefault().CustomKMSKey ? db.DirectoryAccounts.FirstOrDefault(x => x.DirectoryId == directoryid).KMSKey : null;
+                    request.RootVolumeEncryptionEnabled = root;
+                    request.UserVolumeEncryptionEnabled = user;
+                    request.VolumeEncryptionKey = string.IsNullOrEmpty(kmskey) ? "alias/aws/workspaces" : kmskey;
+                }
+                AmazonWorkSpacesClient client = await GetWorkSpaceClient(dirRegion.AccountId, dirRegion.DirectoryRegion);
+                CreateWorkspacesResponse response = null;
+                int Retries = 1;
+                while (response == null && Retries <= MaxRetries)
+                {
+                    try
+                    {
+                        response = await client.CreateWorkspacesAsync(new CreateWorkspacesRequest { Workspaces = new List<WorkspaceRequest> { request } });
+                    }
+                    catch (Exception ex) when (ex.Message.Contains("Rate exceeded"))
+                    {
+                        Thread.Sleep(_amazonCoreService.GetSleep(Retries, dirRegion.AccountId, dirRegion.DirectoryRegion));
+                        Retries++;
+                    }
+                }
+                if (response.FailedRequests.Count >= 1)
+                {
+                    string errormessage = response.FailedRequests[0].ErrorMessage;
+                    _amazonCoreService.AddAudit("Auto Provision WorkSpace Failed " + errormessage, "", samaccount);
+                    _amazonCoreService.WriteToFile("Auto Provision WorkSpace Failed for " + samaccount + " " + errormessage + " " + DateTime.Now.ToString());
+                    return errormessage;
+                }
+                string wsid = response.PendingRequests[0].WorkspaceId;
+                var aduser = _amazonActiveDirectoryService.FindADUser(samaccount, directoryid);
+                // The Step 4 task lets CheckTasks send the welcome mail once the desktop is ready.
+                db.PortalTasks.Add(new PortalTask { UpdateTime = DateTime.Now, Step = 4, UserName = samaccount, DirectoryId = directoryid, RunningMode = mode, BundleId = bundleid, CreateWorkpace = true, WorkSpaceCreated = true, Email = aduser.Email, Surname = aduser.LastName, FirstName = aduser.FirstName, Initiator = "Auto Provision", workspaceid = wsid, Account = dirRegion.AccountId });
+                db.DirectoryWorkspaces.Add(new DirectoryWorkspace { DirectoryId = directoryid, Username = samaccount, RunningMode = mode, BundleId = bundleid, State = "PENDING", WorkSpId = wsid, Updatetime = DateTime.Now, LastConnect = DateTime.Now, ComputerName = "PENDING", ComputeTypeName = "PENDING", IpAddress = "PENDING", Region = dirRegion.DirectoryRegion, RegCode = "PENDING", Account = dirRegion.AccountId, CreateDate = DateTime.Now, Email = aduser.Email, GivenName = aduser.FirstName, Surname = aduser.LastName, ApProfileId = id });
+                await db.SaveChangesAsync();
+                _reportService.LogCreation(wsid, samaccount);
+                _amazonCoreService.AddAudit("Auto Provision WorkSpace started for " + samaccount, wsid, samaccount);
+                _amazonCoreService.WriteToFile("Auto Provision WorkSpace " + wsid + " Pending for " + samaccount + " " + DateTime.Now.ToString());
+                return "";
+            }
+            catch (Exception ex)
+            {
+                await _amazonCoreService.AddErrorHandling(ex.Message, "AmazonWorkspaceService", "AutoProvisionWorkSpace", LoggingSeverity.High, ex, "System");
+                return ex.Message;
+            }
+        }
+
         private async Task<string> AutoProvisionWorkSpace(string samaccount, string directoryid, string bundleid, string mode, bool root, bool user, int id)
         {
            using (WsmContext db = _contextFactory.CreateDbContext())
@@ -98,6 +172,26 @@ public List<DirectoryWorkspace> WorkSpacesForSchedule(string account)
                 return await AutoProvisionWorkSpace(samaccount, directoryid, bundleid, mode, root, user, id, db);
             }
             }
+
+        /// <summary>
+        /// Records the hours of days 1 to day - 1 of the month, as GetAllHours does for the day
+        /// before today, for each desktop of the account and region with no record for that day.
+        /// </summary>
+        private async Task BackPopulateHours(string account, string region, int year, int month, int day, WsmContext db)
+        {
+            foreach (var workspace in db.DirectoryWorkspaces.Where(x => x.Account == account && x.Region == region).ToList())
+            {
+                for (int d = 1; d < day; d++)
+                {
+                    DateTime date = new DateTime(year, month, d);
+                    if (!db.DorlafenHours.Any(x => x.WorkspaceID == workspace.WorkSpId && x.Date == date && x.AccountId == account))
+                    {
+                        await GetHoursInUse(account, region, workspace.WorkSpId, date, db);
+                        await SummaryRecord(account, region, workspace.WorkSpId, date, workspace, db);
+                    }
+                }
+            }
+        }
 
         private async Task BatchAutoRebootAllwaysOn(WsmContext db)
         {

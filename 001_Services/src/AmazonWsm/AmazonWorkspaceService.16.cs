@@ -28,6 +28,52 @@ namespace Services.AmazonWsm;
 public partial class AmazonWorkspaceService : IAmazonWorkspaceService
 {
     /// <summary>
+    /// The auto-delete job: DisableWorkSpaces re-checks and schedules the Step 600 tasks, then each
+    /// open task whose ActionDateTime (scheduling day plus safety days) has come is carried out
+    /// through TerminateWorkspace. With AutoDeleteSimulate on, it is only audited and logged.
+    /// </summary>
+    public async Task AutoDeleteWorkSpaces()
+    {
+        await DisableWorkSpaces();
+        try
+        {
+            await using var context = _contextFactory.CreateDbContext();
+            var simulate = context.CustomSettings.FirstOrDefault().AutoDeleteSimulate;
+            var dueTasks = context.PortalTasks.Where(x => x.Step == 600 && !x.Completed && x.ActionDateTime <= DateTime.Now).ToList();
+            foreach (var task in dueTasks)
+                try
+                {
+                    if (simulate)
+                    {
+                        _amazonCoreService.AddAudit("AutoDelete Simulated, WorkSpace not terminated", task.workspaceid, task.UserName);
+                        _amazonCoreService.WriteToFile($@"SS700 AutoDelete Simulated {task.UserName} {task.workspaceid} {DateTime.Now}");
+                        continue;
+                    }
+
+                    var result = await TerminateWorkspace(task.WorkSpaceDirectoryId!.Value, "AutoDelete");
+                    _amazonCoreService.WriteToFile($@"SS701 AutoDelete {result} {task.UserName} {task.workspaceid} {DateTime.Now}");
+                    // A terminated WorkSpace takes its tasks with it (LogDeletion); otherwise the
+                    // task is closed with the reason, as the Step 601 tasks are.
+                    if (result != "OK")
+                    {
+                        task.Completed = true;
+                        task.UpdateTime = DateTime.Now;
+                        task.message = "AutoDelete " + result;
+                        await context.SaveChangesAsync();
+                    }
+                }
+                catch (Exception e)
+                {
+                    _amazonCoreService.WriteToFile($@"SS702 AutoDelete Failed for Task {task.Id} {task.workspaceid} {e.Message} {DateTime.Now}");
+                }
+        }
+        catch (Exception e)
+        {
+            await _amazonCoreService.AddErrorHandling(e.Message, "AmazonWorkspaceService", "AutoDeleteWorkSpaces", LoggingSeverity.Error, e, "System");
+        }
+    }
+
+    /// <summary>
     /// Runs in two passes over one context: first re-checks pending Step 600 tasks, then, only when
     /// auto delete is fully configured, schedules new ones; with it off, every Step 600 task is
     /// removed.
