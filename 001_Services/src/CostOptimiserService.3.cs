@@ -264,9 +264,7 @@ namespace Services
 
             using (var db = _contextFactory.CreateDbContext())
             {
-                // Uses the first row returned with no ordering, so the starting month depends on
-                // row order.
-                Hours firstHour = await db.Hours.FirstOrDefaultAsync();
+                Hours firstHour = await db.Hours.OrderBy(x => x.DateFetched).FirstOrDefaultAsync();
                 if (firstHour == null)
                 {
                     return new List<CostSummary>();

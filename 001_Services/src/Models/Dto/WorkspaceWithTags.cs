@@ -16,7 +16,7 @@ public class WorkspaceWithTags
     public string Name { get; set; }
     public string Region { get; set; }
     public string State { get; set; }
-    public Dictionary<string, string> TagValues { get; set; }
+    public Dictionary<string, string> TagValues { get; set; } = new();
     public string UserName { get; set; }
     public string WorkSpace { get; set; }
 }
