@@ -359,7 +359,7 @@ namespace Services.AmazonWsm
                     {
                         await ChangeToAutoStop(id);
                         BackgroundJob.Schedule<AmazonWorkspaceService>((x) => x.StopWorkspace(id), TimeSpan.FromMinutes(3));
-                        BackgroundJob.Schedule<AmazonWorkspaceService>((x) => x.StartWorkspace(id, db), TimeSpan.FromMinutes(8));
+                        BackgroundJob.Schedule<AmazonWorkspaceService>((x) => x.StartWorkspace(id, samaccount), TimeSpan.FromMinutes(8));
                         BackgroundJob.Schedule<AmazonWorkspaceService>((x) => x.ChangeToAllwaysOn(id), TimeSpan.FromMinutes(15));
                     }
                     else

@@ -35,7 +35,7 @@ namespace Services.AmazonWsm
     public partial class AmazonWorkspaceService : IAmazonWorkspaceService
     {
         /// <summary>
-        /// Returns false as soon as one desktop's account and region has no bundle with that name.
+        /// Returns false as soon as one desktop's account and region has no bundle with that id.
         /// Ids with no stored desktop are skipped, and an empty list yields true.
         /// </summary>
         public async Task<bool> CheckBundleMigrationValid(List<int> workspaceIds, string newBundle)
@@ -48,7 +48,7 @@ namespace Services.AmazonWsm
                 {
                     // check availability bundid in directory
                     if (!await db.Bundles.AnyAsync(x
-                        => x.Name == newBundle
+                        => x.BundleId == newBundle
                         && x.Region == ws.Region
                         && x.AccountId == ws.Account))
                     {

@@ -369,7 +369,7 @@ WriteAttributeValue("", 4254, Model.Username, 4254, 15, false);
 #line hidden
 #nullable disable
             WriteAttributeValue("", 4269, "\',", 4269, 2, true);
-            WriteAttributeValue(" ", 4271, "\'REBOOT\',", 4272, 10, true);
+            WriteAttributeValue(" ", 4271, "\'REBUILD\',", 4272, 11, true);
             WriteAttributeValue(" ", 4281, "\'", 4282, 2, true);
 #nullable restore
 #line 62 "/Users/builder/Websites/GitHub/WorkSpaces/WSM/Views/Users/ViewUser.cshtml"

@@ -176,7 +176,7 @@ namespace WSM.Controllers
                         model.Bundles.Add(b);
                     }
                 }
-                model.Directories = await _resourcesService.GetDirectories(currentRegion, account);
+                model.Directories = await _resourcesService.GetDirectories(currentRegion, account1);
                 model.Accounts = await _amazonCoreService.GetAccounts();
                 model.Regions = await _resourcesService.GetRegions();
             }

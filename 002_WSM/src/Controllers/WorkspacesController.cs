@@ -226,6 +226,7 @@ namespace WSM.Controllers
                         WorkspaceId = model.WorkSpaceId,
                     };
 
+                    await _amazonWorkspaceService.ModifyWorkspaceProperties(request, ws.Account, ws.Region);
                     return Json(new { Valid = true });
                 }
                 return Json(new { Valid = false, Error = "Invalid data" });
@@ -1037,7 +1038,7 @@ namespace WSM.Controllers
             var bundles = await _resourcesService.GetBundles();
             model.BulkCount = workspaceIds.Count;
             model.WorkSpacesToProcess = workspaceIds;
-            model.Bundles = bundles.OrderBy(x => x.Name).Select(x => x.Name).Distinct().ToList();
+            model.Bundles = bundles.OrderBy(x => x.Name).Select(x => x.BundleId).Distinct().ToList();
 
             return PartialView(model);
         }
