@@ -105,6 +105,21 @@ services.AddTransient<AmazonActiveDirectoryService>();
 services.AddTransient<AmazonWorkspaceService>();
 services.AddTransient<IAmazonWorkspaceService>(provider => provider.GetRequiredService<AmazonWorkspaceService>());
 
+// OpenID Connect sign-in when the stored configuration enables it; its button text names it on the sign-in page.
+using (var startServices = services.BuildServiceProvider())
+{
+    var openIdConnect = await startServices.GetRequiredService<IAuthConfigService>().GetOpenIdConnectConfigAsync();
+    if (openIdConnect.IsEnabled)
+    {
+        services.AddAuthentication().AddOpenIdConnect(OpenIdConnectDefaults.AuthenticationScheme, openIdConnect.ButtonText, options =>
+        {
+            options.Authority = openIdConnect.Authority;
+            options.ClientId = openIdConnect.ClientId;
+            options.ClientSecret = openIdConnect.ClientSecret;
+        });
+    }
+}
+
 var app = builder.Build();
 
 if (!app.Environment.IsDevelopment())

@@ -20,7 +20,7 @@ namespace Services.AmazonWsm
         /// Returns null when the directory has no desktop for this user in the region; when several
         /// match, only the first one returned is reported.
         /// </summary>
-        public async Task<WorkspaceDetails> GetWorkspaceDetails(string username, string region, string directoryId)
+        public async Task<WorkspaceDetails> GetWorkspaceDetails(string region, string username, string directoryId)
         {
             var client = new Amazon.WorkSpaces.AmazonWorkSpacesClient(Amazon.RegionEndpoint.GetBySystemName(region));
             var request = new DescribeWorkspacesRequest

@@ -470,9 +470,7 @@ public partial class AmazonWorkspaceService : IAmazonWorkspaceService
             .Where(x => x.LastConnect <= checkdate || (x.LastConnect == null && x.CreateDate <= checkdate)).Count();
         var actregions = db.Directories.Where(x=>x.DirectoryRegion!=null).Select(x => x.DirectoryRegion).Distinct().Count();
         Response.Regions = actregions;
-        // Stopped comes only from the CloudWatch figure; the database count of STOPPED desktops is
-        // computed above but does not feed this value, so a zero metric reports zero.
-        Response.Stopped = dws.Stopped != 0 ? dws.Stopped : 0;
+        Response.Stopped = dws.Stopped != 0 ? dws.Stopped : stopped;
         Response.Healthy = wss - dbUnhealthy;
         Response.Unhealthy = dbUnhealthy;
         Response.Disconnects = dws.Disconnect;

@@ -1,6 +1,6 @@
 /*
  * Serves the admin dashboard and its audit log feed to users who meet the admin navigation policy.
- * Index first checks the licence and sends unlicensed portals to the options settings page. It
+ * Index first checks the licence and sends unlicensed portals to the configuration settings page. It
  * then flags low disk space and loads or creates the user's tile configuration. Next it fetches
  * workspace statistics and counts, appends one AdminTile per enabled setting to the bound view
  * model, and renders it. Most tile percentages share one factor derived from the total workspace
@@ -60,7 +60,7 @@ namespace WSM.Controllers
             // does no further dashboard work.
             if (!licensePresent)
             {
-                return this.RedirectToAction("Settings", "Options");
+                return this.RedirectToAction("Settings", "Configuration");
             }
 
             // Any failure to read either drive, such as a machine with no D: volume, lands in the
@@ -327,7 +327,7 @@ namespace WSM.Controllers
                     Description = "Outstanding Tasks",
                     Value = tasks.ToString(),
                     TextClass = "text-info",
-                    Url = Url.Action("TaskQueue", "Admin"),
+                    Url = Url.Action("Index", "TaskQueue"),
                 });
             }
 
@@ -342,7 +342,7 @@ namespace WSM.Controllers
                     Description = "Scheduled for Deletion",
                     Value = autoDeleteScheduled.ToString(),
                     TextClass = "text-danger",
-                    Url = Url.Action("TaskQueue", "Admin"),
+                    Url = Url.Action("Index", "TaskQueue"),
                 });
             }
 

@@ -51,7 +51,7 @@ public class HomeController : WsmController
 
         if (!await isSetup)
         {
-            return RedirectToAction("Setup", "Admin");
+            return RedirectToAction("Index", "Setup");
         }
 
         var samAccountName = string.Empty;
@@ -160,7 +160,7 @@ public class HomeController : WsmController
         catch (Exception ex)
         {
             _loggingService.CreateLog(ex.Message, nameof (HomeController), nameof (RebootWorkspace), Models.LoggingSeverity.Error, ex);
-            return RedirectToAction("WsmError");
+            return RedirectToAction("Error");
         }
     }
 

@@ -34,6 +34,8 @@ namespace WSM.Middleware
          
             // First and last name are joined with a single space.
             identity.AddClaim(new Claim("Name", user.FirstName + " " + user.LastName));
+            // The directory sync stores the account name on the user; e-mail sign-ins read it back.
+            if (user.samAccountName != null) identity.AddClaim(new Claim("samAccountName", user.samAccountName));
 
             var permissionClaims = new List<string>();
             foreach (var item in roles)

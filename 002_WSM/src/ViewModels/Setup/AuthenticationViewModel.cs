@@ -1,7 +1,10 @@
+using System.ComponentModel.DataAnnotations;
+
 namespace WSM.ViewModels.Setup;
 
 public class AuthenticationViewModel
 {
+    [Required]
     public string Email { get; set; }
     public string FirstName { get; set; }
     public bool IsSuperAdminSetup { get; set; }

@@ -32,10 +32,11 @@ document.addEventListener('submit', async event => {
     await showAnswer(await fetch(url, get ? {} : { method: 'post', body: data }), target);
 });
 
-// Loads a JSON feed into the tbody of a table: columns are listed in the table's data-columns.
-async function loadTable(table, url) {
+// Loads a JSON feed into the tbody of a table: columns are listed in the table's data-columns;
+// options are fetch's (e.g. a POST of a form's data).
+async function loadTable(table, url, options) {
     const element = document.querySelector(table);
-    const answer = await (await fetch(url)).json();
+    const answer = await (await fetch(url, options)).json();
     const rows = Array.isArray(answer) ? answer : (answer.result || answer.data || []);
     const columns = element.dataset.columns.split(',');
     element.tBodies[0].innerHTML = rows.map(row => '<tr>' + columns.map(c => {
