@@ -13,10 +13,13 @@ public class StartTests(PortalFixture portal)
     {
         // A second host on a new database that has no configuration yet.
         await portal.CreateDatabase(portal.Database + "_empty");
+        var storage = Hangfire.JobStorage.Current;
         using var factory = new WebApplicationFactory<Program>().WithWebHostBuilder(b =>
-            b.UseSetting("ConnectionStrings:DefaultConnection", $"Host=127.0.0.1;Port=5432;Username=postgres;Password=postgres;Database={portal.Database}_empty"));
+            b.UseSetting("ConnectionStrings:DefaultConnection", $"{PortalFixture.Server};Database={portal.Database}_empty"));
         var client = factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
         var response = await client.GetAsync("/");
+        // The second host's Hangfire set the process-wide storage: the fixture's host keeps its own.
+        Hangfire.JobStorage.Current = storage;
         Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
         Assert.Equal("/Setup/", response.Headers.Location.OriginalString);
     }
