@@ -33,6 +33,8 @@ public class PortalFixture : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
+        // As Program.cs does, before Npgsql is first used (CreateDatabase) in this process.
+        AppContext.SetSwitch("Npgsql.EnableLegacyTimestampBehavior", true);
         await CreateDatabase(Database);
         Environment.SetEnvironmentVariable("DatabaseProvider", "PostgreSQL");
         Environment.SetEnvironmentVariable("ConnectionStrings__DefaultConnection", $"{Server};Database={Database}");

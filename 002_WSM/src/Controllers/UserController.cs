@@ -5,10 +5,12 @@ using Amazon.WorkSpaces.Model;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.WebUtilities;
 using Microsoft.EntityFrameworkCore;
 using Models;
 using X.PagedList;
 using Services;
+using System.Text;
 using WSM.ViewModels.Setup;
 using WSM.ViewModels.User;
 
@@ -140,6 +142,14 @@ namespace WSM.Controllers
 			var result = await _userManager.ConfirmEmailAsync(user, emailConfirmationToken);
 
 			return RedirectToAction("Details", "User", new { id = userId });
+		}
+
+		[Authorize(Roles = "SuperAdmin")]
+		public async Task<IActionResult> ResetUserPassword(string id)
+		{
+			var user = await _userManager.FindByIdAsync(id);
+			var code = await _userManager.GeneratePasswordResetTokenAsync(user);
+			return RedirectToPage("/Account/ResetPassword", new { area = "Identity", code = WebEncoders.Base64UrlEncode(Encoding.UTF8.GetBytes(code)) });
 		}
 
 		public async Task<IActionResult> RemoveUser(string id)
