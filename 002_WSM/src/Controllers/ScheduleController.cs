@@ -70,7 +70,7 @@ public class ScheduleController : WsmController
 
         ScheduleStartViewModel viewModel = new()
         {
-            NumStarts = schedulerJobs?.Where(x => x.Value.Job.Method.Name == "ScheduleRebuildWorkspace").Count() ?? 0,
+            NumStarts = schedulerJobs?.Where(x => x.Value.Job.Method.Name == "StartWorkspace").Count() ?? 0,
             Bundles = await _resourcesService.GetBundles(),
             StartDate = next30MinBlock
         };
@@ -103,11 +103,11 @@ public class ScheduleController : WsmController
         }
         catch
         {
-            return RedirectToAction("ScheduleRebuild");
+            return RedirectToAction("Rebuild");
         }
 
         AddAudit("Remove Scheduled Task", "Rebuild Bundle", User.Identity?.Name!);
 
-        return RedirectToAction("ScheduleRebuild");
+        return RedirectToAction("Rebuild");
     }
 }
