@@ -1,9 +1,12 @@
 using System.Net;
+using Hangfire;
+using Hangfire.AspNetCore;
 using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 using Models;
 using Models.Context;
 using Npgsql;
@@ -33,6 +36,8 @@ public class PortalFixture : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
+        // As Program.cs does, before Npgsql is first used (CreateDatabase) in this process.
+        AppContext.SetSwitch("Npgsql.EnableLegacyTimestampBehavior", true);
         await CreateDatabase(Database);
         Environment.SetEnvironmentVariable("DatabaseProvider", "PostgreSQL");
         Environment.SetEnvironmentVariable("ConnectionStrings__DefaultConnection", $"{Server};Database={Database}");
@@ -51,8 +56,11 @@ public class PortalFixture : IAsyncLifetime
         Client = await SignIn(AdminEmail, AdminPassword);
     }
 
+    private readonly List<string> databases = new();
+
     public async Task CreateDatabase(string name)
     {
+        databases.Add(name);
         await using var connection = new NpgsqlConnection(Server + ";Database=postgres");
         await connection.OpenAsync();
         await new NpgsqlCommand($"CREATE DATABASE {name}", connection).ExecuteNonQueryAsync();
@@ -82,6 +90,13 @@ public class PortalFixture : IAsyncLifetime
     }
 
     public IServiceProvider Services => Factory.Services;
+
+    /// <summary>A second host takes Hangfire's process-wide storage and log provider: gives them back.</summary>
+    public void ReclaimHangfire()
+    {
+        JobStorage.Current = Services.GetRequiredService<JobStorage>();
+        GlobalConfiguration.Configuration.UseLogProvider(new AspNetCoreLogProvider(Services.GetRequiredService<ILoggerFactory>()));
+    }
 
     public WsmContext Db() => Services.GetRequiredService<IDbContextFactory<WsmContext>>().CreateDbContext();
 
@@ -118,7 +133,7 @@ public class PortalFixture : IAsyncLifetime
         NpgsqlConnection.ClearAllPools();
         await using var connection = new NpgsqlConnection(Server + ";Database=postgres");
         await connection.OpenAsync();
-        foreach (var name in new[] { Database, Database + "_empty" })
+        foreach (var name in databases)
             await new NpgsqlCommand($"DROP DATABASE IF EXISTS {name} WITH (FORCE)", connection).ExecuteNonQueryAsync();
     }
 }

@@ -93,7 +93,6 @@ public class SetupTests(PortalFixture portal)
         var name = portal.Database + "_oidc";
         var connection = $"{PortalFixture.Server};Database={name}";
         await portal.CreateDatabase(name);
-        var storage = JobStorage.Current;
         try
         {
             await new MigrationRunner(portal.Services.GetRequiredService<IWebHostEnvironment>()).RunMigrationAsync(connection);
@@ -123,11 +122,7 @@ public class SetupTests(PortalFixture portal)
         }
         finally
         {
-            JobStorage.Current = storage;
-            NpgsqlConnection.ClearAllPools();
-            await using var server = new NpgsqlConnection(PortalFixture.Server + ";Database=postgres");
-            await server.OpenAsync();
-            await new NpgsqlCommand($"DROP DATABASE IF EXISTS {name} WITH (FORCE)", server).ExecuteNonQueryAsync();
+            portal.ReclaimHangfire();
         }
     }
 
