@@ -151,7 +151,7 @@ public class ReportTests(PortalFixture portal)
     public async Task UnusedWorkspacesListsThoseIdleForTheDays()
     {
         var key = Key();
-        await Add(new Directory { DirectoryId = "d-" + key, AccountId = Account });
+        await Add(new Directory { DirectoryId = "d-" + key, AccountId = Account, DirectoryRegion = "eu-west-1" });
         await Add(Ws(key + "a", w => (w.LastConnect, w.CreateDate, w.DirectoryId) = (DateTime.Now.AddDays(-60), DateTime.Now.AddDays(-100), "d-" + key)),
             Ws(key + "b", w => (w.CreateDate, w.DirectoryId) = (DateTime.Now.AddDays(-90), "d-" + key)),
             Ws(key + "c", w => (w.LastConnect, w.CreateDate) = (DateTime.Now.AddDays(-2), DateTime.Now.AddDays(-100))));
@@ -202,7 +202,7 @@ public class ReportTests(PortalFixture portal)
     public async Task ComputerObjectsReportIsEmptyWhereTheDirectoryCannotBeSearched()
     {
         var key = Key();
-        await Add(new Directory { DirectoryId = "d-" + key, AccountId = Account, DirectoryOU = "OU=WorkSpaces,DC=corp,DC=example,DC=com" },
+        await Add(new Directory { DirectoryId = "d-" + key, AccountId = Account, DirectoryRegion = "eu-west-1", DirectoryOU = "OU=WorkSpaces,DC=corp,DC=example,DC=com" },
             new DirectoryAccount { DirectoryId = "d-" + key, NetBios = "CORP", Account = "svc", PasswordDecrypted = "Service-Passw0rd" }, Ws(key + "a", w => w.DirectoryId = "d-" + key));
         Assert.Contains("No computer objects found", await Get("/Report/ComputeObjectsNoWorkspace?ping=true"));
     }
@@ -319,7 +319,7 @@ public class ReportTests(PortalFixture portal)
         {
             WorkspaceID = key + id, Directory = "d-" + key, DateFetched = day, InitialMode = from, NewMode = to, BillableHours = hours, UsageThreshold = 80, DorlafenCostOptimiser = optimiser
         };
-        await Add(new Directory { DirectoryId = "d-" + key, AccountId = Account }, H("a", "ALWAYS_ON", "ALWAYS_ON", 20), H("b", "AUTO_STOP", "AUTO_STOP", 50), H("c", "AUTO_STOP", "AUTO_STOP", 70, false),
+        await Add(new Directory { DirectoryId = "d-" + key, AccountId = Account, DirectoryRegion = "eu-west-1" }, H("a", "ALWAYS_ON", "ALWAYS_ON", 20), H("b", "AUTO_STOP", "AUTO_STOP", 50), H("c", "AUTO_STOP", "AUTO_STOP", 70, false),
             Ws(key + "a", w => w.DirectoryId = "d-" + key), Ws(key + "b", w => w.DirectoryId = "d-" + key), Ws(key + "c", w => w.DirectoryId = "d-" + key));
         var page = await Get("/Report/UsageAnalyser");
         Assert.Contains("Dry run", page);
