@@ -138,7 +138,7 @@ namespace Services
         private async Task<string> WsmTemplate()
         {
             var assemblyPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-            return await File.ReadAllTextAsync(Path.Combine(assemblyPath, "EmailTemplates\\WsmTemplate.html"));
+            return await File.ReadAllTextAsync(Path.Combine(assemblyPath, "EmailTemplates", "WsmTemplate.html"));
         }
 
         private SmtpClient GetSmtpClient(PortalConfiguration configuration)

@@ -597,13 +597,13 @@ namespace Services.AmazonWsm
         {
             try
             {
-                string path = AppDomain.CurrentDomain.BaseDirectory + "\\Logs";
+                string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Logs");
 
                 if (!Directory.Exists(path))
                 {
                     Directory.CreateDirectory(path);
                 }
-                string logFilePath = AppDomain.CurrentDomain.BaseDirectory + "\\Logs\\ServiceLog_" + DateTime.Now.Date.ToShortDateString().Replace('/', '_') + ".txt";
+                string logFilePath = Path.Combine(path, "ServiceLog_" + DateTime.Now.Date.ToShortDateString().Replace('/', '_') + ".txt");
 
                 if (!System.IO.File.Exists(logFilePath))
                 {

@@ -169,12 +169,9 @@ public partial class AmazonWorkspaceService : IAmazonWorkspaceService
                 }
                 catch (Exception e)
                 {
-                    // If the lookup above was what failed, this Find returns the same result and
-                    // the log line can throw again, escaping to the outer catch and stopping the
-                    // remaining tasks.
                     var workSpace = context.DirectoryWorkspaces.Find(temp.WorkSpaceDirectoryId);
                     _amazonCoreService.WriteToFile(
-                        $@"SS682 Delete Check Failed for Task {temp.Id} {workSpace.Username} {workSpace.WorkSpId} {e.Message} {DateTime.Now}");
+                        $@"SS682 Delete Check Failed for Task {temp.Id} {workSpace?.Username} {workSpace?.WorkSpId} {e.Message} {DateTime.Now}");
                 }
 
             //All AutoDelete tasks checked;
@@ -194,7 +191,7 @@ public partial class AmazonWorkspaceService : IAmazonWorkspaceService
 
                 workSpaces = context.DirectoryWorkspaces
                     .Where(x => x.Email != null && !x.LastConnect.HasValue && x.CreateDate.HasValue &&
-                                x.LastConnect.Value.AddDays(configuration.AutoDeleteDays.Value) < DateTime.Today)
+                                x.CreateDate.Value.AddDays(configuration.AutoDeleteDays.Value) < DateTime.Today)
                     .ToList(); //These have a registered Email we use to contact user.
                 entities.AddRange(workSpaces);
 

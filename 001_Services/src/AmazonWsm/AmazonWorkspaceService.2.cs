@@ -312,8 +312,8 @@ namespace Services.AmazonWsm
                 if (ws.RunningMode == "ALWAYS_ON")
                 {
                     await ChangeToAutoStop(id);
-                    BackgroundJob.Schedule<AmazonWorkspaceService>((x) => x.StopWorkspace(id, db), TimeSpan.FromMinutes(3));
-                    BackgroundJob.Schedule<AmazonWorkspaceService>((x) => x.StartWorkspace(id, db), TimeSpan.FromMinutes(8));
+                    BackgroundJob.Schedule<AmazonWorkspaceService>((x) => x.StopWorkspace(id), TimeSpan.FromMinutes(3));
+                    BackgroundJob.Schedule<AmazonWorkspaceService>((x) => x.StartWorkspace(id), TimeSpan.FromMinutes(8));
                     BackgroundJob.Schedule<AmazonWorkspaceService>((x) => x.ChangeToAllwaysOn(id), TimeSpan.FromMinutes(15));
                 }
                 else
@@ -321,7 +321,7 @@ namespace Services.AmazonWsm
                     // Other modes are stopped right away, and the start is scheduled 5 minutes
                     // later.
                     await StopWorkspace(id, db);
-                    BackgroundJob.Schedule<AmazonWorkspaceService>((x) => x.StartWorkspace(id, db), TimeSpan.FromMinutes(5));
+                    BackgroundJob.Schedule<AmazonWorkspaceService>((x) => x.StartWorkspace(id), TimeSpan.FromMinutes(5));
                 }
                 // ConnectionState is marked only after every step has been issued or scheduled. If
                 // any of them throws, the method returns "Bad Request" and the record is not

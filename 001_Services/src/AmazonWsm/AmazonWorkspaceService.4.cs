@@ -291,6 +291,7 @@ namespace Services.AmazonWsm
                                             {
                                                 workSpace = new DirectoryWorkspace
                                                 {
+                                                    WorkSpId = task.workspaceid,
                                                     Username = task.UserName,
                                                     Region = directory.DirectoryRegion,
                                                     DirectoryId = task.DirectoryId,
@@ -350,6 +351,7 @@ namespace Services.AmazonWsm
                                             }
 
                                             task.UpdateTime = DateTime.Now;
+                                            task.WorkSpaceCreated = true;
                                             task.Step = 4;
                                             _amazonCoreService.WriteToFile("New WorkSpace Create " + task.workspaceid + " " + DateTime.Now.ToString());
                                         }

@@ -65,8 +65,7 @@ namespace WSM.Api
                 return new JsonResult("Invalid API key");
             }
 
-            var samaccountname = Microsoft.CodeAnalysis.CSharp.SymbolDisplay.FormatLiteral(model.Samaccount, false);
-            await _amazonWorkspaceService.SnowTerminateWorkspace(model.WorkSpaceId, samaccountname, model.Directoryid);
+            await _amazonWorkspaceService.SnowTerminateWorkspace(model.WorkSpaceId, model.Samaccount, model.Directoryid);
             return Ok();
         }
     }

@@ -358,7 +358,7 @@ namespace WSM.Api
                         <p>A change to the Workspace Type will require a reboot goto the <a href='{settings.PortalURL}'>WorkSpaces Management Portal</a></p>
                     ";
                     _communicationService.SendSimpleCommunication(body, "AWS WorkSpace Information",
-                        workspace.Email, settings.FromEmail);
+                        settings.FromEmail, workspace.Email);
                     workspace.AutoChangePending = true;
                 }
 
