@@ -33,6 +33,8 @@ public class PortalFixture : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
+        // As the program sets it, before Npgsql is first used in this process (it reads it once).
+        AppContext.SetSwitch("Npgsql.EnableLegacyTimestampBehavior", true);
         await CreateDatabase(Database);
         Environment.SetEnvironmentVariable("DatabaseProvider", "PostgreSQL");
         Environment.SetEnvironmentVariable("ConnectionStrings__DefaultConnection", $"{Server};Database={Database}");
