@@ -52,14 +52,14 @@ namespace Services
       }
       catch
       {
-        string baseDir = AppDomain.CurrentDomain.BaseDirectory + "\\Logs";
+        string baseDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Logs");
         if (!Directory.Exists(baseDir))
         {
           Directory.CreateDirectory(baseDir);
         }
         // The date follows the current culture's short format, so slashes are replaced to keep the
         // name valid; other separators pass through unchanged.
-        string filePath = AppDomain.CurrentDomain.BaseDirectory + "\\Logs\\ServiceLog_" + DateTime.Now.Date.ToShortDateString().Replace('/', '_') + ".txt";
+        string filePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Logs", "ServiceLog_" + DateTime.Now.Date.ToShortDateString().Replace('/', '_') + ".txt");
 
         if (!File.Exists(filePath))
         {

@@ -297,7 +297,7 @@ namespace Services.AmazonWsm
 
                 // Fallback path used when the database is unreachable. It has the same file layout
                 // as WriteToFile.
-                string path = AppDomain.CurrentDomain.BaseDirectory + "\\Logs";
+                string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Logs");
 
                 if (!Directory.Exists(path))
                 {
@@ -305,7 +305,7 @@ namespace Services.AmazonWsm
                 }
                 // The short date uses the current culture, and '/' is replaced so the date can
                 // form part of a file name.
-                string logFilePath = AppDomain.CurrentDomain.BaseDirectory + "\\Logs\\ServiceLog_" + DateTime.Now.Date.ToShortDateString().Replace('/','_') + ".txt";
+                string logFilePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Logs", "ServiceLog_" + DateTime.Now.Date.ToShortDateString().Replace('/','_') + ".txt");
 
                 if (!System.IO.File.Exists(logFilePath))
                 {
@@ -597,13 +597,13 @@ namespace Services.AmazonWsm
         {
             try
             {
-                string path = AppDomain.CurrentDomain.BaseDirectory + "\\Logs";
+                string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Logs");
 
                 if (!Directory.Exists(path))
                 {
                     Directory.CreateDirectory(path);
                 }
-                string logFilePath = AppDomain.CurrentDomain.BaseDirectory + "\\Logs\\ServiceLog_" + DateTime.Now.Date.ToShortDateString().Replace('/', '_') + ".txt";
+                string logFilePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Logs", "ServiceLog_" + DateTime.Now.Date.ToShortDateString().Replace('/', '_') + ".txt");
 
                 if (!System.IO.File.Exists(logFilePath))
                 {

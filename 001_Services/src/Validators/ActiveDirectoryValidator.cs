@@ -168,6 +168,7 @@ public class ActiveDirectoryValidator
     
     private void AddAudit(string action, string user, string targetObject)
     {
+        _amazonCoreService.AddAudit(action, targetObject, user);
     }
 
 

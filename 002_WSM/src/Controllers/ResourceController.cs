@@ -226,11 +226,11 @@ public class ResourceController : WsmController
                 }
 
                 item.DirectoryAlias = model.Directory.DirectoryAlias;
-                item.StandByDirectoryId = model.Directory.StandByDirectoryId;
-                item.ReplicateToStandBy = model.Directory.ReplicateToStandBy;
-
-                await _resourcesService.UpdateDirectory(item);
             }
+
+            item.StandByDirectoryId = model.Directory.StandByDirectoryId;
+            item.ReplicateToStandBy = model.Directory.ReplicateToStandBy;
+            await _resourcesService.UpdateDirectory(item);
         }
         catch (Exception)
         {
@@ -254,7 +254,7 @@ public class ResourceController : WsmController
         DirectoriesViewModel model = new()
         {
             MMR = await IsMRR(),
-            Directories = directories,
+            Directories = directories.Where(x => !x.DirectoryId.StartsWith("wsd-")).ToList(),
             LatencyImages = new List<string>(),
             LaunchTimeImages = new List<string>()
         };

@@ -78,7 +78,7 @@ namespace WSM.Controllers
                 WorkSpaces = model.WorkSpaces,
                 AppStream = model.AppStream,
                 AppStreamSettings = model.AppStreamSettings,
-                AppStreamGrpContext = model.AppStreamSettings,
+                AppStreamGrpContext = model.AppStreamGrpContext,
                 RoleToAssum = model.RoleToAssume,
                 DefaultRegion = model.DefaultRegion,
                 AppStreamBucket = model.AppStreamBucket
@@ -246,7 +246,7 @@ namespace WSM.Controllers
             }
             try
             {
-                var baseDirectory = System.IO.Directory.GetCurrentDirectory() + "\\wwwroot\\media\\logos\\branding\\";
+                var baseDirectory = Path.Combine(System.IO.Directory.GetCurrentDirectory(), "wwwroot", "media", "logos", "branding") + Path.DirectorySeparatorChar;
                 if (System.IO.File.Exists(baseDirectory + "brand-logo.png"))
                 {
                     GC.Collect();
@@ -376,7 +376,7 @@ namespace WSM.Controllers
                 AliasName = account.AliasName,
                 AppStream = account.AppStream,
                 AppStreamSettings = account.AppStreamSettings,
-                AppStreamGrpContext = account.AppStreamSettings,
+                AppStreamGrpContext = account.AppStreamGrpContext,
                 CostBucket = account.CostBucket,
                 CostOptimizer = account.CostOptimizer,
                 DefaultRegion = account.DefaultRegion,
@@ -399,7 +399,7 @@ namespace WSM.Controllers
             awsAccount.AliasName = model.AliasName;
             awsAccount.AppStream = model.AppStream;
             awsAccount.AppStreamSettings = model.AppStreamSettings;
-            awsAccount.AppStreamGrpContext = model.AppStreamSettings;
+            awsAccount.AppStreamGrpContext = model.AppStreamGrpContext;
             awsAccount.CostBucket = model.CostBucket;
             awsAccount.CostOptimizer = model.CostOptimizer;
             awsAccount.DefaultRegion = model.DefaultRegion;
@@ -714,7 +714,7 @@ namespace WSM.Controllers
 
             if (!configuration.AutoDelete && model.Aws.AutoDelete)
             {
-                await _configurationService.UpdateAutoDeleteEnabledDate(DateTime.Now);
+                configuration.AutoDeleteEnabledDate = DateTime.Now;
 
             }
 
@@ -869,7 +869,7 @@ namespace WSM.Controllers
         {
             try
             {
-                var logDirectory = AppDomain.CurrentDomain.BaseDirectory + "\\Logs";
+                var logDirectory = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Logs");
                 var datePart = DateTime.Now.Date.ToShortDateString().Replace('/', '_');
                 var fileName = "ServiceLog_" + datePart + ".txt";
                 var filePath = Path.Combine(logDirectory, fileName);
