@@ -223,6 +223,8 @@ public class OperationsTests(PortalFixture portal) : IAsyncLifetime
             ContentBody = $"header\n{session},123456789012,eu-west-1,{day:yyyy-MM-dd} 09:00:00,{day:yyyy-MM-dd} 10:00:00,3600,alice,arn,USERPOOL,alice,corp-apps,corp-stack,stream.standard.medium,10.0.0.5,true,198.51.100.7,false,false,s3,Enabled,Enabled,Enabled,Enabled,Enabled,false,true,57600,ON_DEMAND,APP" });
         await s3.PutObjectAsync(new PutObjectRequest { BucketName = bucket, Key = $"applications/schedule=DAILY/year={day:yyyy}/month={day:MM}/day={day:dd}/daily-app-report-{day:yyyy-MM-dd}.csv",
             ContentBody = $"header\n{session},Excel" });
+        // The import skips a day whose sessions are stored already (another test may have imported that day).
+        await portal.Db().Sessions.Where(s => s.DateReceived >= day.Date).ExecuteDeleteAsync();
         await Run("/Update/UpdateSessionData", (_, a) => (a.AppStream, a.AppStreamBucket) = (true, bucket), (_, a) => (a.AppStream, a.AppStreamBucket) = (false, null));
         var row = portal.Db().Sessions.Single(s => s.user_session_id == session);
         Assert.Equal(("corp-apps", 3600, "Excel", day.Date), (row.fleet_name, row.session_duration_in_seconds, row.Application, row.DateReceived));

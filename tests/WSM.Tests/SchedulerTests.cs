@@ -289,6 +289,8 @@ public class SchedulerTests
             for (var i = 0; i < 3 && !Completed(id); i++) await jobs.CheckTasks();
         }
 
+        // A run of CheckTasks stops at some steps (e.g. a rebuild's Step 100): tasks other tests left open go first.
+        await portal.Db().PortalTasks.Where(t => !t.Completed).ExecuteDeleteAsync();
         var user = "task" + Id();
         var create = await portal.Add(NewTask(3, t => { t.UserCreated = t.CreateWorkpace = true; t.BundleId = "wsb-std4x7k2m"; t.RunningMode = "AUTO_STOP"; t.UserName = user; t.Email = user + "@corp.example"; }));
         await portal.Add(new TaskTag { TaskId = create.Id, TagName = "CostCenter", TagValue = "42" });
@@ -424,6 +426,8 @@ public class SchedulerTests
             "false", "true", "57600", "ALWAYS_ON", "APP");
         await Put(bucket, ($"sessions/{path}daily-session-report-{day:yyyy-MM-dd}.csv", "header\n" + row),
             ($"applications/{path}daily-app-report-{day:yyyy-MM-dd}.csv", $"user_session_id,application_name\n{session},Excel"));
+        // The import skips a day whose sessions are stored already (another test may have imported that day).
+        await portal.Db().Sessions.Where(s => s.DateReceived >= day.Date).ExecuteDeleteAsync();
         await portal.With<AWSAccount>(a => a.AppStreamBucket = bucket, async () =>
         {
             await jobs.UpdateFleets(Account);
