@@ -38,21 +38,12 @@ public static class UserSeed
     // A WorkSpace of the user in the stand-in and its row as the sync stores it (CORP\user).
     public static async Task<DirectoryWorkspace> Workspace(PortalFixture portal, string userName)
     {
-        var client = new AmazonWorkSpacesClient(RegionEndpoint.EUWest1);
-        var created = await client.CreateWorkspacesAsync(new CreateWorkspacesRequest
-        {
-            Workspaces = [new WorkspaceRequest { DirectoryId = "d-1111111111", UserName = userName, BundleId = "wsb-std4x7k2m" }]
-        });
-        // Seen once, the new WorkSpace settles from PENDING to AVAILABLE.
-        await client.DescribeWorkspacesAsync(new DescribeWorkspacesRequest { WorkspaceIds = [created.PendingRequests[0].WorkspaceId] });
         var row = new DirectoryWorkspace
         {
-            WorkSpId = created.PendingRequests[0].WorkspaceId, Username = "CORP\\" + userName, DirectoryId = "d-1111111111", Region = "eu-west-1",
+            WorkSpId = await Seed.NewWorkspace(userName), Username = "CORP\\" + userName, DirectoryId = "d-1111111111", Region = "eu-west-1",
             Account = "123456789012", State = "AVAILABLE", LastConnect = DateTime.Now, Updatetime = DateTime.Now,
         };
-        await using var db = portal.Db();
-        db.DirectoryWorkspaces.Add(row);
-        await db.SaveChangesAsync();
+        await portal.Change(db => db.DirectoryWorkspaces.Add(row));
         return row;
     }
 }

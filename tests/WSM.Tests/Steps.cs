@@ -1,5 +1,4 @@
 using System.Reflection;
-using Amazon;
 using Amazon.WorkSpaces;
 using Amazon.WorkSpaces.Model;
 using Microsoft.EntityFrameworkCore;
@@ -12,7 +11,7 @@ namespace WSM.Tests;
 static class Steps
 {
     public const string Account = "123456789012";
-    public static readonly AmazonWorkSpacesClient WorkSpaces = new(RegionEndpoint.EUWest1);
+    public static AmazonWorkSpacesClient WorkSpaces => Seed.WorkSpaces;
 
     public static string Id() => Guid.NewGuid().ToString("N")[..8];
 
@@ -58,7 +57,7 @@ static class Steps
         return id;
     }
 
-    public static async Task<Workspace> Describe(string id) => (await WorkSpaces.DescribeWorkspacesAsync(new DescribeWorkspacesRequest { WorkspaceIds = [id] })).Workspaces.SingleOrDefault();
+    public static Task<Workspace> Describe(string id) => Seed.Describe(id);
 
     // The stand-in has no call that makes a workspace unhealthy: set its state directly.
     public static void MakeUnhealthy(string id)

@@ -17,7 +17,7 @@ namespace WSM.Tests.Workspaces;
 public static class Sample
 {
     public const string Account = "123456789012", Region = "eu-west-1", Directory = "d-1111111111";
-    public static readonly AmazonWorkSpacesClient Aws = new(RegionEndpoint.EUWest1);
+    public static AmazonWorkSpacesClient Aws => Seed.WorkSpaces;
 
     public static string Name() => "u" + Guid.NewGuid().ToString("N")[..10];
 
@@ -42,8 +42,7 @@ public static class Sample
         return row;
     }
 
-    public static async Task<Workspace> Find(string id) =>
-        (await Aws.DescribeWorkspacesAsync(new DescribeWorkspacesRequest { WorkspaceIds = [id] })).Workspaces.SingleOrDefault();
+    public static Task<Workspace> Find(string id) => Seed.Describe(id);
 
     public static async Task<Workspace> OfUser(string user) =>
         (await Aws.DescribeWorkspacesAsync(new DescribeWorkspacesRequest { DirectoryId = Directory, UserName = user })).Workspaces.SingleOrDefault();
