@@ -1,7 +1,9 @@
 #!/usr/bin/env bash
 # Brings up the stand-ins the portal and its tests use on this machine, each only if not already up:
 # PostgreSQL 15 (for SQL Server) with database $WSM_DB, moto_server on 127.0.0.1:5000 (served AWS
-# SDK clients) and an aiosmtpd SMTP sink on 127.0.0.1:2525 writing a maildir to $WSM_MAILDIR.
+# SDK clients), an aiosmtpd SMTP sink on 127.0.0.1:2525 writing a maildir to $WSM_MAILDIR, and the
+# licence and version server's stand-in stubs/licence-server.py, a proxy on 127.0.0.1:3128 whose
+# certificate bundle ${TMPDIR:-/tmp}/wsm-licence/ca-bundle.pem the portal takes as SSL_CERT_FILE.
 set -euo pipefail
 WSM_DB=${WSM_DB:-wsm}
 WSM_MAILDIR=${WSM_MAILDIR:-/tmp/wsm-mail}
@@ -22,7 +24,10 @@ if ! up 2525; then
   mkdir -p "$WSM_MAILDIR"/{tmp,new,cur}
   nohup /usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:2525 -c aiosmtpd.handlers.Mailbox "$WSM_MAILDIR" >"$logs/wsm-smtp.log" 2>&1 &
 fi
-for port in 5000 2525; do
+if ! up 3128; then
+  nohup /usr/bin/python3 "$(dirname "$0")/stubs/licence-server.py" 127.0.0.1 3128 "$logs/wsm-licence" >"$logs/wsm-licence.log" 2>&1 &
+fi
+for port in 5000 2525 3128; do
   for _ in $(seq 50); do up $port && break; sleep 0.2; done
   up $port || { echo "stand-in on port $port did not start" >&2; exit 1; }
 done

@@ -17,6 +17,7 @@ using Models.Context;
 using Services;
 using Services.ActiveDirectory;
 using Services.AmazonWsm;
+using System.Globalization;
 using WSM.Configuration;
 using WSM.Data;
 using WSM.Helpers;
@@ -128,7 +129,10 @@ if (!app.Environment.IsDevelopment())
 }
 app.UseStaticFiles();
 app.UseRouting();
-app.UseRequestLocalization(app.Configuration.GetSection("SupportedCultures").Get<string[]>() ?? ["en-GB"]);
+var cultures = app.Configuration.GetSection("SupportedCultures").Get<string[]>() ?? ["en-GB"];
+// Background jobs run in the process culture: it is the portal's default, as on the code's own host.
+CultureInfo.DefaultThreadCurrentCulture = CultureInfo.DefaultThreadCurrentUICulture = new CultureInfo(cultures[0]);
+app.UseRequestLocalization(cultures);
 app.UseMiddleware<ConfigurationCheckMiddleware>();
 app.UseSession();
 app.UseAuthentication();

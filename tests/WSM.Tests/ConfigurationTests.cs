@@ -1,4 +1,4 @@
-using System.Globalization;
+using System.Text.Json;
 using System.Net;
 using Amazon.KeyManagementService;
 using Amazon.KeyManagementService.Model;
@@ -41,15 +41,19 @@ public class ConfigurationTests(PortalFixture portal)
     }
 
     [Fact]
-    public async Task SettingsEndsInTheUnansweredLicenceServer()
+    public Task SettingsShowsEverySectionWithTheRefusedLicenceAndThePublishedVersions() => Restoring(async () =>
     {
-        var response = await portal.Client.GetAsync("/Configuration/Settings");
-        Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
-        var page = await response.Content.ReadAsStringAsync();
-        Assert.Contains("HttpRequestException", page);
-        Assert.Contains("GetLicense", page);
-        Assert.True(await portal.Db().WsmLogs.AnyAsync(x => x.Method == "GetVersion"));
-    }
+        var page = await portal.Get("/Configuration/Settings");
+        foreach (var section in new[] { "tb_licensing", "formEnterprise", "formActiveDirectory", "formAws", "formSmtp", "formApps" })
+            Assert.Contains($"id=\"{section}\"", page);
+        Assert.Contains("Version 6.0.17 (upgrade available)", page);
+        Assert.Contains("Licences purchased 0", page);
+        Assert.True(await portal.Db().WsmLogs.AnyAsync(x => x.Method == "GetLicense" && x.Message.Contains("Forbidden")));
+        var published = JsonDocument.Parse(File.ReadAllText(Path.Combine(PortalFixture.Root, "stubs", "licence-server.json"))).RootElement;
+        var upgrade = await portal.Get("/Upgrade/Update");
+        foreach (var version in new[] { "StableVersion", "BetaVersion" })
+            Assert.Contains(published.GetProperty(version).GetString(), upgrade);
+    });
 
     [Fact]
     public Task SaveEnterprise() => Restoring(async () =>
@@ -337,10 +341,11 @@ public class ConfigurationTests(PortalFixture portal)
     [Fact]
     public async Task ViewLogFileShowsTodaysServiceLogNewestFirst()
     {
-        CultureInfo.CurrentCulture = new CultureInfo("en-GB");
         var core = portal.Services.GetRequiredService<IAmazonCoreService>();
-        core.WriteToFile("first " + unique);
-        core.WriteToFile("second " + unique);
+        // Written from a thread with no culture of its own, as a Hangfire worker writes.
+        var worker = new Thread(() => { core.WriteToFile("first " + unique); core.WriteToFile("second " + unique); });
+        worker.Start();
+        worker.Join();
         var page = await portal.Get("/Configuration/ViewLogFile");
         Assert.InRange(page.IndexOf("second " + unique), 0, page.IndexOf("first " + unique));
     }

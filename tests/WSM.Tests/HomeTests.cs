@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Net;
 using System.Security.Claims;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using Amazon;
 using Amazon.WorkSpaces;
 using Amazon.WorkSpaces.Model;
@@ -122,7 +123,8 @@ public class HomeTests(PortalFixture portal)
         var before = WebUtility.HtmlDecode(await client.GetStringAsync("/Upgrade/Update"));
         Assert.Contains((await Expiry()).ToString(CultureInfo.GetCultureInfo("en-GB")), before);
 
-        var request = new HttpRequestMessage(HttpMethod.Get, "/Home/ChangeLanguage?culture=en-US");
+        var link = Regex.Match(before, "href=\"(/Home/ChangeLanguage\\?culture=en-US)\"").Groups[1].Value;
+        var request = new HttpRequestMessage(HttpMethod.Get, link);
         request.Headers.Referrer = new Uri(client.BaseAddress, "/Upgrade/Update");
         var response = await client.SendAsync(request);
 

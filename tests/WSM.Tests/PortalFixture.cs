@@ -78,6 +78,7 @@ public class PortalFixture : IAsyncLifetime
             LicenseCount = 1, UpdateTime = DateTime.Now, CreatedTime = DateTime.Now, ExpiryTime = DateTime.Now, WorkSpaces = true,
             ASTimeout = 60, APIRetry = 5, APIJitter = 3000, APFrequency = 15, isValid = true, ServiceUpdateFrequency = 15,
             AutoDeleteDays = 28, AutoDeleteSafetyDays = 28, HMU = 99, LMU = 1, HPU = 99, LPU = 1, RetentionDays = 30, WsusPort = 8530,
+            UseSystemProxy = true, ProxyAddress = "http://127.0.0.1:3128",
         };
         await configurationService.AddConfiguration(configuration);
         await configurationService.AddAwsAccount(new AWSAccount

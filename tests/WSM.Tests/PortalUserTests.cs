@@ -57,11 +57,14 @@ public class PortalUserTests(PortalFixture portal)
     public async Task PermissionUpdateSavesTickedPermissionsAndTheRoleSeesOnlyThosePages()
     {
         var role = await portal.Role(Permissions.Users.Modify);
+        foreach (var action in new[] { "AddAccount", "AddRegion" })
+            await portal.Client.GetAsync($"/Permission/{action}?roleId={role.Id}&account=123456789012&region=eu-west-1");
         var index = await portal.Client.PostAsync("/Permission/Update", PortalFixture.Form(("RoleId", role.Id),
             ("RoleClaims[0].Value", Permissions.Navigation.Workspaces), ("RoleClaims[0].Selected", "true"),
             ("RoleClaims[1].Value", Permissions.Navigation.Update), ("RoleClaims[1].Selected", "false")));
         Assert.Contains("Permissions updated for " + role.Name, await index.Content.ReadAsStringAsync());
-        Assert.Equal([Permissions.Navigation.Workspaces], portal.Db().RoleClaims.Where(c => c.RoleId == role.Id).Select(c => c.ClaimValue).ToList());
+        Assert.Equal(["Account:123456789012", "Permission:" + Permissions.Navigation.Workspaces, "Region:eu-west-1"],
+            portal.Db().RoleClaims.Where(c => c.RoleId == role.Id).Select(c => c.ClaimType + ":" + c.ClaimValue).OrderBy(c => c).ToList());
 
         var email = Email();
         await portal.User(email, role.Name);

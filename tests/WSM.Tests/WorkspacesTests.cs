@@ -366,7 +366,7 @@ public class WorkspacesTests(PortalFixture portal)
     [Fact]
     public async Task LaunchersNameTheHost()
     {
-        Assert.Contains("full address:s:10.0.1.21", await Client.GetAsync("/Workspaces/Rdp/10.0.1.21").Html());
+        Assert.EndsWith("full address:s:10.0.1.21" + Environment.NewLine, await Client.GetAsync("/Workspaces/Rdp/10.0.1.21").Html());
         Assert.Contains("msra.exe /offerRA WSAMZN-ALICE01", await Client.GetAsync("/Workspaces/MSRA?computername=WSAMZN-ALICE01").Html());
         var dameware = await Client.GetAsync("/Workspaces/Dameware/WSAMZN-ALICE01");
         Assert.Equal("dameware.bat", dameware.Content.Headers.ContentDisposition.FileName);

@@ -13,6 +13,6 @@ public class WorkspacesWebLog
     public DateTime Timestamp { get; set; }
     public string Title { get; set; }
     public string Url { get; set; }
-    public string UrlDisplay { get; set; }
+    public string UrlDisplay => Url;
     public string UserName { get; set; }
 }

@@ -149,7 +149,7 @@ public class PermissionController : Controller
         {
             var role = await _roleManager.FindByIdAsync(model.RoleId);
             var claims = await _roleManager.GetClaimsAsync(role);
-            foreach (var claim in claims)
+            foreach (var claim in claims.Where(c => c.Type == "Permission"))
             {
                 await _roleManager.RemoveClaimAsync(role, claim);
             }

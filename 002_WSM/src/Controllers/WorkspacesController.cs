@@ -377,7 +377,7 @@ namespace WSM.Controllers
                              " -p:" + configuration.RemotePwdDecrypted);
             writer.Flush();
             writer.Close();
-            return File(ms.GetBuffer(), "text/plain", "dameware.bat");
+            return File(ms.ToArray(), "text/plain", "dameware.bat");
 
         }
 
@@ -594,7 +594,7 @@ namespace WSM.Controllers
             writer.Flush();
             writer.Close();
             
-            return File(ms.GetBuffer(), "text/plain", "workspace.rdp");
+            return File(ms.ToArray(), "text/plain", "workspace.rdp");
         }
         
         public IActionResult MSRA(string computername)
@@ -604,7 +604,7 @@ namespace WSM.Controllers
             writer.WriteLine(@"C:\Windows\System32\msra.exe /offerRA " + SanitizeHostName(computername));
             writer.Flush();
             writer.Close();
-            return File(ms.GetBuffer(), "text/plain", "MSRA.bat");
+            return File(ms.ToArray(), "text/plain", "MSRA.bat");
         }
 
         private static string SanitizeHostName(string value)

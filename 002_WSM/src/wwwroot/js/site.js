@@ -46,3 +46,17 @@ async function loadTable(table, url, body) {
     }).join('') + '</tr>').join('');
     return answer;
 }
+
+// Session: the header shows the minutes left that GetSessionTimeRemaining answers, asked again each
+// minute; a click or a key on the page posts UpdateLastAccessTime.
+const sessionTime = document.querySelector('#session-time');
+if (sessionTime) {
+    const showRemaining = async () => {
+        const answer = await (await fetch(sessionTime.dataset.remaining)).json();
+        sessionTime.textContent = answer.timeRemaining + ' min';
+    };
+    showRemaining();
+    setInterval(showRemaining, 60000);
+    for (const type of ['click', 'keydown'])
+        document.addEventListener(type, () => fetch(sessionTime.dataset.touch, { method: 'post' }));
+}
