@@ -70,6 +70,8 @@ services.AddDistributedMemoryCache();
 services.AddSession();
 services.AddHttpContextAccessor();
 services.AddLocalization();
+var cultures = builder.Configuration.GetSection("SupportedCultures").Get<string[]>() ?? ["en-GB"];
+services.Configure<RequestLocalizationOptions>(options => options.SetDefaultCulture(cultures[0]).AddSupportedCultures(cultures).AddSupportedUICultures(cultures));
 services.AddControllersWithViews();
 services.AddRazorPages();
 
@@ -129,10 +131,9 @@ if (!app.Environment.IsDevelopment())
 }
 app.UseStaticFiles();
 app.UseRouting();
-var cultures = app.Configuration.GetSection("SupportedCultures").Get<string[]>() ?? ["en-GB"];
 // Background jobs run in the process culture: it is the portal's default, as on the code's own host.
 CultureInfo.DefaultThreadCurrentCulture = CultureInfo.DefaultThreadCurrentUICulture = new CultureInfo(cultures[0]);
-app.UseRequestLocalization(cultures);
+app.UseRequestLocalization();
 app.UseMiddleware<ConfigurationCheckMiddleware>();
 app.UseSession();
 app.UseAuthentication();

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using System.Net;
 using Amazon.KeyManagementService;
 using Amazon.KeyManagementService.Model;
 using Amazon.WorkSpaces.Model;
