@@ -88,7 +88,8 @@ namespace Services.ActiveDirectory
 
                         // Binds to the directory's Domain value but prefixes results with its
                         // NetBios name.
-                        GroupPrincipal groupPrincipal = GroupPrincipal.FindByIdentity(new PrincipalContext(ContextType.Domain, directoryAccount.Domain, directoryAccount.Account, directoryAccount.PasswordDecrypted), grp);
+                        using var principalContext = new PrincipalContext(ContextType.Domain, directoryAccount.Domain, directoryAccount.Account, directoryAccount.PasswordDecrypted);
+                        using GroupPrincipal groupPrincipal = GroupPrincipal.FindByIdentity(principalContext, grp);
                         if (groupPrincipal != null)
                         {
                             foreach (var principal in groupPrincipal.GetMembers())
