@@ -53,7 +53,12 @@ namespace Services.ActiveDirectory
                         System.DirectoryServices.Protocols.SearchScope.Subtree, // Search scope
                         null
                     );
+                    var pageControl = new PageResultRequestControl(_pageSize);
+                    request.Controls.Add(pageControl);
+                    PageResultResponseControl pageResponse;
 
+                    do
+                    {
                     // Send the search request
                     SearchResponse response = (SearchResponse)connection.SendRequest(request);
 
@@ -73,6 +78,14 @@ namespace Services.ActiveDirectory
                         };
                         users.Add(user);
                     }
+
+                    pageResponse = response.Controls.OfType<PageResultResponseControl>().FirstOrDefault();
+                    if (pageResponse != null)
+                    {
+                        pageControl.Cookie = pageResponse.Cookie;
+                    }
+                    }
+                    while (pageResponse != null && pageResponse.Cookie != null && pageResponse.Cookie.Length > 0);
             }
 
             return users;
