@@ -34,13 +34,14 @@ public class ActiveDirectoryService : IActiveDirectoryService
 		List<ActiveDirectoryUser> res = new List<ActiveDirectoryUser>();
 		// The NetBIOS-style prefix is the first label of the DNS domain name, so
 		// "corp.example.local" becomes "corp"; a name with no dot would make Substring throw.
-		var domain = Domain.GetCurrentDomain().Name;
+		using var currentDomain = Domain.GetCurrentDomain();
+		var domain = currentDomain.Name;
 		if (!string.IsNullOrEmpty(domain))
 			domain = domain.Substring(0, domain.IndexOf("."));
 
-		var objEntry = Domain.GetCurrentDomain().GetDirectoryEntry();
+		using var objEntry = currentDomain.GetDirectoryEntry();
 
-		DirectorySearcher search1 = new DirectorySearcher(objEntry);
+		using DirectorySearcher search1 = new DirectorySearcher(objEntry);
 		search1.PropertiesToLoad.Add("sAMAccountName");
 		search1.PropertiesToLoad.Add("c");
 		search1.PropertiesToLoad.Add("company");
@@ -61,7 +62,8 @@ public class ActiveDirectoryService : IActiveDirectoryService
 
 		// Inside the loop the domain prefix is always replaced by netBiosName, so the value
 		// derived from the current domain only survives when netBiosName is the same.
-		foreach (SearchResult resEnt in search1.FindAll())
+		using var searchResults = search1.FindAll();
+		foreach (SearchResult resEnt in searchResults)
 		{
 			try
 			{
@@ -122,9 +124,11 @@ public class ActiveDirectoryService : IActiveDirectoryService
 		{
 			// When stored credentials are given, they replace the default context, and the lookup
 			// goes to the stored account's domain instead of searchDomain.
+			context.Dispose();
 			context = new PrincipalContext(ContextType.Domain, directoryAccount.Domain, directoryAccount.Account, directoryAccount.PasswordDecrypted);
 		}
 
+		using var ownedContext = context;
 		var user1 = UserPrincipal.FindByIdentity(context, username);
 
 		string PassWordExpDate;
@@ -293,12 +297,15 @@ public class ActiveDirectoryService : IActiveDirectoryService
             {
                 //Use PrincipalSearcher with a ComputerPrincipal as the query filter 
                 //to search and gets all computer accounts under a specified OU
-                ComputerPrincipal cp = new ComputerPrincipal(new PrincipalContext(ContextType.Domain, account.NetBios, directory.DirectoryOU, account.Account, account.PasswordDecrypted));
+                using var principalContext = new PrincipalContext(ContextType.Domain, account.NetBios, directory.DirectoryOU, account.Account, account.PasswordDecrypted);
+                using ComputerPrincipal cp = new ComputerPrincipal(principalContext);
 
-                PrincipalSearcher ps = new PrincipalSearcher(cp);
+                using PrincipalSearcher ps = new PrincipalSearcher(cp);
 
-                foreach (ComputerPrincipal computer in ps.FindAll())
+                using var foundComputers = ps.FindAll();
+                foreach (ComputerPrincipal computer in foundComputers)
                 {
+                    using var foundComputer = computer;
                     //find computer name in ws
                     var wsfound = ws.FirstOrDefault(x => x.ComputerName == computer.Name);
 
