@@ -61,7 +61,8 @@ namespace Services.AmazonWsm
                     // lookup name is "jdoe". With no backslash, LastIndexOf gives -1, so the start
                     // index is 0 and the whole string is used.
                     var samAccountName = searchQuery.Substring(searchQuery.LastIndexOf("\\") + 1);
-                    UserPrincipal user = UserPrincipal.FindByIdentity(new System.DirectoryServices.AccountManagement.PrincipalContext(System.DirectoryServices.AccountManagement.ContextType.Domain, netbios, aduser, ADPassword), samAccountName);
+                    using var principalContext = new System.DirectoryServices.AccountManagement.PrincipalContext(System.DirectoryServices.AccountManagement.ContextType.Domain, netbios, aduser, ADPassword);
+                    using UserPrincipal user = UserPrincipal.FindByIdentity(principalContext, samAccountName);
                     var aduser1 = new ADUser
                     {
                         UserName = netbios + "\\" + user.SamAccountName,
@@ -75,6 +76,7 @@ namespace Services.AmazonWsm
             }
             catch (Exception ex)
             {
+                _loggingService.CreateLog(ex.Message, "AmazonActiveDirectoryService", "FindADUser", Models.LoggingSeverity.Error, ex, Models.LogSource.Services);
                 // Any failure, including a user that is not found, returns an ADUser with every
                 // field unset instead of throwing.
                 return new ADUser();
@@ -199,7 +201,7 @@ namespace Services.AmazonWsm
             }
             // The portal user is matched on e-mail only, using the e-mail value just read from the
             // directory.
-            var user = db.Users.FirstOrDefault(x => x.Email == adUser.EmailAddress);
+            var user = string.IsNullOrEmpty(adUser.EmailAddress) ? null : db.Users.FirstOrDefault(x => x.Email == adUser.EmailAddress);
             if (user != null)
             {
                 user.FirstName = adUser.GivenName;
@@ -244,8 +246,8 @@ namespace Services.AmazonWsm
                     if (adIntegrated)
                     {
                         var samAccountName = username.Substring(username.LastIndexOf("\\") + 1);
-                        PrincipalContext context = new PrincipalContext(System.DirectoryServices.AccountManagement.ContextType.Domain, directory.DirectoryName, aduser, ADPassword);
-                        UserPrincipal currentUser = UserPrincipal.FindByIdentity(context, samAccountName);
+                        using PrincipalContext context = new PrincipalContext(System.DirectoryServices.AccountManagement.ContextType.Domain, directory.DirectoryName, aduser, ADPassword);
+                        using UserPrincipal currentUser = UserPrincipal.FindByIdentity(context, samAccountName);
                         // Nothing is updated unless the user is found and has an e-mail address,
                         // because that address is the key for the portal user match.
                         if (currentUser != null && !string.IsNullOrEmpty(currentUser.EmailAddress))
@@ -318,6 +320,7 @@ namespace Services.AmazonWsm
                             var ADPassword = config.ADPwdDecrypted;
                             var netbios = config.NetBiosName;
                             var auth = true;
+                            PrincipalContext domainContext = null;
                             foreach (var directoryworkspace in directoryworkspacelist)
                             {
                                 // After a bad-password error, auth is false and the rest of this
@@ -326,7 +329,8 @@ namespace Services.AmazonWsm
                                 {
                                     try
                                     {
-                                        var user = UserPrincipal.FindByIdentity(new System.DirectoryServices.AccountManagement.PrincipalContext(System.DirectoryServices.AccountManagement.ContextType.Domain, netbios, aduser, ADPassword), directoryworkspace.Username);
+                                        domainContext ??= new System.DirectoryServices.AccountManagement.PrincipalContext(System.DirectoryServices.AccountManagement.ContextType.Domain, netbios, aduser, ADPassword);
+                                        var user = UserPrincipal.FindByIdentity(domainContext, directoryworkspace.Username);
                                         if (user == null)
                                         {
                                             var orphan = db.DirectoryWorkspaces.Find(directoryworkspace.DirectoryWorkspaceId);
@@ -368,6 +372,7 @@ namespace Services.AmazonWsm
                                 }
 
                             }
+                            domainContext?.Dispose();
                             // In the single-domain case every workspace of the account has been
                             // checked with the global credentials. The per-directory loop below is
                             // skipped for this account, even after an error.
@@ -408,6 +413,7 @@ namespace Services.AmazonWsm
                             // The auth flag is reset for each directory, so a credential or
                             // contact failure only stops lookups for that one directory.
                             var auth = true;
+                            PrincipalContext directoryContext = null;
                             foreach (var workspace in workspaces)
                             {
                                 if (auth)
@@ -415,7 +421,8 @@ namespace Services.AmazonWsm
                                     try
                                     {
 
-                                        var user = UserPrincipal.FindByIdentity(new System.DirectoryServices.AccountManagement.PrincipalContext(System.DirectoryServices.AccountManagement.ContextType.Domain, netbios, aduser, ADPassword), workspace.username);
+                                        directoryContext ??= new System.DirectoryServices.AccountManagement.PrincipalContext(System.DirectoryServices.AccountManagement.ContextType.Domain, netbios, aduser, ADPassword);
+                                        var user = UserPrincipal.FindByIdentity(directoryContext, workspace.username);
                                         // A null result means the name was not found in the
                                         // directory. The workspace is marked orphaned and its
                                         // enabled state is cleared to null.
@@ -478,6 +485,7 @@ namespace Services.AmazonWsm
 
                             }
 
+                            directoryContext?.Dispose();
                         }
                         catch (Exception ex)
                         {
@@ -518,7 +526,9 @@ namespace Services.AmazonWsm
                     if (!awsaccount.MasterAccount)
                     {
                         var result = await _amazonCoreService.AssumeRole(awsaccount.AccountId, awsaccount.RoleToAssum);
-                        client = new AmazonKeyManagementServiceClient(result, clientConfig);
+                        var assumedClient = new AmazonKeyManagementServiceClient(result, clientConfig);
+                        client.Dispose();
+                        client = assumedClient;
                     }
                 }
             }
@@ -539,7 +549,7 @@ namespace Services.AmazonWsm
         public async Task<List<AliasListEntry>> GetKMSKeys(string account, string region)
         {
             var aliases = new List<AliasListEntry>();
-            var client = await GetKMSClient(account, region);
+            using var client = await GetKMSClient(account, region);
             try
             {
                 var kmskeys = await client.ListAliasesAsync(new ListAliasesRequest());
