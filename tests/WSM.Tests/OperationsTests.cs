@@ -193,9 +193,12 @@ public class OperationsTests(PortalFixture portal) : IAsyncLifetime
     [Fact]
     public async Task UpdateFleetsStoresTheAppStreamFleets()
     {
+        // A fleet of another account, still flagged by its own account's run, is that run's to sweep.
+        var other = await portal.Add(new Fleet { AccountID = "999999999999", Region = "eu-west-1", Arn = Seed.Unique("arn:fleet/"), Name = "other-apps", CreatedTime = DateTime.Now, UpdateTime = DateTime.Now, Remove = true });
         await Run("/Update/UpdateFleets", (_, a) => a.AppStream = true, (_, a) => a.AppStream = false);
         var fleet = portal.Db().Fleets.Single(f => f.Name == "corp-apps");
         Assert.Equal(("eu-west-1", 2, 1), (fleet.Region, fleet.Desired, fleet.InUse));
+        Assert.True(portal.Db().Fleets.Any(f => f.Id == other.Id));
     }
 
     [Fact]

@@ -69,10 +69,12 @@ namespace Services.AmazonWsm
                             // A forest account is used only when the account, password and
                             // container are all set. Otherwise the service's own domain identity
                             // is used.
+                            context.Dispose();
                             context = new PrincipalContext(ContextType.Domain, Environment.UserDomainName, configuration.AppStreamGrpContext, configuration.ForestAccount, configuration.ForestPasswordDecrypted);
                         }
+                        using var contextScope = context;
                         /* Check Active Directory for App groups */
-                        GroupPrincipal group = GroupPrincipal.FindByIdentity(context, appStreamAppGroup);
+                        using GroupPrincipal group = GroupPrincipal.FindByIdentity(context, appStreamAppGroup);
 
 
                         /* Loop through group members and create CSV for people with AppGroup access */
@@ -184,7 +186,7 @@ namespace Services.AmazonWsm
             {
                 try
                 {
-                    sb.Append(desktop.AppName);
+                    sb.Append(desktop.Id);
                     sb.Append(",");
                     sb.Append(desktop.AppName);
                     sb.Append(",");
@@ -217,12 +219,11 @@ namespace Services.AmazonWsm
                 using (var db = _contextFactory.CreateDbContext())
                 {
                     var account = await db.AWSAccounts.FirstOrDefaultAsync(x => x.AccountId == accountId);
-                    // A null account throws here. The catch logs it and the default-credential
-                    // client is returned.
+                    // A null account throws here. The catch logs it and rethrows.
                     if (!account.MasterAccount)
                     {
                         var account2 = (await db.AWSAccounts.FirstOrDefaultAsync(x => x.AccountId == accountId))!;
-                        var credentials = await _amazonCoreService.AssumeRole(account2.AccountId, account2.RoleToAssum);
+                        var credentials = await _amazonCoreService.AssumeRole(account2.AccountId, account2.RoleToAssum) ?? throw new InvalidOperationException("Unable to assume role for account " + accountId);
                         client = new AmazonAppStreamClient(credentials, clientConfig);
                     }
                 }
@@ -233,6 +234,7 @@ namespace Services.AmazonWsm
             {
                 _amazonCoreService.WriteToFile("ASC649 Error gettings AS client  " + error.Message + " " + DateTime.Now.ToString());
                 _loggingService.CreateLog("Error getting AS client", "AmazonAppStreamService", "GetAppStreamClient", LoggingSeverity.Error, error, LogSource.WVDAPPS);
+                throw;
             }
 
             return client;
@@ -252,8 +254,7 @@ namespace Services.AmazonWsm
                 {
                     DescribeFleetsResponse response = await client.DescribeFleetsAsync(request);
                     fleets.AddRange(response.Fleets);
-                    // A failed page is logged and the same NextToken is requested again, so a page
-                    // that keeps failing keeps this loop running.
+                    // A failed page is logged and paging stops, keeping the pages already added.
                     while (response.NextToken != null)
                     {
                         try
@@ -271,7 +272,7 @@ namespace Services.AmazonWsm
                         catch (Exception error)
                         {
                             await _amazonCoreService.AddErrorHandling(error.Message, "AmazonAppStreamService", "GetFleets", LoggingSeverity.Error, error, "System");
-
+                            break;
                         }
                     }
                 }
@@ -312,10 +313,6 @@ namespace Services.AmazonWsm
                 using (WsmContext db = _contextFactory.CreateDbContext())
 
                 {
-                    // An S3 client is built per region, but the bucket name comes from the account
-                    // row, so every region reads the same bucket.
-                    var client = await _amazonS3Service.GetS3Client(accountId, region);
-
                     var thisAWSAccount = await db.AWSAccounts.FirstOrDefaultAsync(x => x.AccountId == accountId);
 
                     // The account is assumed to exist. A missing row throws here, outside the try
@@ -325,6 +322,9 @@ namespace Services.AmazonWsm
 
                     try
                     {
+                        // An S3 client is built per region, but the bucket name comes from the account
+                        // row, so every region reads the same bucket.
+                        var client = await _amazonS3Service.GetS3Client(accountId, region);
                         var filename = "daily-session-report-" + year + "-" + month + "-" + day + ".csv";
 
                         var checkdone = false;
@@ -349,7 +349,7 @@ namespace Services.AmazonWsm
                                     Key = latestfile
                                 };
                                 List<Session> list = new List<Session>();
-                                // This inner catch swallows every failure of the session download,
+                                // This inner catch logs every failure of the session download,
                                 // including a missing object. The catches below never see those
                                 // errors.
                                 try
@@ -429,6 +429,7 @@ namespace Services.AmazonWsm
                                                 }
                                                 catch (Exception error)
                                                 {
+                                                    db.ChangeTracker.Clear();
                                                     _amazonCoreService.WriteToFile(error.Message + DateTime.Now.ToString());
                                                     _loggingService.CreateLog(error.Message, "AmazonAppStreamService", "ReadSessionFile", LoggingSeverity.Error, error, LogSource.WVDAPPS);
                                                 }
@@ -438,8 +439,10 @@ namespace Services.AmazonWsm
                                         }
                                     }
                                 }
-                                catch
+                                catch (Exception error)
                                 {
+                                    _amazonCoreService.WriteToFile(error.Message + DateTime.Now.ToString());
+                                    _loggingService.CreateLog(error.Message, "AmazonAppStreamService", "ReadSessionFile", LoggingSeverity.Error, error, LogSource.WVDAPPS);
                                 }
 
 
@@ -558,11 +561,11 @@ namespace Services.AmazonWsm
                 {
                     foreach (var region in appstreamRegions)
                     {
-                        // GetAppStreamClient logs its errors and never throws, so a failed client
-                        // only shows up as a failed describe call.
-                        var client = await GetAppStreamClient(accountId, region);
+                        // GetAppStreamClient logs and rethrows its errors, so a failed client
+                        // skips only this region.
                         try
                         {
+                            var client = await GetAppStreamClient(accountId, region);
                             List<Amazon.AppStream.Model.Fleet> fleets = await GetFleets(client);
                             foreach (var fleet in fleets)
                             {
@@ -621,8 +624,10 @@ namespace Services.AmazonWsm
                     var principalContext = new PrincipalContext(ContextType.Domain, Environment.UserDomainName);
                     if (!string.IsNullOrEmpty(configuration.ForestAccount) && !string.IsNullOrEmpty(configuration.ForestPassword) && !string.IsNullOrEmpty(configuration.AppStreamGrpContext))
                     {
+                        principalContext.Dispose();
                         principalContext = new PrincipalContext(ContextType.Domain, Environment.UserDomainName, configuration.AppStreamGrpContext, configuration.ForestAccount, configuration.ForestPasswordDecrypted);
                     }
+                    using var principalContextScope = principalContext;
 
                     var appStreamAppGroup = configuration.AppStreamAppGroup!;
 
@@ -648,6 +653,7 @@ namespace Services.AmazonWsm
 
             // An app whose group no longer exists is skipped, and its stored members are kept.
             group = GroupPrincipal.FindByIdentity(context, app.GroupName);
+            using var groupScope = group;
             if (group == null)
             {
                 return;
@@ -718,6 +724,7 @@ namespace Services.AmazonWsm
             List<Amazon.AppStream.Model.Fleet> awsFleets = new List<Amazon.AppStream.Model.Fleet>();
             foreach (var region in await _amazonCoreService.GetAwsAppStreamRegions()) // Loop through the AppStreamRegions
             {
+                awsFleets.Clear();
                 //Start off by marking all Fleets sitting in the database for this account and region for removal
                 using (WsmContext db = _contextFactory.CreateDbContext())
                 {
@@ -833,10 +840,16 @@ namespace Services.AmazonWsm
                                     db.Fleets.Add(newInstance);
                                     db.SaveChanges();
                                 }
+                            }
+                        }
 
-                                // This query filters only on Remove, not on account or region. Any
-                                // row still flagged at this point is deleted.
-                                var forRemoval = db.Fleets.Where(x => x.Remove == true);
+                        if (awsFleets.Any())
+                        {
+                            using (WsmContext db = _contextFactory.CreateDbContext())
+                            {
+                                // This query filters on Remove, account and region. Any row of
+                                // this region still flagged at this point is deleted.
+                                var forRemoval = db.Fleets.Where(x => x.Remove == true && x.AccountID == accountId && x.Region == region);
                                 db.Fleets.RemoveRange(forRemoval);
                                 db.SaveChanges();
                             }
