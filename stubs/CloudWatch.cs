@@ -18,7 +18,7 @@ namespace Amazon.CloudWatch
         public AmazonCloudWatchException(string message, string errorCode) : base(message, ErrorType.Sender, errorCode, null, System.Net.HttpStatusCode.BadRequest) { }
     }
 
-    public class AmazonCloudWatchClient
+    public class AmazonCloudWatchClient : IDisposable
     {
         readonly RegionEndpoint region;
 
@@ -28,6 +28,8 @@ namespace Amazon.CloudWatch
         }
 
         public AmazonCloudWatchClient(AWSCredentials credentials, AmazonCloudWatchConfig config) : this(config) { }
+
+        public void Dispose() { }
 
         // The statistic of the stored datapoints of one metric in [start, end), per period from start.
         static List<(DateTime Time, double Value)> Aggregate(AwsStandIn s, Model.Metric metric, DateTime start, DateTime end, int period, string statistic)

@@ -68,6 +68,9 @@ namespace Amazon.CloudWatchLogs
 
     public class QueryStatus : ConstantClass
     {
+        public static readonly QueryStatus Scheduled = new("Scheduled");
+        public static readonly QueryStatus Running = new("Running");
+
         public QueryStatus(string value) : base(value) { }
         public static implicit operator QueryStatus(string value) => value == null ? null : new(value);
     }

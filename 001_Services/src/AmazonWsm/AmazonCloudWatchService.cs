@@ -72,6 +72,7 @@ namespace Services.AmazonWsm
                         // get credentials for the account
                         var creds = await _amazonCoreService.AssumeRole(awsaccount.AccountId, awsaccount.RoleToAssum);
                         // get a client based on the creds
+                        client.Dispose();
                         client = new AmazonCloudWatchClient(creds, clientConfig);
                     }
 
@@ -97,7 +98,7 @@ namespace Services.AmazonWsm
             var errors = new List<SetupError>();
             try
             {
-                var client = await GetCloudWatchClient(account, region);
+                using var client = await GetCloudWatchClient(account, region);
                 var props = new string[,]
                {
                   { "label", dirid }
@@ -146,7 +147,7 @@ namespace Services.AmazonWsm
             var errors = new List<SetupError>();
             try
             {
-                var client = await GetCloudWatchClient(account, region);
+                using var client = await GetCloudWatchClient(account, region);
                 var props = new string[,]
                {
                   { "label", dirid }
@@ -194,7 +195,7 @@ namespace Services.AmazonWsm
 
             try
             {
-                var client = await GetCloudWatchClient(account, region);
+                using var client = await GetCloudWatchClient(account, region);
 
                 var UserConnected = new List<Dimension>{
                   new Dimension
@@ -426,7 +427,7 @@ namespace Services.AmazonWsm
             List<CWConnectionEvent> ConEvents = new List<CWConnectionEvent>();
             try
             {
-                var client = await GetCloudWatchClient(account, region);
+                using var client = await GetCloudWatchClient(account, region);
                 int Retries = 1;
                 // Throttled attempts increase Retries, which caps them at 4. An empty result
                 // neither breaks the loop nor increases Retries.
@@ -592,9 +593,9 @@ namespace Services.AmazonWsm
             var getQueryResultResponse = await cli.GetQueryResultsAsync(getQueryResultRequest);
             int ctr = 0;
             int sleeptime = 100;
-            // Polls at most 10 more times, 100 ms apart, so about 1 second plus call time. After
-            // that, whatever results exist are returned even if the query has not finished.
-            while (getQueryResultResponse.Status != StatusCode.Complete && ctr < 10)
+            // Polls every 100 ms while the query is scheduled or running, and stops once the
+            // query reaches a final status.
+            while (getQueryResultResponse.Status == Amazon.CloudWatchLogs.QueryStatus.Running || getQueryResultResponse.Status == Amazon.CloudWatchLogs.QueryStatus.Scheduled)
             {
                 await Task.Delay(sleeptime);
                 getQueryResultResponse = await cli.GetQueryResultsAsync(getQueryResultRequest);
@@ -650,7 +651,7 @@ namespace Services.AmazonWsm
             var errors = new List<SetupError>();
             try
             {
-                var client = await GetCloudWatchClient(account, region);
+                using var client = await GetCloudWatchClient(account, region);
                 var dimensions = new List<string> {
                       "AWS/WorkSpaces", "InSessionLatency", "WorkspaceId",  wsid
                 };
@@ -690,7 +691,7 @@ namespace Services.AmazonWsm
             var errors = new List<SetupError>();
             try
             {
-                var client = await GetCloudWatchClient(account, region);
+                using var client = await GetCloudWatchClient(account, region);
                 var dimensions = new List<string> {
                       "AWS/WorkSpaces", "SessionLaunchTime", "WorkspaceId",  wsid
                  };

@@ -508,7 +508,7 @@ namespace Services.AmazonWsm
                 // whole of today up to one second before midnight.
                 DateTime starttime = DateTime.Today.Date + new TimeSpan(0, 0, 0);
                 DateTime endtime = DateTime.Today.Date + new TimeSpan(23, 59, 59);
-                AmazonCloudWatchClient cloudWatchClient = await _amazonCloudWatchService.GetCloudWatchClient(account, region);
+                using AmazonCloudWatchClient cloudWatchClient = await _amazonCloudWatchService.GetCloudWatchClient(account, region);
                 // The desktop's running mode and auto-stop timeout are read here, so a desktop
                 // that cannot be described also fails the test.
                 var currentStatus = await GetWorkSpace(account, region, workspace);

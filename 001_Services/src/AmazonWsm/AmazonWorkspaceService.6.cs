@@ -201,7 +201,7 @@ public partial class AmazonWorkspaceService : IAmazonWorkspaceService
 
             var endtime = date.Date + new TimeSpan(23,59,59);
 
-            var client = await _amazonCloudWatchService.GetCloudWatchClient(account, region);
+            using var client = await _amazonCloudWatchService.GetCloudWatchClient(account, region);
 
             var currentStatus = await GetWorkSpace(account, region, workspace);
             var usagedata =
