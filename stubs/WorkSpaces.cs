@@ -16,7 +16,7 @@ namespace Amazon.WorkSpaces
         public AmazonWorkSpacesException(string message, string errorCode) : base(message, ErrorType.Sender, errorCode, null, System.Net.HttpStatusCode.BadRequest) { }
     }
 
-    public class AmazonWorkSpacesClient
+    public class AmazonWorkSpacesClient : IDisposable
     {
         // States an action leaves behind that the next describe still shows before they settle.
         static readonly Dictionary<string, string> Settles = new() { ["PENDING"] = "AVAILABLE", ["REBOOTING"] = "AVAILABLE", ["REBUILDING"] = "AVAILABLE", ["RESTORING"] = "AVAILABLE" };
@@ -33,6 +33,8 @@ namespace Amazon.WorkSpaces
 
         public IClientConfig Config { get; }
         public WorkSpacesPaginatorFactory Paginators { get; }
+
+        public void Dispose() { }
 
         Task<T> Run<T>(Func<AwsStandIn, T> operation) where T : AmazonWebServiceResponse => AwsStandIn.Run(Config.RegionEndpoint, operation);
 
@@ -180,19 +182,13 @@ namespace Amazon.WorkSpaces
         });
 
         public Task<TerminateWorkspacesResponse> TerminateWorkspacesAsync(TerminateWorkspacesRequest request) => Run(s =>
-        {
-            Change(s, request.TerminateWorkspaceRequests.Select(r => r.WorkspaceId), w => Remove(s, w));
-            return new TerminateWorkspacesResponse();
-        });
+            new TerminateWorkspacesResponse { FailedRequests = Change(s, request.TerminateWorkspaceRequests.Select(r => r.WorkspaceId), w => Remove(s, w)) });
 
         public Task<RebootWorkspacesResponse> RebootWorkspacesAsync(RebootWorkspacesRequest request) => Run(s =>
             new RebootWorkspacesResponse { FailedRequests = Change(s, request.RebootWorkspaceRequests.Select(r => r.WorkspaceId), w => w.State = "REBOOTING", "AVAILABLE", "IMPAIRED", "UNHEALTHY", "INOPERABLE") });
 
         public Task<RebuildWorkspacesResponse> RebuildWorkspacesAsync(RebuildWorkspacesRequest request) => Run(s =>
-        {
-            Change(s, request.RebuildWorkspaceRequests.Select(r => r.WorkspaceId), w => w.State = "REBUILDING", "AVAILABLE", "ERROR", "UNHEALTHY", "STOPPED");
-            return new RebuildWorkspacesResponse();
-        });
+            new RebuildWorkspacesResponse { FailedRequests = Change(s, request.RebuildWorkspaceRequests.Select(r => r.WorkspaceId), w => w.State = "REBUILDING", "AVAILABLE", "ERROR", "UNHEALTHY", "STOPPED") });
 
         public Task<StartWorkspacesResponse> StartWorkspacesAsync(StartWorkspacesRequest request) => Run(s =>
         {
@@ -690,6 +686,7 @@ namespace Amazon.WorkSpaces.Model
 
     public class TerminateWorkspacesResponse : AmazonWebServiceResponse
     {
+        public List<FailedWorkspaceChangeRequest> FailedRequests { get; set; } = new();
     }
 
     public class RebootWorkspacesRequest
@@ -709,6 +706,7 @@ namespace Amazon.WorkSpaces.Model
 
     public class RebuildWorkspacesResponse : AmazonWebServiceResponse
     {
+        public List<FailedWorkspaceChangeRequest> FailedRequests { get; set; } = new();
     }
 
     public class StartWorkspacesRequest

@@ -341,7 +341,7 @@ namespace Services.AmazonWsm
             try
             {
 
-                AmazonSecurityTokenServiceClient stsClient = new AmazonSecurityTokenServiceClient();
+                using AmazonSecurityTokenServiceClient stsClient = new AmazonSecurityTokenServiceClient();
 
                 Amazon.SecurityToken.Model.AssumeRoleRequest assumeRoleRequest = new Amazon.SecurityToken.Model.AssumeRoleRequest
                 {
@@ -431,7 +431,7 @@ namespace Services.AmazonWsm
 
         /// <summary>
         /// Returns only regions flagged as AppStream-capable, seeding the default region list when
-        /// none match. Returns an empty list on error.
+        /// the table is empty. Returns an empty list on error.
         /// </summary>
         public async Task<List<string>> GetAwsAppStreamRegions()
         {
@@ -443,9 +443,9 @@ namespace Services.AmazonWsm
             using (WsmContext db = _contextFactory.CreateDbContext())
             {
                 List<string> regions = await db.Regions.Where(x=>x.AppStreamAvailable == true).Select(x => x.SystemName).ToListAsync();
-                // The table may hold regions with none flagged for AppStream. In that case this
-                // branch adds the full default set again on top of them.
-                if (regions.Count == 0)
+                // The table may hold regions with none flagged for AppStream. In that case the
+                // default set is not added again, so only an empty table is seeded.
+                if (regions.Count == 0 && !await db.Regions.AnyAsync())
                 {
 
                     db.Regions.Add(new Region() { RegionName = "London", SystemName = "eu-west-2", AppStreamAvailable = false });
@@ -567,7 +567,7 @@ namespace Services.AmazonWsm
             // recipient before it is passed in.
             string myString = AlternateEmail(message.To.FirstOrDefault().Address);
 
-            SmtpClient smtp = new SmtpClient(smtpAddress, portNumber);
+            using SmtpClient smtp = new SmtpClient(smtpAddress, portNumber);
 
             smtp.EnableSsl = portalConfigurations.SMTPTLS;
             smtp.Credentials = new NetworkCredential(emailFromAddress, password);
@@ -683,11 +683,12 @@ namespace Services.AmazonWsm
                                 DirectoryAccount directoryAccount = context.DirectoryAccounts.FirstOrDefault(x => x.Domain == d.Domain);
 
 
-                                var ctx = new PrincipalContext(ContextType.Domain, directoryAccount.Domain, directoryAccount.Account, directoryAccount.PasswordDecrypted);
+                                using var ctx = new PrincipalContext(ContextType.Domain, directoryAccount.Domain, directoryAccount.Account, directoryAccount.PasswordDecrypted);
+                                using PrincipalSearcher searcher = new PrincipalSearcher(new UserPrincipal(ctx));
 
                                 // Enumerates every user principal in the domain, so run time grows
                                 // with the size of the directory.
-                                foreach (UserPrincipal user in new PrincipalSearcher(new UserPrincipal(ctx)).FindAll())
+                                foreach (UserPrincipal user in searcher.FindAll())
                                 {
                                     try
                                     {
@@ -740,6 +741,7 @@ namespace Services.AmazonWsm
                                     }
                                     catch (Exception ex)
                                     {
+                                        WriteToFile("Check Password Error " + ex.Message + " " + DateTime.Now.ToString());
                                     }
                                 }
                             }
@@ -756,7 +758,7 @@ namespace Services.AmazonWsm
                         try
                         {
 
-                            PrincipalContext principalContext = new PrincipalContext(ContextType.Domain, portalConfigurations.FQDN, portalConfigurations.ADUser, portalConfigurations.ADPwdDecrypted);
+                            using PrincipalContext principalContext = new PrincipalContext(ContextType.Domain, portalConfigurations.FQDN, portalConfigurations.ADUser, portalConfigurations.ADPwdDecrypted);
                             WriteToFile("AS 7655 Start Password Check Single Domain " + DateTime.Now.ToString());
                             foreach (DirectoryWorkspace workspace in workspaces)
                             {
@@ -831,7 +833,7 @@ namespace Services.AmazonWsm
                                 try
                                 {
                                     DirectoryAccount directoryAccount = context.DirectoryAccounts.FirstOrDefault(x => x.DirectoryId == d.DirectoryId);
-                                    var ctx = new PrincipalContext(ContextType.Domain, directoryAccount.Domain, directoryAccount.Account, directoryAccount.PasswordDecrypted);
+                                    using var ctx = new PrincipalContext(ContextType.Domain, directoryAccount.Domain, directoryAccount.Account, directoryAccount.PasswordDecrypted);
 
                                     // Pairs each username with its workspace row id for this
                                     // directory. That id appears as the reference in the sent log.
@@ -1012,12 +1014,12 @@ namespace Services.AmazonWsm
                         string emailFromAddress = portalConfigurations.SMTPUser;
                         string password = portalConfigurations.SMTPPwdDecrypted;
 
-                        SmtpClient smtp = new SmtpClient(smtpAddress, portNumber);
+                        using SmtpClient smtp = new SmtpClient(smtpAddress, portNumber);
 
                         smtp.EnableSsl = portalConfigurations.SMTPTLS;
                         smtp.Credentials = new NetworkCredential(emailFromAddress, password);
 
-                        MailMessage message = new MailMessage(portalConfigurations.FromEmail, recipientemail);
+                        using MailMessage message = new MailMessage(portalConfigurations.FromEmail, recipientemail);
                         message.Subject = customPassword.Subject;
                         message.IsBodyHtml = true;
                         if (workspace != null)
@@ -1065,12 +1067,12 @@ namespace Services.AmazonWsm
                             string emailFromAddress = portalConfigurations.SMTPUser;
                             string password = portalConfigurations.SMTPPwdDecrypted;
 
-                            SmtpClient smtp = new SmtpClient(smtpAddress, portNumber);
+                            using SmtpClient smtp = new SmtpClient(smtpAddress, portNumber);
 
                             smtp.EnableSsl = portalConfigurations.SMTPTLS;
                             smtp.Credentials = new NetworkCredential(emailFromAddress, password);
 
-                            MailMessage message = new MailMessage(portalConfigurations.FromEmail, recipientemail);
+                            using MailMessage message = new MailMessage(portalConfigurations.FromEmail, recipientemail);
                             message.Subject = template.Subject;
                             message.IsBodyHtml = true;
 
@@ -1111,12 +1113,12 @@ namespace Services.AmazonWsm
                     string emailFromAddress = portalConfigurations.SMTPUser;
                     string password = portalConfigurations.SMTPPwdDecrypted;
 
-                    SmtpClient smtp = new SmtpClient(smtpAddress, portNumber);
+                    using SmtpClient smtp = new SmtpClient(smtpAddress, portNumber);
 
                     smtp.EnableSsl = portalConfigurations.SMTPTLS;
                     smtp.Credentials = new NetworkCredential(emailFromAddress, password);
 
-                    MailMessage message = new MailMessage(portalConfigurations.FromEmail, recipientemail);
+                    using MailMessage message = new MailMessage(portalConfigurations.FromEmail, recipientemail);
                     message.Subject = template.Subject;
                     message.IsBodyHtml = true;
                     if (workspace != null)
@@ -1187,12 +1189,12 @@ namespace Services.AmazonWsm
                         string emailFromAddress = portalConfigurations.SMTPUser;
                         string password = portalConfigurations.SMTPPwdDecrypted;
 
-                        SmtpClient smtp = new SmtpClient(smtpAddress, portNumber);
+                        using SmtpClient smtp = new SmtpClient(smtpAddress, portNumber);
 
                         smtp.EnableSsl = portalConfigurations.SMTPTLS;
                         smtp.Credentials = new NetworkCredential(emailFromAddress, password);
 
-                        MailMessage message = new MailMessage(portalConfigurations.FromEmail, recipientemail);
+                        using MailMessage message = new MailMessage(portalConfigurations.FromEmail, recipientemail);
                         message.Subject = customPassword.Subject;
                         message.IsBodyHtml = true;
                         customPassword.EmailText = customPassword.EmailText.Replace("{{givenName}}", fn);
@@ -1226,12 +1228,12 @@ namespace Services.AmazonWsm
                             string emailFromAddress = portalConfigurations.SMTPUser;
                             string password = portalConfigurations.SMTPPwdDecrypted;
 
-                            SmtpClient smtp = new SmtpClient(smtpAddress, portNumber);
+                            using SmtpClient smtp = new SmtpClient(smtpAddress, portNumber);
 
                             smtp.EnableSsl = portalConfigurations.SMTPTLS;
                             smtp.Credentials = new NetworkCredential(emailFromAddress, password);
 
-                            MailMessage message = new MailMessage(portalConfigurations.FromEmail, recipientemail);
+                            using MailMessage message = new MailMessage(portalConfigurations.FromEmail, recipientemail);
                             message.Subject = template.Subject;
                             message.IsBodyHtml = true;
 
@@ -1267,12 +1269,12 @@ namespace Services.AmazonWsm
                     string emailFromAddress = portalConfigurations.SMTPUser;
                     string password = portalConfigurations.SMTPPwdDecrypted;
 
-                    SmtpClient smtp = new SmtpClient(smtpAddress, portNumber);
+                    using SmtpClient smtp = new SmtpClient(smtpAddress, portNumber);
 
                     smtp.EnableSsl = portalConfigurations.SMTPTLS;
                     smtp.Credentials = new NetworkCredential(emailFromAddress, password);
 
-                    MailMessage message = new MailMessage(portalConfigurations.FromEmail, recipientemail);
+                    using MailMessage message = new MailMessage(portalConfigurations.FromEmail, recipientemail);
                     message.Subject = template.Subject;
                     message.IsBodyHtml = true;
 
@@ -1347,12 +1349,12 @@ namespace Services.AmazonWsm
                 string emailFromAddress = portalConfigurations.SMTPUser;
                 string pwd = portalConfigurations.SMTPPwdDecrypted;
 
-                SmtpClient smtp = new SmtpClient(smtpAddress, portNumber);
+                using SmtpClient smtp = new SmtpClient(smtpAddress, portNumber);
 
                 smtp.EnableSsl = portalConfigurations.SMTPTLS;
                 smtp.Credentials = new NetworkCredential(emailFromAddress, pwd);
 
-                MailMessage message = new MailMessage(portalConfigurations.FromEmail, recipientemail);
+                using MailMessage message = new MailMessage(portalConfigurations.FromEmail, recipientemail);
                 message.Subject = "AWS WorkSpace Information";
                 message.Body = sb.ToString();
                 message.Subject = message.Subject;
@@ -1448,12 +1450,12 @@ namespace Services.AmazonWsm
                         string emailFromAddress = portalConfigurations.SMTPUser;
                         string pwd = portalConfigurations.SMTPPwdDecrypted;
 
-                        SmtpClient smtp = new SmtpClient(smtpAddress, portNumber);
+                        using SmtpClient smtp = new SmtpClient(smtpAddress, portNumber);
 
                         smtp.EnableSsl = portalConfigurations.SMTPTLS;
                         smtp.Credentials = new NetworkCredential(emailFromAddress, pwd);
 
-                        MailMessage message = new MailMessage(portalConfigurations.FromEmail, recipientemail);
+                        using MailMessage message = new MailMessage(portalConfigurations.FromEmail, recipientemail);
                         message.Subject = template.Subject;
         
 
@@ -1575,12 +1577,12 @@ namespace Services.AmazonWsm
                         string emailFromAddress = portalConfigurations.SMTPUser;
                         string pwd = portalConfigurations.SMTPPwdDecrypted;
 
-                        SmtpClient smtp = new SmtpClient(smtpAddress, portNumber);
+                        using SmtpClient smtp = new SmtpClient(smtpAddress, portNumber);
 
                         smtp.EnableSsl = portalConfigurations.SMTPTLS;
                         smtp.Credentials = new NetworkCredential(emailFromAddress, pwd);
 
-                        MailMessage message = new MailMessage(portalConfigurations.FromEmail, recipientemail);
+                        using MailMessage message = new MailMessage(portalConfigurations.FromEmail, recipientemail);
                         message.Subject = template.Subject;
                 
                         message.IsBodyHtml = true;
@@ -1704,18 +1706,19 @@ namespace Services.AmazonWsm
 
         /// <summary>
         /// Reads the expiry that the directory computes itself, which avoids working it out from
-        /// domain policy. Returns null when the attribute is absent or 0.
+        /// domain policy. Returns null when the attribute is absent, 0 or the never-expires maximum.
         /// </summary>
         public DateTime? GetPasswordExpirationDate(DirectoryEntry entry)
         {
         
+                entry.RefreshCache(new string[] { "msDS-UserPasswordExpiryTimeComputed" });
                 if (entry.Properties.Contains("msDS-UserPasswordExpiryTimeComputed"))
                 {
                     // The attribute holds a Windows file time. FromFileTime turns it into local
                     // time, so comparisons with DateTime.Now elsewhere are consistent.
                     long value = (long)entry.Properties["msDS-UserPasswordExpiryTimeComputed"].Value;
                     // value will equal 0 if user cannot change password, or 9223372036854775807 if user never expires
-                    if (value != 0)
+                    if (value != 0 && value != long.MaxValue)
                         return DateTime.FromFileTime(value);
                 }
             return null;
@@ -1750,6 +1753,7 @@ namespace Services.AmazonWsm
                         var client = new Amazon.WorkSpaces.AmazonWorkSpacesClient(clientConfig);
                         if(account.MasterAccount)
                         {
+                             client.Dispose();
 
                              // For master accounts the client runs under the assumed role. If
                              // AssumeRole returns null, creating or calling the client throws, and
@@ -1775,6 +1779,10 @@ namespace Services.AmazonWsm
                         {
                             _loggingService.CreateLog(ex.Message, "AmazonWorkspaceService", "GetDirectories", LoggingSeverity.Critical, ex, LogSource.System);
 
+                        }
+                        finally
+                        {
+                            client.Dispose();
                         }
                     }
 

@@ -1133,7 +1133,7 @@ namespace WSM.Controllers
             try
             {
                 var configuration = await _configurationService.GetConfiguration();
-                var mailMessage = new System.Net.Mail.MailMessage(configuration.FromEmail, configuration.FromEmail)
+                using var mailMessage = new System.Net.Mail.MailMessage(configuration.FromEmail, configuration.FromEmail)
                 {
                     Subject = "WSM SMTP Test",
                     Body = "Testing SMTP configuration for WorkSpaces Manager"
