@@ -112,6 +112,7 @@ namespace Services.AmazonWsm
             var list_user_sessions = new List<int>();
             bool sessionStarted = false;
             var count = 0;
+            var idleBeforeSession = 0;
             var sessionStart = 0;
             var sessionEnd = 0;
             var counter = 0;
@@ -134,6 +135,7 @@ namespace Services.AmazonWsm
                         if (!sessionStarted) // Yet to start a session
                         {
                             sessionStarted = true;
+                            idleBeforeSession = count;
                             count = 0;
                             // sessionEnd is kept one past the last connected index, so end minus
                             // start is the number of connected points.
@@ -164,13 +166,13 @@ namespace Services.AmazonWsm
 
                         // autoStopminutes / 5 converts the auto-stop timeout into a number of
                         // 5-minute idle points, so 60 minutes means 12 idle points.
-                        if (mode != "ALWAYS_ON" && count >= autoStopminutes / 5)
+                        if (mode != "ALWAYS_ON" && idleBeforeSession >= autoStopminutes / 5)
                         {
                             //cut off time arrived
                             list_user_sessions.Add((hours) + autoStopHours);
                             prevsessiontotal = sessionTotal;
                         }
-                        else if (mode != "ALWAYS_ON" && count < autoStopminutes / 5)
+                        else if (mode != "ALWAYS_ON" && idleBeforeSession < autoStopminutes / 5)
                         {
                             //no cutt off time met and we are in nauto mode
                             if (list_user_sessions.LastOrDefault() == 0)
@@ -343,7 +345,6 @@ namespace Services.AmazonWsm
                         {
                             _amazonCoreService.WriteToFile($"AS3625 Error reading CO file {count} {ex.Message} {DateTime.Now.ToString()}");
                             _loggingService.CreateLog($"Error reading cost optimizer file {count}", "AmazonCostOptimizerService", "ProcessCostOptimizerFile", LoggingSeverity.Error, ex,LogSource.Internal);
-                            count++;
                         }
                     }
                     count++;
