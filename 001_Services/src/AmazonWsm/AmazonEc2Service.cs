@@ -38,6 +38,7 @@ namespace Services.AmazonWsm
 				List<Directory> directories = await db.Directories.ToListAsync();
 				foreach (Directory directory in directories)
 				{
+					AmazonEC2Client ec2Client = null;
 					try
 					{
 						// Each directory gets a client in its own region, since a subnet lookup
@@ -50,7 +51,7 @@ namespace Services.AmazonWsm
 							RegionEndpoint = RegionEndpoint.GetBySystemName(directory.DirectoryRegion)
 						};
 
-						AmazonEC2Client ec2Client = new(clientConfig);
+						ec2Client = new(clientConfig);
 
 						AWSAccount account = await db.AWSAccounts.FirstOrDefaultAsync(x => x.AccountId == directory.AccountId);
 
@@ -64,6 +65,7 @@ namespace Services.AmazonWsm
 						{
 							SessionAWSCredentials sessioncreds = await _amazonCoreService.AssumeRole(account.AccountId, account.RoleToAssum);
 
+							ec2Client.Dispose();
 							ec2Client = new AmazonEC2Client(sessioncreds, clientConfig);
 						}
 
@@ -86,8 +88,10 @@ namespace Services.AmazonWsm
 
 						// If either subnet is missing from the response, this throws and the
 						// second save for this directory does not happen.
-						dir.Subnet1FreeIp = subnets.FirstOrDefault(x => x.SubnetId == dir.Subnet1).AvailableIpAddressCount;
-						dir.Subnet2FreeIp = subnets.FirstOrDefault(x => x.SubnetId == dir.Subnet2).AvailableIpAddressCount;
+						var subnet1FreeIp = subnets.FirstOrDefault(x => x.SubnetId == dir.Subnet1).AvailableIpAddressCount;
+						var subnet2FreeIp = subnets.FirstOrDefault(x => x.SubnetId == dir.Subnet2).AvailableIpAddressCount;
+						dir.Subnet1FreeIp = subnet1FreeIp;
+						dir.Subnet2FreeIp = subnet2FreeIp;
 
 						_amazonCoreService.WriteToFile("EC2 68 Checking IP availability for  " + dir.DirectoryId + " " + DateTime.Now.ToString());
 
@@ -108,6 +112,10 @@ namespace Services.AmazonWsm
 						}
 
 						_loggingService.CreateLog(ex.Message, "AmazonEc2Service", "UpdateDirectorySubnets", LoggingSeverity.High, ex);
+					}
+					finally
+					{
+						ec2Client?.Dispose();
 					}
 				}
 			}
