@@ -60,7 +60,8 @@ namespace Services.AmazonWsm
 					if (!master)
 					{
 						AWSAccount sourcerole = db.AWSAccounts.FirstOrDefault(x => x.AccountId == account);
-						SessionAWSCredentials sessioncreds = await _amazonCoreService.AssumeRole(sourcerole.AccountId, sourcerole.RoleToAssum);
+						SessionAWSCredentials sessioncreds = await _amazonCoreService.AssumeRole(sourcerole.AccountId, sourcerole.RoleToAssum) ?? throw new InvalidOperationException("Unable to assume role for account " + account);
+						client.Dispose();
 						client = new AmazonS3Client(sessioncreds, clientConfig);
 					}
 				}
@@ -69,6 +70,8 @@ namespace Services.AmazonWsm
 			catch (Exception e)
 			{
 				_amazonCoreService.WriteToFile("AS1222 Getting S3 client for account " + account + " " + e.Message + " " + DateTime.Now.ToString());
+				client.Dispose();
+				throw;
 			}
 
 			return client;
