@@ -270,10 +270,12 @@ public class WorkspacesTests(PortalFixture portal)
     public async Task TerminateWithoutComputerCleanUpRemovesTheRowAndLogsIt()
     {
         var ws = await Sample.Workspace(portal);
+        var gone = await portal.Row(Seed.Unique("ws-gone"));
         await SetDisableDeleteComputerObject(true);
         try
         {
             await Client.GetAsync($"/Workspaces/TerminateWorkspace/{ws.DirectoryWorkspaceId}").Html();
+            await Client.GetAsync($"/Workspaces/TerminateWorkspace/{gone.DirectoryWorkspaceId}");
         }
         finally
         {
@@ -283,6 +285,8 @@ public class WorkspacesTests(PortalFixture portal)
         await using var db = portal.Db();
         Assert.False(await db.DirectoryWorkspaces.AnyAsync(x => x.DirectoryWorkspaceId == ws.DirectoryWorkspaceId));
         Assert.True(await db.WorkspaceProvisionLogs.AnyAsync(x => x.WorkspaceId == ws.WorkSpId && x.Deletion));
+        // A desktop the provider does not terminate keeps its row.
+        Assert.True(await db.DirectoryWorkspaces.AnyAsync(x => x.DirectoryWorkspaceId == gone.DirectoryWorkspaceId));
     }
 
     async Task SetDisableDeleteComputerObject(bool value)

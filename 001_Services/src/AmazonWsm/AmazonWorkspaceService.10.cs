@@ -43,7 +43,8 @@ namespace Services.AmazonWsm
         /// <summary>
         /// Terminates a desktop, and first its linked standby desktop when enabled, then clears
         /// directory objects and database rows. It returns "OK" on success, the HTTP status name
-        /// when AWS does not answer OK, an error text if deleting the computer object fails,
+        /// when AWS does not answer OK, an error text if AWS reports a failed request, deleting
+        /// the computer object fails or removing the row fails,
         /// "WorkSpace Not Found" when the id has no row or termination throws, and "Bad Request"
         /// when setup fails.
         /// </summary>
@@ -77,7 +78,11 @@ namespace Services.AmazonWsm
                                 AmazonWorkSpacesClient newClient = await GetWorkSpaceClient(secondaryWs.Account, secondaryWs.Region);
                                 List<TerminateRequest> terminateRequests = new() { new TerminateRequest() { WorkspaceId = secondaryWs.WorkSpId } };
                                 TerminateWorkspacesRequest reboot = new() { TerminateWorkspaceRequests = terminateRequests };
-                                await newClient.TerminateWorkspacesAsync(reboot);
+                                TerminateWorkspacesResponse standbyResponse = await newClient.TerminateWorkspacesAsync(reboot);
+                                if (standbyResponse.HttpStatusCode != HttpStatusCode.OK || standbyResponse.FailedRequests?.Count > 0)
+                                {
+                                    throw new Exception("Standby WorkSpace not terminated " + secondaryWs.WorkSpId + " " + standbyResponse.FailedRequests?.FirstOrDefault()?.ErrorMessage);
+                                }
                                 // The default is applied only after the AWS call, so it affects
                                 // the audit and log text and not the request.
                                 if (string.IsNullOrEmpty(username))
@@ -103,7 +108,7 @@ namespace Services.AmazonWsm
                                         // flagged ADIntegrated.
                                         if ((await db.AWSAccounts.FirstOrDefaultAsync(x => x.AccountId == secondaryWs.Account)).ADIntegrated)
                                         {
-                                    DirectoryAccount? directoryAccount = await db.DirectoryAccounts.FirstOrDefaultAsync(x => x.DirectoryId == workSpace.DirectoryId);
+                                    DirectoryAccount? directoryAccount = await db.DirectoryAccounts.FirstOrDefaultAsync(x => x.DirectoryId == secondaryWs.DirectoryId);
 
                                             if (directoryAccount == null)
                                             {
@@ -113,7 +118,7 @@ namespace Services.AmazonWsm
                                         _amazonCoreService.AddAudit("AS7106 Delete Computer Error no account details", secondaryWs.DirectoryId, secondaryWs.ComputerName);
 
                                     }
-                                    if (string.IsNullOrEmpty(computerOu))
+                                    else if (string.IsNullOrEmpty(computerOu))
                                     {
                                         computerOu = directoryAccount.DefaultOu;
 
@@ -131,7 +136,7 @@ namespace Services.AmazonWsm
                                         // portal-wide FQDN and ADUser are used.
                                         if (configuration.Forest)
                                         {
-                                            principalContext = new(ContextType.Domain, directoryAccount.Domain, directoryAccount.Account, directoryAccount.PasswordDecrypted);
+                                            principalContext = ReplaceContext(principalContext, new(ContextType.Domain, directoryAccount.Domain, directoryAccount.Account, directoryAccount.PasswordDecrypted));
                                             // If the full "DOMAIN\name" form is rejected, a second
                                             // bind is tried with just the part after the last
                                             // backslash, e.g. "DOMAIN\name" becomes "name".
@@ -139,7 +144,7 @@ namespace Services.AmazonWsm
                                             {
                                                 // try just samaccount
                                                 string samAccountName = directoryAccount.Account.Split('\\').Last();
-                                                principalContext = new(ContextType.Domain, directoryAccount.Domain, samAccountName, directoryAccount.PasswordDecrypted);
+                                                principalContext = ReplaceContext(principalContext, new(ContextType.Domain, directoryAccount.Domain, samAccountName, directoryAccount.PasswordDecrypted));
                                                 // A second failure is only audited. The lookup below
                                                 // still runs, and any exception from it lands in the
                                                 // catch.
@@ -151,12 +156,12 @@ namespace Services.AmazonWsm
                                         }
                                         else
                                         {
-                                            principalContext = new(ContextType.Domain, configuration.FQDN, configuration.ADUser, configuration.ADPwdDecrypted);
+                                            principalContext = ReplaceContext(principalContext, new(ContextType.Domain, configuration.FQDN, configuration.ADUser, configuration.ADPwdDecrypted));
                                             if (!principalContext.ValidateCredentials(configuration.ADUser, configuration.ADPwdDecrypted))
                                             {
                                                 // try just samaccount
                                                 string samAccountName = configuration.ADUser.Split('\\').Last();
-                                                principalContext = new(ContextType.Domain, configuration.FQDN, samAccountName, configuration.ADPwdDecrypted);
+                                                principalContext = ReplaceContext(principalContext, new(ContextType.Domain, configuration.FQDN, samAccountName, configuration.ADPwdDecrypted));
                                                 if (!principalContext.ValidateCredentials(samAccountName, configuration.ADPwdDecrypted))
                                                 {
                                                     _amazonCoreService.AddAudit("User not validated to delete computer object " + samAccountName, samAccountName, configuration.ADUser);
@@ -187,6 +192,10 @@ namespace Services.AmazonWsm
                                         _amazonCoreService.WriteToFile("AS7166 Error Deleting Computer Object " + secondaryWs.ComputerName + " " + ex.Message);
                                         _amazonCoreService.AddAudit("AS7187 Delete Computer Error", principalContext.UserName, secondaryWs.ComputerName);
 
+                                    }
+                                    finally
+                                    {
+                                        principalContext.Dispose();
                                     }
 
                                             }
@@ -243,6 +252,10 @@ namespace Services.AmazonWsm
                         List<TerminateRequest> terminateRequests = new() { new TerminateRequest() { WorkspaceId = workSpace.WorkSpId } };
                         TerminateWorkspacesRequest reboot = new() { TerminateWorkspaceRequests = terminateRequests };
                         TerminateWorkspacesResponse describe = await newClient.TerminateWorkspacesAsync(reboot);
+                        if (describe.FailedRequests?.Count > 0)
+                        {
+                            return "Error Terminating WorkSpace " + workSpace.WorkSpId + " " + describe.FailedRequests[0].ErrorMessage;
+                        }
                         if (string.IsNullOrEmpty(username))
                         {
                             username = "System";
@@ -363,7 +376,7 @@ namespace Services.AmazonWsm
                                         _amazonCoreService.AddAudit("Delete Computer Error no account details", workSpace.DirectoryId, workSpace.ComputerName);
 
                                     }
-                                    if (string.IsNullOrEmpty(computerOu))
+                                    else if (string.IsNullOrEmpty(computerOu))
                                     {
                                         computerOu = directoryAccount.DefaultOu;
 
@@ -379,14 +392,14 @@ namespace Services.AmazonWsm
                                         // the portal-wide AD account is used.
                                         if (configuration.Forest)
                                         {
-                                            principalContext = new(ContextType.Domain, directoryAccount.Domain, directoryAccount.Account, directoryAccount.PasswordDecrypted);
+                                            principalContext = ReplaceContext(principalContext, new(ContextType.Domain, directoryAccount.Domain, directoryAccount.Account, directoryAccount.PasswordDecrypted));
                                             if (!principalContext.ValidateCredentials(directoryAccount.Account, directoryAccount.PasswordDecrypted))
                                             {
                                                 // try just samaccount
                                                 string samAccountName = directoryAccount.Account.Split('\\').Last();
                                                 // This is the retry with the bare account name after
                                                 // the last backslash.
-                                                principalContext = new(ContextType.Domain, directoryAccount.Domain, samAccountName, directoryAccount.PasswordDecrypted);
+                                                principalContext = ReplaceContext(principalContext, new(ContextType.Domain, directoryAccount.Domain, samAccountName, directoryAccount.PasswordDecrypted));
                                                 if (!principalContext.ValidateCredentials(samAccountName, directoryAccount.PasswordDecrypted))
                                                 {
                                                     _amazonCoreService.AddAudit("User not validated to delete computer object " + samAccountName, samAccountName, directoryAccount.Account);
@@ -395,12 +408,12 @@ namespace Services.AmazonWsm
                                         }
                                         else
                                         {
-                                            principalContext = new(ContextType.Domain, configuration.FQDN, configuration.ADUser, configuration.ADPwdDecrypted);
+                                            principalContext = ReplaceContext(principalContext, new(ContextType.Domain, configuration.FQDN, configuration.ADUser, configuration.ADPwdDecrypted));
                                             if (!principalContext.ValidateCredentials(configuration.ADUser, configuration.ADPwdDecrypted))
                                             {
                                                 // try just samaccount
                                                 string samAccountName = configuration.ADUser.Split('\\').Last();
-                                                principalContext = new(ContextType.Domain, configuration.FQDN, samAccountName, configuration.ADPwdDecrypted);
+                                                principalContext = ReplaceContext(principalContext, new(ContextType.Domain, configuration.FQDN, samAccountName, configuration.ADPwdDecrypted));
                                                 // A second failure is audited and logged, and the
                                                 // lookup is still attempted.
                                                 if (!principalContext.ValidateCredentials(samAccountName, configuration.ADPwdDecrypted))
@@ -432,6 +445,10 @@ namespace Services.AmazonWsm
                                         _amazonCoreService.WriteToFile("AS5338 Error Deleting Computer Object " + workSpace.ComputerName + " " + ex.Message);
                                         _amazonCoreService.AddAudit("AS6664 Delete Computer Error", principalContext.UserName, workSpace.ComputerName);
 
+                                    }
+                                    finally
+                                    {
+                                        principalContext.Dispose();
                                     }
 
                                             }
@@ -467,12 +484,15 @@ namespace Services.AmazonWsm
                                 db.DirectoryWorkspaces.Remove(workSpace);
                                 // One save commits both the link clear and the row removal.
                                 await db.SaveChangesAsync();
-                                // If the try above throws, the empty catch falls through to the
-                                // return below. For an OK response that return is also "OK", so
-                                // callers see success even when the row was not removed.
+                                // If the try above throws, the catch logs it and returns an error
+                                // text instead of "OK".
                                 return "OK";
                             }
-                            catch { }
+                            catch (Exception ex)
+                            {
+                                _amazonCoreService.WriteToFile("Error removing WorkSpace row " + workSpace.WorkSpId + " " + ex.Message + " " + DateTime.Now.ToString());
+                                return "Error Removing WorkSpace " + workSpace.WorkSpId + " " + ex.Message;
+                            }
                         }
                         return describe.HttpStatusCode.ToString();
                     }
@@ -493,6 +513,12 @@ namespace Services.AmazonWsm
                 // queries.
                 return "Bad Request";
             }
+        }
+
+        private static PrincipalContext ReplaceContext(PrincipalContext previous, PrincipalContext next)
+        {
+            previous.Dispose();
+            return next;
         }
 
         /// <summary>
