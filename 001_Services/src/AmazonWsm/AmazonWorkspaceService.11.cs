@@ -154,9 +154,8 @@ namespace Services.AmazonWsm
                         {
                             try
                             {
-                                // The existence check is scoped by BundleId, region and account,
-                                // but the update lookup below matches BundleId alone, so it can
-                                // pick up a row belonging to another account or region.
+                                // The existence check and the update lookup below are both scoped
+                                // by BundleId, region and account.
                                 if (!db.Bundles.Where(x => x.BundleId == b.BundleId && x.Region == region && x.AccountId == accountid).Any())
                                 {
                                     var dbbundle = new Bundle
@@ -186,7 +185,7 @@ namespace Services.AmazonWsm
                                 }
                                 else
                                 {
-                                    var dbbundleres = db.Bundles.Where(x => x.BundleId == b.BundleId).FirstOrDefault();
+                                    var dbbundleres = db.Bundles.Where(x => x.BundleId == b.BundleId && x.Region == region && x.AccountId == accountid).FirstOrDefault();
                                     if (string.IsNullOrEmpty(b.Description))
                                     {
                                         dbbundleres.Description = b.Name;
@@ -231,8 +230,9 @@ namespace Services.AmazonWsm
 
 
             }
-            catch 
+            catch (Exception ex)
             {
+                _amazonCoreService.WriteToFile("Error Updating Bundles " + ex.Message + " " + DateTime.Now.ToString());
                 
 
             }
@@ -511,9 +511,8 @@ namespace Services.AmazonWsm
         {
             _amazonCoreService.WriteToFile("Update Global AutoStop Timeout  " + DateTime.Now.ToString());
             using var db = _contextFactory.CreateDbContext();
-            // This throws when there is no configuration row, unlike UpdateGlobalAutoStop, which
-            // treats a missing row as off.
-            if (db.PortalConfiguration.FirstOrDefault().GlobalAST == true)
+            // Like UpdateGlobalAutoStop, a missing configuration row is treated as off.
+            if (db.PortalConfiguration.FirstOrDefault()?.GlobalAST == true)
             {
                 var workSpaceIds = db.DirectoryWorkspaces.Where(x => x.RunningMode == "AUTO_STOP").Select(x => x.DirectoryWorkspaceId).ToList();
                 foreach (int workSpaceId in workSpaceIds)
@@ -558,6 +557,7 @@ namespace Services.AmazonWsm
                 {
                     var sess = await _amazonCoreService.AssumeRole(account, awsaccounts.RoleToAssum);
 
+                    client.Dispose();
                     client = new AmazonWorkSpacesClient(sess, clientConfig);
                 }
 
@@ -572,7 +572,7 @@ namespace Services.AmazonWsm
 
                  // The bundle sync is fire-and-forget. It runs at the same time as later regions,
                  // and any errors it raises are never observed here.
-                 _ = UpdateAwsBundles(client, account);
+                 _ = UpdateAwsBundles(client, account).ContinueWith(t => client.Dispose());
             }
 
             await BatchUpdateConnectionStatusForAccount(account);

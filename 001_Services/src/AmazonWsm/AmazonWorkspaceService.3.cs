@@ -67,7 +67,7 @@ namespace Services.AmazonWsm
                 DirectoryWorkspace ws = ctx.DirectoryWorkspaces.Where(x => x.WorkSpId == id).FirstOrDefault();
                 // The client is built for the desktop's own account and region, because the lookup
                 // only finds it there.
-                AmazonWorkSpacesClient client = await GetWorkSpaceClient(ws.Account, ws.Region);
+                using AmazonWorkSpacesClient client = await GetWorkSpaceClient(ws.Account, ws.Region);
 
                 List<string> workspaceIds = new List<string>() { ws.WorkSpId };
                 DescribeWorkspacesRequest request = new DescribeWorkspacesRequest() { WorkspaceIds = workspaceIds };

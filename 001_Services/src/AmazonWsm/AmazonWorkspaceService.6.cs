@@ -117,7 +117,7 @@ public partial class AmazonWorkspaceService : IAmazonWorkspaceService
     var bundles = new List<WorkspaceBundle>();
     try
         {
-            var client = await GetWorkSpaceClient(account, region);
+            using var client = await GetWorkSpaceClient(account, region);
             var retries = 1;
 
             while (retries <= MaxRetries)
