@@ -213,12 +213,12 @@ namespace Services.AmazonWsm
                         int smtpPort = (int)configuration.SMTPPort;
                         string smtpLogin = configuration.SMTPUser;
                         string smtpPassword = configuration.SMTPPwdDecrypted;
-                        SmtpClient? smtpClient = new SmtpClient(smtpServer, smtpPort)
+                        using SmtpClient? smtpClient = new SmtpClient(smtpServer, smtpPort)
                         {
                             EnableSsl = configuration.SMTPTLS,
                             Credentials = new NetworkCredential(smtpLogin, smtpPassword)
                         };
-                        MailMessage mailMessage = new MailMessage(configuration.FromEmail, recipientemail)
+                        using MailMessage mailMessage = new MailMessage(configuration.FromEmail, recipientemail)
                         {
                             Subject = template.Subject,
                             IsBodyHtml = true
