@@ -97,16 +97,17 @@ namespace Services.AmazonWsm
                                 x.Domain == d.Domain);
 
 
-                            PrincipalContext ctx2 = new PrincipalContext(ContextType.Domain, directoryAccount.Domain,
+                            using PrincipalContext ctx2 = new PrincipalContext(ContextType.Domain, directoryAccount.Domain,
                                 directoryAccount.Account, directoryAccount.PasswordDecrypted);
-                            PrincipalSearcher searchPrinciple2 = new PrincipalSearcher(new UserPrincipal(ctx2));
+                            using PrincipalSearcher searchPrinciple2 = new PrincipalSearcher(new UserPrincipal(ctx2));
+                            using PrincipalSearchResult<Principal> results2 = searchPrinciple2.FindAll();
 
                             // Enumerates every user in the domain, not only workspace users, so
                             // runtime grows with the size of the directory.
-                            foreach (UserPrincipal up in searchPrinciple2.FindAll())
+                            foreach (UserPrincipal up in results2)
                             {
                                 // Any per-user failure, for example a null expiry date on Value,
-                                // is swallowed without logging and the user is skipped.
+                                // is logged and the user is skipped.
                                 try
                                 {
                                     var passwordNotreq = up.PasswordNeverExpires;
@@ -189,9 +190,14 @@ namespace Services.AmazonWsm
 
                                     passwordExpiry = null;
                                 }
-                                catch
+                                catch (Exception ex)
                                 {
-
+                                    _amazonCoreService.WriteToFile("Check Password Error " + up.SamAccountName + " " +
+                                                                   ex.Message + " " + DateTime.Now);
+                                }
+                                finally
+                                {
+                                    up.Dispose();
                                 }
                             }
                         }
@@ -213,6 +219,7 @@ namespace Services.AmazonWsm
                         {
                             PrincipalContext ctx =
                                 new PrincipalContext(ContextType.Domain, portalConfig.FQDN, portalConfig.ADUser, portalConfig.ADPwdDecrypted);
+                            using var ctxDispose = ctx;
                             _amazonCoreService.WriteToFile("AS 7655 Start Password Check Single Domain " + DateTime.Now);
                             
 
@@ -350,6 +357,7 @@ namespace Services.AmazonWsm
                                     PrincipalContext ctx = new PrincipalContext(ContextType.Domain,
                                         directoryAccount.Domain, directoryAccount.Account,
                                         directoryAccount.PasswordDecrypted);
+                                    using var ctxDispose = ctx;
                                     // Only this pair's workspace users are checked against this
                                     // directory's context.
                                     var accountsForDomains = accounts.Where(x => x.Account == d.Account && x.DirectoryId == d.DirectoryId)
