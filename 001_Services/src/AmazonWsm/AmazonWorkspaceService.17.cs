@@ -22,7 +22,7 @@ namespace Services.AmazonWsm
         /// </summary>
         public async Task<WorkspaceDetails> GetWorkspaceDetails(string region, string username, string directoryId)
         {
-            var client = new Amazon.WorkSpaces.AmazonWorkSpacesClient(Amazon.RegionEndpoint.GetBySystemName(region));
+            using var client = new Amazon.WorkSpaces.AmazonWorkSpacesClient(Amazon.RegionEndpoint.GetBySystemName(region));
             var request = new DescribeWorkspacesRequest
             {
                 UserName = username,
