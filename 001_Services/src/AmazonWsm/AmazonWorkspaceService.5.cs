@@ -275,11 +275,11 @@ namespace Services.AmazonWsm
                                             {
                                                 var f = results.FailedStandbyRequests.FirstOrDefault();
                                                 // A standby that already exists is treated as done
-                                                // without an audit entry; the break leaves the loop
-                                                // over this directory's desktops.
+                                                // without an audit entry; the loop moves on to the
+                                                // next desktop of this directory.
                                                 if (f.ErrorMessage.Contains("already exists"))
                                                 {
-                                                    break;
+                                                    continue;
                                                 }
 
                                                 _amazonCoreService.AddAudit("Create StandbyWorkSpace Failed " + f.ErrorCode + " " + f.ErrorMessage + " ", workSpace.WorkSpId, workSpace.Username);
@@ -469,8 +469,8 @@ namespace Services.AmazonWsm
 
         /// <summary>
         /// Full inventory refresh over every account and region pair: bundles, directories and
-        /// desktops, then connection status. Any exception stops the refresh without being
-        /// reported, and the method still returns true.
+        /// desktops, then connection status. A failure for one account and region is logged and
+        /// the refresh moves on; the method still returns true.
         /// </summary>
         public async Task<bool> FullUpdateWorkSpaces(string username)
         {
@@ -483,23 +483,31 @@ namespace Services.AmazonWsm
                 {
                     foreach (var region in regions)
                     {
-                        var client = await GetWorkSpaceClient(account.AccountId, region);
-                        // This call is not awaited, so it can still be running while the directory
-                        // and desktop updates below go ahead.
-                        UpdateAwsBundles(client, account.AccountId);
-                        var job = await GetAwsDirectories(client, account.AccountId, region);
-                        // Regions with no directories skip the directory and desktop updates.
-                        if (job.Directories.Count >= 1)
+                        try
                         {
-                            UpdateDirectories(job, region, account.AccountId);
-                            await BatchFullUpdateWorkSpaces(job, client, account.AccountId);
+                            var client = await GetWorkSpaceClient(account.AccountId, region);
+                            // This call is not awaited, so it can still be running while the directory
+                            // and desktop updates below go ahead.
+                            UpdateAwsBundles(client, account.AccountId);
+                            var job = await GetAwsDirectories(client, account.AccountId, region);
+                            // Regions with no directories skip the directory and desktop updates.
+                            if (job.Directories.Count >= 1)
+                            {
+                                UpdateDirectories(job, region, account.AccountId);
+                                await BatchFullUpdateWorkSpaces(job, client, account.AccountId);
+                            }
+                        }
+                        catch (System.Exception ex)
+                        {
+                            _loggingService.CreateLog(ex.Message, "AmazonWorkspaceService", "FullUpdateWorkSpaces", LoggingSeverity.High, ex, LogSource.System);
                         }
                     }
                 }
                 await BatchUpdateConnectionStatus(username);
             }
-            catch (Exception)
+            catch (System.Exception ex)
             {
+                _loggingService.CreateLog(ex.Message, "AmazonWorkspaceService", "FullUpdateWorkSpaces", LoggingSeverity.High, ex, LogSource.System);
             }
             return true;
         }
