@@ -144,6 +144,10 @@ namespace Services.AmazonWsm
                 SessionAWSCredentials? accountCreds = account.MasterAccount
                     ? null
                     : await _amazonCoreService.AssumeRole(account.AccountId, account.RoleToAssum);
+                if (!account.MasterAccount && accountCreds == null)
+                {
+                    continue;
+                }
                 foreach (var region in regions)
                 {
                     List<DirectoryWorkspace> parsedList = adminWorkspaceList

@@ -20,7 +20,7 @@ public partial class AmazonWorkspaceService : IAmazonWorkspaceService
 {
     /// <summary>
     /// Reads every directory page, retrying the whole listing when throttled; pages read before a
-    /// throttle are kept, so a retry can add the same directories twice.
+    /// throttle are discarded, so a retry starts again from an empty list.
     /// </summary>
     public async Task<DescribeWorkspaceDirectoriesResponse> GetAwsDirectories(AmazonWorkSpacesClient client,
         string account, string region)
@@ -38,6 +38,7 @@ public partial class AmazonWorkspaceService : IAmazonWorkspaceService
 
                     try
                     {
+                        workspaceList.Directories = new List<WorkspaceDirectory>();
                         var paginator = client.Paginators.DescribeWorkspaceDirectories(workspaceListRequest);
                         await foreach (var directory in paginator.Directories) { workspaceList.Directories.Add(directory); }
                         break;
@@ -125,8 +126,9 @@ public partial class AmazonWorkspaceService : IAmazonWorkspaceService
 
                 try
                 {
-                    // Throttling retries restart paging from the first page while keeping bundles
-                    // already added, so a retried listing can hold duplicates.
+                    // Throttling retries restart paging from the first page and drop bundles
+                    // already added, so a retried listing holds no duplicates.
+                    bundles.Clear();
                     var describeBundles = new DescribeWorkspaceBundlesRequest { Owner = "Amazon" };
                     var paginator = client.Paginators.DescribeWorkspaceBundles(describeBundles);
                     await foreach (var bundle in paginator.Bundles)
@@ -279,6 +281,7 @@ public partial class AmazonWorkspaceService : IAmazonWorkspaceService
             var workspaceListRequest = new DescribeWorkspaceImagesRequest();
 
             var workspaces = Client.DescribeWorkspaceImagesAsync(workspaceListRequest).GetAwaiter().GetResult();
+            var complete = true;
             Response.AddRange(workspaces.Images);
             _amazonCoreService.GetNewJitterValue();
             // Each later page is fetched with its own retry budget; a page that fails for any
@@ -320,7 +323,11 @@ public partial class AmazonWorkspaceService : IAmazonWorkspaceService
 
                 // Without this check a failed page would leave NextToken unchanged and the same
                 // request would be sent again forever.
-                if (!succeeded) break;
+                if (!succeeded)
+                {
+                    complete = false;
+                    break;
+                }
             }
 
             try
@@ -332,9 +339,9 @@ public partial class AmazonWorkspaceService : IAmazonWorkspaceService
                 foreach (var y in images)
                     try
                     {
-                        // Images no longer returned by the account are deleted locally; if the
-                        // fetch stopped early, images on unread pages are deleted as well.
-                        if (!Response.Where(x => x.ImageId == y.ImageId).Any())
+                        // Images no longer returned by the account are deleted locally, but only
+                        // when every page was read.
+                        if (complete && !Response.Where(x => x.ImageId == y.ImageId).Any())
                         {
                             context.Images.Remove(y);
                             context.SaveChanges();
@@ -405,7 +412,7 @@ public partial class AmazonWorkspaceService : IAmazonWorkspaceService
     /// <summary>
     /// Returns a client for the region using the ambient credentials, switching to assumed-role
     /// credentials only for accounts stored as not being the master account. Any failure while
-    /// looking up the account or assuming the role is swallowed and the ambient client is returned.
+    /// looking up the account or assuming the role is passed on to the caller.
     /// </summary>
     public async Task<AmazonWorkSpacesClient>
         GetWorkSpaceClient(string account, string region)
@@ -425,15 +432,16 @@ public partial class AmazonWorkspaceService : IAmazonWorkspaceService
         {
             using var db = _contextFactory.CreateDbContext();
             var acct = db.AWSAccounts.FirstOrDefault(x => x.AccountId == account);
-            if (acct.MasterAccount.Equals(false))
+            if (acct != null && acct.MasterAccount.Equals(false))
             {
                 var acit = db.AWSAccounts.FirstOrDefault(x => x.AccountId == account);
-                var client = await _amazonCoreService.AssumeRole(acit.AccountId, acit.RoleToAssum);
+                var client = await _amazonCoreService.AssumeRole(acit.AccountId, acit.RoleToAssum) ?? throw new InvalidOperationException("Unable to assume role for account " + acit.AccountId);
                 Response = new AmazonWorkSpacesClient(client, clientConfig);
             }
         }
         catch
         {
+            throw;
         }
 
         return Response;
