@@ -120,12 +120,12 @@ public class ApiTests(PortalFixture portal)
         using (var db = portal.Db())
             Assert.False(db.DirectoryWorkspaces.Any(w => w.WorkSpId == snow.WorkspaceId) || db.PortalTasks.Any(t => t.workspaceid == snow.WorkspaceId));
 
-        // With the computer object to delete (Windows-only) the row stays, the workspace is gone.
+        // With the computer object to delete but no account for its directory, the row goes too.
         var statsUser = "snow" + Id();
         var stats = await Create("/api/Stats/CreateWorkspace", statsUser);
         await portal.Anonymous.PostAsJsonAsync("/api/Stats/TerminateWorkspace", new SnowCreateDto { ApiKey = Key, WorkSpaceId = stats.WorkspaceId, Samaccount = "CORP\\" + statsUser, Directoryid = "d-2222222222" });
         Assert.Null(await Describe(stats.WorkspaceId));
         using (var db = portal.Db())
-            Assert.True(db.DirectoryWorkspaces.Any(w => w.WorkSpId == stats.WorkspaceId));
+            Assert.False(db.DirectoryWorkspaces.Any(w => w.WorkSpId == stats.WorkspaceId));
     }
 }

@@ -372,6 +372,11 @@ namespace Services.AmazonWsm
                     RebuildWorkspacesRequest rbspcsq = new RebuildWorkspacesRequest() { RebuildWorkspaceRequests = rbrql };
 
                     var rebuildWorkspacesResponse = await ac.RebuildWorkspacesAsync(rbspcsq);
+                    if (rebuildWorkspacesResponse.FailedRequests != null && rebuildWorkspacesResponse.FailedRequests.Count > 0)
+                    {
+                        _amazonCoreService.AddAudit("Rebuild WorkSpace Failed " + rebuildWorkspacesResponse.FailedRequests[0].ErrorMessage, workspace.WorkSpId, username);
+                        return "Bad Request";
+                    }
 
                     _amazonCoreService.AddAudit("Rebuild WorkSpace", workspace.WorkSpId, username);
 

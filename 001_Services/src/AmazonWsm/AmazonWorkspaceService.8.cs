@@ -46,7 +46,12 @@ public partial class AmazonWorkspaceService : IAmazonWorkspaceService
                         {
                             RebuildWorkspaceRequests = req
                         };
-                        await client.RebuildWorkspacesAsync(rq);
+                        var rebuildResponse = await client.RebuildWorkspacesAsync(rq);
+                        if (rebuildResponse.FailedRequests != null && rebuildResponse.FailedRequests.Count > 0)
+                        {
+                            _amazonCoreService.WriteToFile("Rebuild WorkSpace Failed " + workSpace.WorkSpId + " " + rebuildResponse.FailedRequests[0].ErrorMessage + " " + DateTime.Now.ToString());
+                            return;
+                        }
 
                         // If no AWSAccounts row matches, acc is null and the next line throws
                         // after the rebuild was already sent. The inner catch logs this as an API
@@ -146,14 +151,13 @@ public partial class AmazonWorkspaceService : IAmazonWorkspaceService
                 throw new Exception("Reporting email is missing");
             }
 
-            // Covers all of the previous calendar day: yesterday 00:00:00 through today minus one
-            // second, which is yesterday 23:59:59. A record stamped in the final fractional second
-            // before midnight falls outside this range.
+            // Covers all of the previous calendar day: yesterday 00:00:00 up to, but not including,
+            // today 00:00:00.
             var yesterday = DateTime.Today.AddDays(-1);
-            var today = DateTime.Today.AddSeconds(-1);
+            var today = DateTime.Today;
             // Rows are sorted by user and then by time, so the spreadsheet groups each user's
             // activity in chronological order.
-            var activities = await db.Activities.Where(x => x.ActivityTime >= yesterday && x.ActivityTime <= today).OrderBy(x=>x.Username).ThenBy(x=>x.ActivityTime).ToListAsync();
+            var activities = await db.Activities.Where(x => x.ActivityTime >= yesterday && x.ActivityTime < today).OrderBy(x=>x.Username).ThenBy(x=>x.ActivityTime).ToListAsync();
 
             var table = DataProcessing.ToDataTable(activities);
             String fileName = "Activity.xlsx";
@@ -170,13 +174,13 @@ public partial class AmazonWorkspaceService : IAmazonWorkspaceService
             var user = portalSettings.SMTPUser;
             var pwd = portalSettings.SMTPPwdDecrypted;
 
-            System.Net.Mail.SmtpClient smtpClient = new System.Net.Mail.SmtpClient(smtp, port);
+            using System.Net.Mail.SmtpClient smtpClient = new System.Net.Mail.SmtpClient(smtp, port);
             smtpClient.EnableSsl = portalSettings.SMTPTLS;
             smtpClient.Credentials = new System.Net.NetworkCredential(user, pwd);
 
             // The report is sent from FromEmail to ReportEmail. The local variable named
             // fromAddress is used as the recipient.
-            System.Net.Mail.MailMessage mailMessage = new System.Net.Mail.MailMessage(portalSettings.FromEmail, fromAddress);
+            using System.Net.Mail.MailMessage mailMessage = new System.Net.Mail.MailMessage(portalSettings.FromEmail, fromAddress);
 
             mailMessage.Subject = "AWS WorkSpace Report";
             mailMessage.Body = sb.ToString();
@@ -383,7 +387,7 @@ public partial class AmazonWorkspaceService : IAmazonWorkspaceService
                     // Only the first pending request is checked. If the response has no pending
                     // entries (for example when the request failed and returned above),
                     // FirstOrDefault returns null and this line throws. The exception is caught
-                    // below and the method returns an empty errormessage.
+                    // below and the method returns its message.
                     if (startResponse.PendingRequests.FirstOrDefault().State.Value == "PENDING")
                     {
 
@@ -464,10 +468,12 @@ public partial class AmazonWorkspaceService : IAmazonWorkspaceService
             catch (Amazon.WorkSpaces.AmazonWorkSpacesException ex)
             {
                 Console.WriteLine("AmazonWorkspaceService 6256 - (AWS Exception) Error creating WorkSpaces: " + ex.Message);
+                errormessage = "Error creating WorkSpaces: " + ex.Message;
             }
             catch (Exception ex)
             {
                 Console.WriteLine("AmazonWorkspaceService 6260 - Unexpected error during WorkSpace creation: " + ex.Message);
+                errormessage = "Unexpected error during WorkSpace creation: " + ex.Message;
             }
         }
         catch (Exception ex)
@@ -511,6 +517,11 @@ public partial class AmazonWorkspaceService : IAmazonWorkspaceService
                 // The terminate call is sent before any cleanup. The cleanup failures below do not
                 // reverse it.
                 var describe = await client.TerminateWorkspacesAsync(rq);
+                if (describe.FailedRequests != null && describe.FailedRequests.Count > 0)
+                {
+                    _amazonCoreService.WriteToFile("Terminate WorkSpace Failed " + workspace.WorkSpId + " " + describe.FailedRequests[0].ErrorMessage + " " + DateTime.Now.ToString());
+                    return "Error Terminating WorkSpace " + workspace.WorkSpId + " " + describe.FailedRequests[0].ErrorMessage;
+                }
 
                 // Outside an HTTP request, for example from a background job, the auditor is
                 // recorded as "System".
@@ -562,10 +573,11 @@ public partial class AmazonWorkspaceService : IAmazonWorkspaceService
                                 _amazonCoreService.WriteToFile("Delete Computer Error AS7028 no account details " + workspace.DirectoryId + " " + DateTime.Now.ToString());
                                 _amazonCoreService.AddAudit("AS7029Delete Computer Error no account details", workspace.DirectoryId, workspace.ComputerName);
                             }
+                            else
+                            {
 
-                            // comp_ou starts empty, so this always takes DefaultOu. If acc1 was
-                            // null above, this throws and is caught by the outer handler, which
-                            // returns an error string.
+                            // comp_ou starts empty, so this always takes DefaultOu. This branch
+                            // runs only when acc1 was found above.
                             if(string.IsNullOrEmpty(comp_ou)){
                                 comp_ou = acc1.DefaultOu;
                             }
@@ -583,7 +595,7 @@ public partial class AmazonWorkspaceService : IAmazonWorkspaceService
                             if (portalSettings.Forest)
                             {
                                 // multiple domain settings
-                                dirPrinCtx = new PrincipalContext(ContextType.Domain, acc1.Domain, acc1.Account, acc1.PasswordDecrypted);
+                                dirPrinCtx = ReplaceContext(dirPrinCtx, new PrincipalContext(ContextType.Domain, acc1.Domain, acc1.Account, acc1.PasswordDecrypted));
                                 // check account format
                                 if (!dirPrinCtx.ValidateCredentials(acc1.Account, acc1.PasswordDecrypted))
                                 {
@@ -591,7 +603,7 @@ public partial class AmazonWorkspaceService : IAmazonWorkspaceService
                                     // Split('\\').Last() gives "svc". A failed retry is only
                                     // audited, and the lookup below still runs.
                                     var l = acc1.Account.Split('\\').Last();
-                                    dirPrinCtx = new PrincipalContext(ContextType.Domain, acc1.Domain, l, acc1.PasswordDecrypted);
+                                    dirPrinCtx = ReplaceContext(dirPrinCtx, new PrincipalContext(ContextType.Domain, acc1.Domain, l, acc1.PasswordDecrypted));
                                     if (!dirPrinCtx.ValidateCredentials(l, acc1.PasswordDecrypted))
                                     {
                                         _amazonCoreService.AddAudit("AS7050 User not validated to delete computer object " + l, l, acc1.Account);
@@ -600,12 +612,12 @@ public partial class AmazonWorkspaceService : IAmazonWorkspaceService
                             }
                             else
                             {
-                                dirPrinCtx = new PrincipalContext(ContextType.Domain, portalSettings.FQDN, portalSettings.ADUser, portalSettings.ADPwdDecrypted);
+                                dirPrinCtx = ReplaceContext(dirPrinCtx, new PrincipalContext(ContextType.Domain, portalSettings.FQDN, portalSettings.ADUser, portalSettings.ADPwdDecrypted));
                                 // check account format
                                 if (!dirPrinCtx.ValidateCredentials(portalSettings.ADUser, portalSettings.ADPwdDecrypted))
                                 {
                                     var l = portalSettings.ADUser.Split('\\').Last();
-                                    dirPrinCtx = new PrincipalContext(ContextType.Domain, portalSettings.FQDN, l, portalSettings.ADPwdDecrypted);
+                                    dirPrinCtx = ReplaceContext(dirPrinCtx, new PrincipalContext(ContextType.Domain, portalSettings.FQDN, l, portalSettings.ADPwdDecrypted));
                                     if (!dirPrinCtx.ValidateCredentials(l, portalSettings.ADPwdDecrypted))
                                     {
                                         _amazonCoreService.AddAudit("AS7065User not validated to delete computer object " + l, l, portalSettings.ADUser);
@@ -635,6 +647,11 @@ public partial class AmazonWorkspaceService : IAmazonWorkspaceService
                                 _amazonCoreService.WriteToFile("AS7088 Error Deleting Computer Object " + workspace.ComputerName + " " + ex.Message);
                                 _amazonCoreService.AddAudit("AS7089 Delete Computer Error", dirPrinCtx.UserName, workspace.ComputerName);
                             }
+                            finally
+                            {
+                                dirPrinCtx.Dispose();
+                            }
+                            }
                             
                         }
                     }
@@ -656,6 +673,7 @@ public partial class AmazonWorkspaceService : IAmazonWorkspaceService
                 catch (Exception ex)
                 {
                     Console.WriteLine("AmazonWorkspaceService 6430 - Unexpected error during WorkSpace termination: " + ex.Message);
+                    return "Error Removing WorkSpace " + workspace.WorkSpId + " " + ex.Message;
                 }
                 // Reports the AWS terminate call's HTTP status, not the result of the cleanup
                 // steps.
