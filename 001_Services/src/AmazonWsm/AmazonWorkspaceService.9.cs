@@ -36,7 +36,7 @@ namespace Services.AmazonWsm
                 DirectoryWorkspace ws = await db.DirectoryWorkspaces
                    .FirstOrDefaultAsync(x => x.DirectoryWorkspaceId == id);
 
-                wsname = ws.WorkSpId;
+                wsname = ws?.WorkSpId;
 
                 if (ws == null)
                 {
@@ -46,7 +46,7 @@ namespace Services.AmazonWsm
 
                 wsname = ws.WorkSpId;
 
-                WindowsIdentity wid = System.Security.Principal.WindowsIdentity.GetCurrent();
+                using WindowsIdentity wid = System.Security.Principal.WindowsIdentity.GetCurrent();
 
                 try
                 {
@@ -114,7 +114,7 @@ namespace Services.AmazonWsm
                 {
                     DirectoryWorkspace workspace = await db.DirectoryWorkspaces
                         .FirstOrDefaultAsync(x => x.DirectoryWorkspaceId == id);
-                    workspaceName = workspace.WorkSpId;
+                    workspaceName = workspace?.WorkSpId;
 
                     if (workspace == null)
                     {
@@ -151,10 +151,12 @@ namespace Services.AmazonWsm
 
                         return response.HttpStatusCode.ToString();
                     }
-                    catch (Exception)
+                    catch (Exception e)
                     {
-                        // AWS failures here are swallowed without logging and reported the same
-                        // way as a missing row.
+                        // AWS failures here are logged and then reported the same way as a
+                        // missing row.
+                        await _amazonCoreService.AddErrorHandling(e.Message, "AmazonWorkspaceService",
+                            "StartWorkspace", LoggingSeverity.Info, e, username);
                         return "Bad Request";
                     }
                 }
@@ -224,7 +226,7 @@ namespace Services.AmazonWsm
                             var response = await client.StartWorkspacesAsync(request);
 
                             //add to audit log
-                            string username = _httpContextAccessor.HttpContext.User.Identity.Name;
+                            string username = _httpContextAccessor.HttpContext?.User?.Identity?.Name;
 
                             // Reboot starts may run without a signed-in user, so an empty name is
                             // recorded as "System" in the audit.
@@ -389,9 +391,9 @@ namespace Services.AmazonWsm
                     // start. ChangeReported is written only when they differ and is otherwise left
                     // as it was.
                     if (record.InitialMode !=
-                        db.DorlafenHours.OrderByDescending(x => x.Date).Where(x =>
+                        (db.DorlafenHours.OrderByDescending(x => x.Date).Where(x =>
                             x.AccountId == account && x.WorkspaceID == workspace && x.Date.Year == year &&
-                            x.Date.Month == month).FirstOrDefault().Mode)
+                            x.Date.Month == month).FirstOrDefault()?.Mode ?? record.InitialMode))
                     {
                         record.ChangeReported = db.DorlafenHours.OrderByDescending(x => x.Date).Where(x =>
                             x.AccountId == account && x.WorkspaceID == workspace && x.Date.Year == year &&
@@ -447,16 +449,6 @@ namespace Services.AmazonWsm
                 hour.DorlafenCostOptimiser = true;
                 hour.Region = ws.Region;
                 hour.NewMode = ws.RunningMode;
-
-                if (hour.InitialMode !=
-                        db.DorlafenHours.OrderByDescending(x => x.Date).Where(x =>
-                            x.AccountId == account && x.WorkspaceID == workspace && x.Date.Year == year &&
-                            x.Date.Month == month).FirstOrDefault().Mode)
-                {
-                    hour.ChangeReported = db.DorlafenHours.OrderByDescending(x => x.Date).Where(x =>
-                        x.AccountId == account && x.WorkspaceID == workspace && x.Date.Year == year &&
-                        x.Date.Month == month).FirstOrDefault().Mode;
-                }
 
                 switch (ws.ComputeTypeName)
                 {
@@ -514,11 +506,21 @@ namespace Services.AmazonWsm
                     }
                 }
 
+                if (hour.InitialMode !=
+                        (db.DorlafenHours.OrderByDescending(x => x.Date).Where(x =>
+                            x.AccountId == account && x.WorkspaceID == workspace && x.Date.Year == year &&
+                            x.Date.Month == month).FirstOrDefault()?.Mode ?? hour.InitialMode))
+                {
+                    hour.ChangeReported = db.DorlafenHours.OrderByDescending(x => x.Date).Where(x =>
+                        x.AccountId == account && x.WorkspaceID == workspace && x.Date.Year == year &&
+                        x.Date.Month == month).FirstOrDefault().Mode;
+                }
+
                 try
                 {
                     // Charges are matched on bundle and on root and user volume sizes compared as
-                    // strings. A null volume size throws here, and the bare catch then returns
-                    // without saving the record.
+                    // strings. A null volume size throws here, and the catch then logs it and
+                    // returns without saving the record.
                     var fwd = await db.WorkspaceCharges.FirstOrDefaultAsync(x => x.Bundle == hour.BundleType && x.Root == ws.RootVolume.Value.ToString()
                                                                                && x.User ==
                                                                                ws.UserVolume.Value.ToString());
@@ -553,8 +555,9 @@ namespace Services.AmazonWsm
                     await db.SaveChangesAsync();
                     return;
                 }
-                catch
+                catch (Exception e)
                 {
+                    _amazonCoreService.WriteToFile("SS1422 Unable to create summary record " + e.Message + " " + DateTime.Now);
                     return;
                 }
             }
