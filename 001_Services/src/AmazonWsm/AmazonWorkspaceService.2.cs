@@ -167,7 +167,7 @@ namespace Services.AmazonWsm
 
                         // One client is built per account and region, because the endpoint comes
                         // from the region.
-                        var client = account.MasterAccount
+                        using var client = account.MasterAccount
                             ? new AmazonWorkSpacesClient(config)
                             : new AmazonWorkSpacesClient(accountCreds, config);
 
@@ -274,7 +274,7 @@ namespace Services.AmazonWsm
         public async Task UpdateWorkSpaces(bool master, IEnumerable<DirectoryWorkspace> ws, AWSAccount awsAccount, string region, WsmContext db)
         {
 
-            var client = await GetWorkSpaceClient(awsAccount.AccountId, region);
+            using var client = await GetWorkSpaceClient(awsAccount.AccountId, region);
             List<string> workspaceIds = ws.Select(x => x.WorkSpId).ToList();
             DescribeWorkspacesRequest request = new DescribeWorkspacesRequest { WorkspaceIds = workspaceIds };
             DescribeWorkspacesResponse response = await client.DescribeWorkspacesAsync(request);

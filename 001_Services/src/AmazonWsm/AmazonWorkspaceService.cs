@@ -44,8 +44,7 @@ namespace Services.AmazonWsm
             _amazonCoreService.WriteToFile($"Update WorkSpaces on account {account} -region {endpoint} - {DateTime.Now.ToString()}");
            
             // Fallback NetBIOS domain taken from the process user. It is replaced per directory
-            // below. If the forest lookup finds no row, the value left from the previous directory
-            // is kept.
+            // below. If the forest lookup finds no row, this fallback is used for that directory.
             var domain = Environment.UserDomainName;
             foreach (WorkspaceDirectory item in directories.Directories)
                 using (var ctx = _contextFactory.CreateDbContext())
@@ -64,7 +63,7 @@ namespace Services.AmazonWsm
                         if (settings.Forest)
                         {
                             var account1 = ctx.DirectoryAccounts.FirstOrDefault(x => x.DirectoryId == item.DirectoryId);
-                            if (account1 != null) domain = account1.NetBios;
+                            domain = account1 != null ? account1.NetBios : Environment.UserDomainName;
                         }
                         else
                         {
@@ -122,9 +121,9 @@ namespace Services.AmazonWsm
                                 }
                             }
                         }
-                        // Reaching the retry limit counts as throttled. That blocks removals,
+                        // Using up every retry counts as throttled. That blocks removals,
                         // because a listing cut short could make live desktops look deleted.
-                        if (DRetries >= MaxRetries)
+                        if (DRetries > MaxRetries)
                         { ratexceeded = true; }
 
                         // An empty listing skips both removal and update, so a directory that
@@ -426,8 +425,8 @@ namespace Services.AmazonWsm
             
         }
         /// <summary>
-        /// Refreshes every stored desktop of one user, one request per desktop. Each is treated as
-        /// a master account, so no role is assumed, and the region comes from the stored row.
+        /// Refreshes every stored desktop of one user, one request per desktop. Each uses its stored
+        /// account, so a role is assumed for non-master accounts, and the region comes from the stored row.
         /// </summary>
         public async Task BatchUpdateConnectionStatus(string username, string region, string account)
         {
@@ -438,12 +437,14 @@ namespace Services.AmazonWsm
                 var dirworkspaces = ctx.DirectoryWorkspaces.Where(x => x.Username == username).ToList();
                 foreach (var w in dirworkspaces)
                 {
+                    var accountInfo = _amazonCoreService.GetAccountforWs(w.Account);
                     AWSAccount workSpaceaccount = new AWSAccount
                     {
-                        AccountId = w.Account
+                        AccountId = w.Account,
+                        RoleToAssum = accountInfo?.RoleToAssum
                     };
 
-                    await UpdateConnectionStatusForWorkspaces(true, new List<DirectoryWorkspace> { w }, workSpaceaccount, w.Region, ctx);
+                    await UpdateConnectionStatusForWorkspaces(accountInfo?.MasterAccount != false, new List<DirectoryWorkspace> { w }, workSpaceaccount, w.Region, ctx);
                 }
             }
           
@@ -455,6 +456,7 @@ namespace Services.AmazonWsm
         public async Task UpdateConnectionStatusForWorkspaces(bool master, IEnumerable<DirectoryWorkspace> ws,
                                                                AWSAccount awsAccount, string region, WsmContext ctx)
         {
+            AmazonWorkSpacesClient workSpaceclient = null;
             try
             {
                 var clientConfig = new AmazonWorkSpacesConfig();
@@ -463,13 +465,14 @@ namespace Services.AmazonWsm
                 clientConfig.MaxErrorRetry = 5;
                 clientConfig.RegionEndpoint = RegionEndpoint.GetBySystemName(region);
                 clientConfig.ThrottleRetries = true;
-                var workSpaceclient = new AmazonWorkSpacesClient(clientConfig);
+                workSpaceclient = new AmazonWorkSpacesClient(clientConfig);
 
                 // Non-master accounts are reached through an assumed role. The client built with
                 // default credentials is replaced.
                 if (!master)
                 {
                     AWSCredentials credentials = await _amazonCoreService.AssumeRole(awsAccount.AccountId, awsAccount.RoleToAssum);
+                    workSpaceclient.Dispose();
                     workSpaceclient = new AmazonWorkSpacesClient(credentials, clientConfig);                    
                 }
 
@@ -501,6 +504,10 @@ namespace Services.AmazonWsm
             {
                 _loggingService.CreateLog(e.Message, "AmazonWorkspaceService", "BatchUpdateConnectionStatus",
                     LoggingSeverity.Critical, e, LogSource.System);
+            }
+            finally
+            {
+                workSpaceclient?.Dispose();
             }
         }
         /// <summary>
@@ -546,19 +553,21 @@ namespace Services.AmazonWsm
                         // refresh.
                         foreach (var batchList in BatchHelper.Batch(workSpaces, 25))
                         {
+                        AmazonWorkSpacesClient workSpaceclient = null;
                         try
                         {
                             var clientConfig = new AmazonWorkSpacesConfig();
                             clientConfig.MaxErrorRetry = 5;
                             clientConfig.RegionEndpoint = RegionEndpoint.GetBySystemName(r);
                             clientConfig.ThrottleRetries = true;
-                            var workSpaceclient = new AmazonWorkSpacesClient(clientConfig);
+                            workSpaceclient = new AmazonWorkSpacesClient(clientConfig);
 
                             // A role is assumed again for each batch, so every batch works with
                             // fresh credentials.
                             if (!master)
                             {
                                AWSCredentials credentials = await _amazonCoreService.AssumeRole(awsaccounts.AccountId, awsaccounts.RoleToAssum);
+                                workSpaceclient.Dispose();
                                 workSpaceclient = new AmazonWorkSpacesClient(credentials, clientConfig);  
                                 
                             }
@@ -612,7 +621,11 @@ namespace Services.AmazonWsm
                         }
                         catch(Exception ex)
                         {
-
+                            _amazonCoreService.WriteToFile($"Connection status batch failed on account {awsaccounts.AccountId} - region {r} {ex.Message} {DateTime.Now.ToString()}");
+                        }
+                        finally
+                        {
+                            workSpaceclient?.Dispose();
                         }
 
                     }
