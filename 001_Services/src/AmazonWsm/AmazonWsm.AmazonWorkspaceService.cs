@@ -71,9 +71,9 @@ namespace Services.AmazonWsm
                                         // stored values.
                                         if (success)
                                         {
-                                            PrincipalContext pContext = new PrincipalContext(ContextType.Domain, netBiosName, ldapUser, ldapPassword);
+                                            using PrincipalContext pContext = new PrincipalContext(ContextType.Domain, netBiosName, ldapUser, ldapPassword);
                                             // Retrieve the user account by username
-                                            UserPrincipal user = UserPrincipal.FindByIdentity(pContext, dir.Username);
+                                            using UserPrincipal user = UserPrincipal.FindByIdentity(pContext, dir.Username);
                                             // If the user is not found, 
                                             if (user == null)
                                             {
@@ -110,6 +110,10 @@ namespace Services.AmazonWsm
                                         {
                                             success = false;
                                             _amazonCoreService.AddAudit("Error Connecting to domain ", pc.NetBiosName, "", username, "Orphan Update", false, 3);
+                                        }
+                                        else
+                                        {
+                                            _amazonCoreService.WriteToFile("Error checking Orphans for " + dir.Username + " " + ex.Message + DateTime.Now.ToString());
                                         }
                                 }
                                 // Saved after every workspace so progress made before a later
@@ -160,9 +164,9 @@ namespace Services.AmazonWsm
                                     {
                                         try
                                         {
-                                            PrincipalContext pContext = new PrincipalContext(ContextType.Domain, netBiosName, ldapUser, ldapPassword);
+                                            using PrincipalContext pContext = new PrincipalContext(ContextType.Domain, netBiosName, ldapUser, ldapPassword);
                                             // Retrieve the user account by username
-                                            UserPrincipal up = UserPrincipal.FindByIdentity(pContext, space.Username);
+                                            using UserPrincipal up = UserPrincipal.FindByIdentity(pContext, space.Username);
                                             if (up == null)
                                             {
                                                 var dirWorkspace = db.DirectoryWorkspaces.Find(space.DirectoryWorkspaceId);
