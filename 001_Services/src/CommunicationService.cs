@@ -31,9 +31,9 @@ namespace Services
         public async Task<bool> SendTemplatedCommunication(TemplatedCommunicationRequest request)
         {
             var configuration = await _configurationService.GetConfiguration();
-            var smtpClient = GetSmtpClient(configuration);
+            using var smtpClient = GetSmtpClient(configuration);
 
-            var message = await BuildMessage(request, configuration);
+            using var message = await BuildMessage(request, configuration);
 
             // A null message means the template is disabled; this counts as success, so callers
             // cannot tell a skipped send from a sent one.
@@ -78,12 +78,12 @@ namespace Services
             htmlSource = htmlSource.Replace("{{bodyContent}}", emailContent);
 
             var uInlinedMarkup = new PreMailer(htmlSource).MoveCssInline();
-            var message = new MailMessage(from, to);
+            using var message = new MailMessage(from, to);
 
             message.IsBodyHtml = true;
             message.Body = uInlinedMarkup.Html;
             message.Subject = subject;
-            var smtpClient = GetSmtpClient(configuration);
+            using var smtpClient = GetSmtpClient(configuration);
 
             await smtpClient.SendMailAsync(message);
         }
