@@ -515,9 +515,11 @@ namespace Services
                 // accounts.
                 if (!awsacc.MasterAccount)
                 {
+                    client.Dispose();
                     var credentials = await _amazonCoreService.AssumeRole(directory.AccountId, awsacc.RoleToAssum);
                     client = new AmazonWorkSpacesClient(credentials, amazonWorkSpacesConfig);
                 }
+                using var activeClient = client;
 
 
                 var request = new DescribeWorkspaceDirectoriesRequest
