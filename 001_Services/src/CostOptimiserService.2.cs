@@ -102,7 +102,7 @@ namespace Services
                             if (wshours != null)
                             {
                                 // A workspace that is unused, disabled and orphaned adds its cost
-                                // once per list, so its savings are counted more than once.
+                                // only once across the three lists.
                                 costSummary.Savings = costSummary.Savings + wshours.TotalCost;
                             }
                         }
@@ -112,7 +112,7 @@ namespace Services
                         foreach (var item in disabled)
                         {
                             Hours wshours = monthHours.Where(x => x.WorkspaceID == item).FirstOrDefault();
-                            if (wshours != null)
+                            if (wshours != null && !unused.Contains(item))
                             {
                                 costSummary.Savings = costSummary.Savings + wshours.TotalCost;
                             }
@@ -122,7 +122,7 @@ namespace Services
                         foreach (var item in orphaned)
                         {
                             Hours wshours = monthHours.Where(x => x.WorkspaceID == item).FirstOrDefault();
-                            if (wshours != null)
+                            if (wshours != null && !unused.Contains(item) && !disabled.Contains(item))
                             {
                                 costSummary.Savings = costSummary.Savings + wshours.TotalCost;
                             }
