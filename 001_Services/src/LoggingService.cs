@@ -12,6 +12,7 @@ namespace Services
   public class LoggingService : ILoggingService
   {
     private IDbContextFactory<WsmContext> _contextFactory { get; set; }
+    internal static readonly object _fileLock = new object();
 
     public LoggingService(IDbContextFactory<WsmContext> contextFactory)
     {
@@ -61,6 +62,7 @@ namespace Services
         // name valid; other separators pass through unchanged.
         string filePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Logs", "ServiceLog_" + DateTime.Now.Date.ToShortDateString().Replace('/', '_') + ".txt");
 
+        lock (_fileLock)
         if (!File.Exists(filePath))
         {
           using (StreamWriter sw = File.CreateText(filePath))

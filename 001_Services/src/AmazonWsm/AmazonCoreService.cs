@@ -307,6 +307,7 @@ namespace Services.AmazonWsm
                 // form part of a file name.
                 string logFilePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Logs", "ServiceLog_" + DateTime.Now.Date.ToShortDateString().Replace('/','_') + ".txt");
 
+                lock (LoggingService._fileLock)
                 if (!System.IO.File.Exists(logFilePath))
                 {
                     // Create a new file
@@ -605,6 +606,7 @@ namespace Services.AmazonWsm
                 }
                 string logFilePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Logs", "ServiceLog_" + DateTime.Now.Date.ToShortDateString().Replace('/', '_') + ".txt");
 
+                lock (LoggingService._fileLock)
                 if (!System.IO.File.Exists(logFilePath))
                 {
                     // Create a new file
