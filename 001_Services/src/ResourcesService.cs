@@ -31,13 +31,17 @@ public class ResourcesService : IResourcesService
     }
 
     /// <summary>
-    /// If no region has this id, r is null and Remove receives null.
+    /// If no region has this id, nothing is removed.
     /// </summary>
     public async Task DeleteRegion(int regionId)
     {
         using (var db = _contextFactory.CreateDbContext())
         {
             var r = await db.Regions.FirstOrDefaultAsync(x => x.Id == regionId);
+            if (r == null)
+            {
+                return;
+            }
             db.Regions.Remove(r);
             await db.SaveChangesAsync();
         }
@@ -600,11 +604,11 @@ public class ResourcesService : IResourcesService
             string user = con.SMTPUser;
             string pwd = con.SMTPPwdDecrypted;
 
-            SmtpClient client = new SmtpClient(server, port);
+            using SmtpClient client = new SmtpClient(server, port);
             client.EnableSsl = con.SMTPTLS;
             client.Credentials = new System.Net.NetworkCredential(user, pwd);
 
-            MailMessage msg = new MailMessage(con.FromEmail, emailTo);
+            using MailMessage msg = new MailMessage(con.FromEmail, emailTo);
             msg.Subject = templ.Subject;
             msg.IsBodyHtml = true;
 

@@ -159,7 +159,7 @@ public class ResourceController : WsmController
     {
         Region region = await _resourcesService.GetRegion(id);
         await _resourcesService.DeleteRegion(id);
-        AddAudit("Region Deleted ", region.SystemName, User.Identity?.Name!);
+        AddAudit("Region Deleted ", region?.SystemName, User.Identity?.Name!);
         return RedirectToAction("Regions");
     }
 
