@@ -246,12 +246,12 @@ namespace Services
                     {
 
                         var conf = await db.PortalConfiguration.FirstOrDefaultAsync();
-                        // A missing value is set to the duration but only written if the later
-                        // branch also saves, which it never does because duration is no longer
-                        // greater.
+                        // A missing value is set to the duration plus one minute of headroom and saved
+                        // straight away.
                         if (conf.ServiceUpdateFrequency == null)
                         {
-                            conf.ServiceUpdateFrequency = duration;
+                            conf.ServiceUpdateFrequency = duration + 1;
+                            db.SaveChanges();
 
                         }
                         if (duration > conf.ServiceUpdateFrequency)
