@@ -12,9 +12,11 @@ namespace Services
     public class SyncService : ISyncService
     {
         private readonly IDbContextFactory<WsmContext> _contextFactory;
-        public SyncService(IDbContextFactory<WsmContext> contextFactory)
+        private readonly ILoggingService _loggingService;
+        public SyncService(IDbContextFactory<WsmContext> contextFactory, ILoggingService loggingService)
         {
             _contextFactory=contextFactory;
+            _loggingService = loggingService;
         }
         public void SyncDirectoryUsers()        
         {
@@ -23,8 +25,8 @@ namespace Services
                 var directories = db.DirectoryAccounts.Where(x=>x.ADIntegrated).ToList();
                 foreach(var directory in directories) 
                 {
-                    // Failures are swallowed per directory so one unreachable domain does not stop
-                    // the others, and nothing records the failure.
+                    // Failures are caught per directory so one unreachable domain does not stop
+                    // the others, and each failure is logged.
                     try
                     {
                         var credentials = new NetworkCredential(directory.Account, directory.PasswordDecrypted);
@@ -33,8 +35,9 @@ namespace Services
                         var syncService = new ActiveDirectorySyncService(directory.Domain, directory.DefaultOu, directory.SyncCookie, credentials);
                         syncService.SyncDirectory();
                     }
-                    catch (Exception) 
+                    catch (Exception ex) 
                     {
+                        _loggingService.CreateLog("Directory sync failed for domain " + directory.Domain + ": " + ex.Message, nameof(SyncService), nameof(SyncDirectoryUsers), Models.LoggingSeverity.Error, ex);
                     }
 
                     }
