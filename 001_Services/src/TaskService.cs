@@ -57,8 +57,8 @@ namespace Services
         {
             using (var db = _contextFactory.CreateDbContext())
             {
-                // Filters on step 600 regardless of the step argument.
-                return await db.PortalTasks.Where(x => x.workspaceid == workSpaceId && x.Step == 600).ToListAsync();
+                // Filters on the given step.
+                return await db.PortalTasks.Where(x => x.workspaceid == workSpaceId && x.Step == step).ToListAsync();
 
             }
         }
@@ -66,9 +66,10 @@ namespace Services
         {
             using (var db = _contextFactory.CreateDbContext())
             {
-                // FindAsync returns null for an unknown id, and Remove then throws instead of
-                // doing nothing.
+                // FindAsync returns null for an unknown id, and then nothing is removed.
                 var entity = await db.PortalTasks.FindAsync(id);
+                if (entity == null)
+                    return;
                 db.PortalTasks.Remove(entity);
                 await db.SaveChangesAsync();
             }
