@@ -186,16 +186,15 @@ public class UserService : IUserService
                                          || x.Activity.Contains(request.Filter.Search)
                                          || x.ComputeTypeName.Contains(request.Filter.Search));
             }
-            // Unlike the search check above, this dereferences Filter directly, so a null request
-            // or Filter throws here.
-            if (!string.IsNullOrEmpty(request.Filter.Username))
+            // Like the search check above, this skips the filter when Filter is missing.
+            if (!string.IsNullOrEmpty(request.Filter?.Username))
             {
                 query = query.Where(x => x.Username == request.Filter.Username);
             }
 
             // Sorting applies only when Sort is set. "Username" sorts descending unless SortDir is
             // exactly "asc", and any other Sort value falls back to newest activity first.
-            if (!string.IsNullOrEmpty(request.Filter.Sort))
+            if (!string.IsNullOrEmpty(request.Filter?.Sort))
             {
                 if (request.Filter.Sort == "Username")
                 {

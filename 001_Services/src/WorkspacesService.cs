@@ -157,29 +157,29 @@ namespace Services
                 );
                 }
 
-                if (!string.IsNullOrEmpty(request.Filter.Region))
+                if (!string.IsNullOrEmpty(request.Filter?.Region))
                 {
                     allData = allData.Where(x => x.Region == request.Filter.Region);
                 }
 
-                if (!string.IsNullOrEmpty(request.Filter.ComputeType))
+                if (!string.IsNullOrEmpty(request.Filter?.ComputeType))
                 {
                     allData = allData.Where(x => x.ComputeTypeName == request.Filter.ComputeType);
                 }
 
-                if (!string.IsNullOrEmpty(request.Filter.State))
+                if (!string.IsNullOrEmpty(request.Filter?.State))
                 {
                     allData = allData.Where(x => x.State == request.Filter.State);
                 }
 
-                if (!string.IsNullOrEmpty(request.Filter.RunningMode))
+                if (!string.IsNullOrEmpty(request.Filter?.RunningMode))
                 {
                     allData = allData.Where(x => x.RunningMode == request.Filter.RunningMode);
                 }
 
                 // WorkSpaceType 0 or below means no filter. 2 selects secondary workspaces, and
                 // any other positive value selects primary ones.
-                if (request.Filter.WorkSpaceType > 0)
+                if (request.Filter?.WorkSpaceType > 0)
                 {
                     bool isSecondary = request.Filter.WorkSpaceType == 2;
                     allData = allData.Where(x => x.SecondaryWorkSpace == isSecondary);
@@ -219,7 +219,7 @@ namespace Services
                 }
 
                 //set ordering
-                if (!string.IsNullOrEmpty(request.Filter.Sort))
+                if (!string.IsNullOrEmpty(request.Filter?.Sort))
                 {
                     // Any sort value other than "Computer Name" sorts by username, and any SortDir
                     // other than "asc" sorts descending.
