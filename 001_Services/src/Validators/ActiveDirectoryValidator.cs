@@ -28,7 +28,7 @@ public class ActiveDirectoryValidator
             using var context = GetPrincipalContext(settings);
             // The fixed name means a second create fails while a previous test user still exists,
             // so delete should follow each create.
-            var user = new UserPrincipal(context, "WSMTestUserAccount", "<TEST_USER_PASSWORD_1>", false)
+            using var user = new UserPrincipal(context, "WSMTestUserAccount", "<TEST_USER_PASSWORD_1>", false)
             {
                 UserPrincipalName = "WSMTestUserAccount",
                 Name = $"WSMTestUserAccount WSMTestUserAccount",
@@ -56,7 +56,7 @@ public class ActiveDirectoryValidator
         try
         {
             using var context = GetPrincipalContext(settings);
-            var user = UserPrincipal.FindByIdentity(context, "WSMTestUserAccount");
+            using var user = UserPrincipal.FindByIdentity(context, "WSMTestUserAccount");
             // A missing test user is not an error, so delete also reports success when nothing was
             // found.
             user?.Delete();
@@ -78,7 +78,7 @@ public class ActiveDirectoryValidator
             using var context = GetPrincipalContextForComputer(settings, computerOu, PortalConfiguration);
             // The computer is created with the directory account's credentials rather than a
             // machine password, and starts disabled.
-            var computer = new ComputerPrincipal(context, settings.Account, settings.PasswordDecrypted, false)
+            using var computer = new ComputerPrincipal(context, settings.Account, settings.PasswordDecrypted, false)
             {
                 DisplayName = "WSMTestComputerObj",
                 SamAccountName = "WSMTestComputerObj$",
@@ -103,7 +103,7 @@ public class ActiveDirectoryValidator
         try
         {
             using var context = GetPrincipalContextForComputer(settings, computerOu, PortalConfiguration);
-            var computer = ComputerPrincipal.FindByIdentity(context, "WSMTestComputerObj");
+            using var computer = ComputerPrincipal.FindByIdentity(context, "WSMTestComputerObj");
             // As with users, a missing computer still counts as a successful delete.
             computer?.Delete();
             AddAudit($"Test Delete Computer OK", "", "WSMTestComputerObj");
