@@ -7,7 +7,7 @@ using Stubs;
 
 namespace Amazon.WorkSpacesWeb
 {
-    public class AmazonWorkSpacesWebClient
+    public class AmazonWorkSpacesWebClient : IDisposable
     {
         readonly RegionEndpoint region;
 
@@ -15,6 +15,8 @@ namespace Amazon.WorkSpacesWeb
         {
             this.region = region;
         }
+
+        public void Dispose() { }
 
         public Task<ListPortalsResponse> ListPortalsAsync(ListPortalsRequest request) => AwsStandIn.Run(region, s =>
             new ListPortalsResponse { Portals = AwsStandIn.Page(s.Portals, null, request.MaxResults, out _) });

@@ -80,7 +80,7 @@ namespace Services
                         Prefix = ""
                     };
 
-                    var s3Client = await _amazonS3Service.GetS3Client(bucketConfig.Account, bucketConfig.Region);
+                    using var s3Client = await _amazonS3Service.GetS3Client(bucketConfig.Account, bucketConfig.Region);
 
                     Amazon.S3.Model.ListObjectsV2Response listResponse;
                     
@@ -220,11 +220,11 @@ namespace Services
             var dateTo = request.DateTo!.Value.Date.AddDays(1);
             
             // Rows are loaded into memory because ExtractDomain cannot be translated to SQL. Since
-            // the upper bound is the next midnight and the check is inclusive, an event at exactly
-            // that instant is also included.
+            // the upper bound is the next midnight and the check is exclusive, an event at exactly
+            // that instant is not included.
             var logs = db.WorkspacesWebLogs
                 .Where(log => log.EventType == "VisitPage" && 
-                              log.Timestamp >= dateFrom && log.Timestamp <= dateTo)
+                              log.Timestamp >= dateFrom && log.Timestamp < dateTo)
                 .ToList();
 
             // URLs that are empty or cannot be parsed fall into a single bucket under an empty
@@ -250,7 +250,7 @@ namespace Services
         {
             var startDateParam = new SqlParameter("@StartDate", startDate);
             // The end date is pushed forward one day so that sessions on the last selected day are
-            // counted. Both SQL BETWEEN checks are inclusive, so the first instant of the next day
+            // counted. The SQL BETWEEN check is inclusive, so the first instant of the next day
             // is still included.
             var endDateParam = new SqlParameter("@EndDate", endDate.AddDays(1));
             var thresholdParam = new SqlParameter("@Threshold", threshold);
@@ -308,7 +308,7 @@ namespace Services
                     FROM 
                         PairedSessions
                     WHERE 
-                        EndTimestamp BETWEEN @StartDate AND @EndDate;
+                        EndTimestamp >= @StartDate;
 
                     -- Calculate total hours per user per month and determine if they exceeded the threshold
                     SELECT 
@@ -463,9 +463,8 @@ namespace Services
                 using var reader = new StreamReader(responseStream);
                 var content = await reader.ReadToEndAsync();
                 // Lines are split on every newline style. Each line must hold a complete JSON
-                // object: an empty line, such as one left by a trailing newline, fails to parse,
-                // and the whole file is then skipped.
-                var lines = content.Split(new[] { "\r\n", "\r", "\n" }, StringSplitOptions.None);
+                // object; empty lines, such as one left by a trailing newline, are dropped.
+                var lines = content.Split(new[] { "\r\n", "\r", "\n" }, StringSplitOptions.RemoveEmptyEntries);
 
                 foreach (var line in lines)
                 {
@@ -528,6 +527,7 @@ namespace Services
             }
             catch (Exception e)
             {
+                db.ChangeTracker.Clear();
                 Console.WriteLine("Unknown error encountered. Message:'{0}' when reading object {1}", e.Message,
                     bucketKey);
             }
@@ -547,7 +547,7 @@ namespace Services
             {
                 try
                 {
-                    var client = new AmazonWorkSpacesWebClient(Amazon.RegionEndpoint.GetBySystemName(setting.Region));
+                    using var client = new AmazonWorkSpacesWebClient(Amazon.RegionEndpoint.GetBySystemName(setting.Region));
                     // Only the first 50 portals per region are read, because the next token is
                     // never requested.
                     var portalsRequest = new ListPortalsRequest { MaxResults = 50 };

@@ -405,7 +405,8 @@ public class SchedulerTests
         const string arn = "arn:aws:workspaces-web:eu-west-1:123456789012:portal/7c1e2f40-0a5b-4c1d-9e3f-123456789abc";
         var (bucket, user, ms) = ("wsm-web-" + Id(), "web" + Id(), DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
         string Event(string type) => $"{{\"timestamp\":\"{ms}\",\"eventType\":\"{type}\",\"userName\":\"{user}\",\"portalArn\":\"{arn}\",\"details\":{{\"title\":\"Intranet\",\"url\":\"https://intranet.corp.example/\"}}}}";
-        await Put(bucket, ($"logs/{Guid.NewGuid()}", Event("StartSession") + "\n" + Event("VisitPage")));
+        // One event a line, the file ending with a newline.
+        await Put(bucket, ($"logs/{Guid.NewGuid()}", Event("StartSession") + "\n" + Event("VisitPage") + "\n"));
         await portal.Add(new WorkspacesWebConfiguration { Account = Account, BucketName = bucket, Region = "eu-west-1" });
         await jobs.ConsumeWorkspaceWebUserLogs();
 
