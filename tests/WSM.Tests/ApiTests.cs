@@ -33,6 +33,24 @@ public class ApiTests(PortalFixture portal)
     }
 
     [Fact]
+    public async Task ColdStatsRecommendTheSmallerTypeAndAlertOnceAWeek()
+    {
+        var name = "PC" + Id();
+        var ws = await portal.Row("ws-" + name, w => { w.ComputerName = name; w.OriginalType = "STANDARD"; w.Email = name.ToLower() + "@corp.example"; w.AlertCount = -9; });
+        await portal.With<PortalConfiguration>(c => c.AutoChange = true, async () =>
+        {
+            foreach (var post in new[] { 1, 2 })
+                await portal.Anonymous.PostAsJsonAsync("/api/Stats/Post", new Stat { ComputeTypeName = name, MemoryInUse = 0, ProcessorInUse = 0, Uptime = "1 day", OsVersion = "10.0.19045" });
+        });
+
+        using var db = portal.Db();
+        var row = db.DirectoryWorkspaces.Single(w => w.DirectoryWorkspaceId == ws.DirectoryWorkspaceId);
+        Assert.Equal((-11, "VALUE", true), (row.AlertCount, row.ChangeTypeTo, row.AutoChangePending));
+        // The second post falls inside the week after the first alert.
+        Assert.Equal(-10, db.ComputeAlerts.Single(a => a.WorkSpace == ws.WorkSpId).EventCount);
+    }
+
+    [Fact]
     public async Task StatsOfAnUnknownComputerAreStoredButAnswerBadRequest()
     {
         var name = "PC" + Id();

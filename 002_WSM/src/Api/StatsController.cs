@@ -285,7 +285,7 @@ namespace WSM.Api
                 {
                     workspace.AlertCount--;
                 }
-                else
+                else if (workspace.AlertCount < 0)
                 {
                     workspace.AlertCount++;
                 }
@@ -296,7 +296,7 @@ namespace WSM.Api
             if (isRunningHot || isRunningCold)
             {
                 await CreateComputeAlert(workspace, shouldLogAlert);
-                if (workspace.AlertCount >= 10)
+                if (shouldLogAlert)
                 {
                     PerformAutoChange(workspace, settings, isRunningHot);
                 }
@@ -317,11 +317,16 @@ namespace WSM.Api
                 return false;
             }
 
-            return workspace.AlertCount >= 10;
+            return workspace.AlertCount >= 10 || workspace.AlertCount <= -10;
         }
 
         private async Task CreateComputeAlert(DirectoryWorkspace workspace, bool shouldLogAlert)
         {
+            if (!shouldLogAlert)
+            {
+                return;
+            }
+
             var computeAlert = new ComputeAlert
             {
                 EventCount = workspace.AlertCount.Value,
