@@ -94,6 +94,10 @@ public class HomeTests(PortalFixture portal)
         Assert.Equal("/", response.RequestMessage.RequestUri.AbsolutePath);
         Assert.Contains("<td>REBOOTING</td>", await response.Content.ReadAsStringAsync());
 
+        // Another user's WorkSpace is not the user's to reboot.
+        var other = await UserSeed.Workspace(portal, "other" + user.samAccountName);
+        Assert.Equal("/Identity/Account/AccessDenied", (await client.GetAsync("/Home/RebootWorkspace?id=" + other.WorkSpId)).Path());
+
         response = await client.GetAsync("/Home/RebootWorkspace?id=ws-unknown");
         Assert.Equal("/Home/Error", response.RequestMessage.RequestUri.AbsolutePath);
         Assert.Contains("An error occurred", await response.Content.ReadAsStringAsync());

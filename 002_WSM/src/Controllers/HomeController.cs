@@ -8,6 +8,7 @@ using Models.Dto;
 using Services;
 using Services.AmazonWsm;
 using System.Diagnostics;
+using System.Globalization;
 using WSM.ViewModels.Home;
 using Directory = Models.Directory;
 
@@ -149,11 +150,25 @@ public class HomeController : WsmController
         return View(new PortalError { RequestId = Activity.Current?.Id ?? HttpContext.TraceIdentifier });
     }
 
+    private string CurrentUsername()
+    {
+        if (User.Identity.Name.Contains('@'))
+        {
+            var config = _configurationService.GetConfiguration().GetAwaiter().GetResult();
+            return config.NetBiosName + "\\" + User.Claims.FirstOrDefault(c => c.Type == "samAccountName")?.Value;
+        }
+        return User.Identity.Name;
+    }
+
     public IActionResult RebootWorkspace(string id)
     {
         try
         {
             var ws = _workspacesService.GetWorkspaceByWorkSpId(id);
+            if (ws != null && !_workspacesService.GetWorkspacesByUsername(CurrentUsername()).Any(w => w.DirectoryWorkspaceId == ws.DirectoryWorkspaceId))
+            {
+                return Forbid();
+            }
             _amazonWorkspaceService.RebootWorkspace(ws.DirectoryWorkspaceId).GetAwaiter().GetResult();
             return RedirectToAction("Index");
         }
@@ -171,10 +186,10 @@ public class HomeController : WsmController
 
         if (HttpContext.Session.GetString("LastAccessTime") == null)
         {
-            HttpContext.Session.SetString("LastAccessTime", DateTime.Now.ToString());
+            HttpContext.Session.SetString("LastAccessTime", DateTime.Now.ToString("o", CultureInfo.InvariantCulture));
         }
 
-        DateTime lastAccessTime = DateTime.Parse(HttpContext.Session.GetString("LastAccessTime"));
+        DateTime lastAccessTime = DateTime.Parse(HttpContext.Session.GetString("LastAccessTime"), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
         int minutesPassed = (int)(DateTime.Now - lastAccessTime).TotalMinutes;
         var timeRemaining = sessionTimeout - minutesPassed - 1;
         return Json(new { timeRemaining });
@@ -183,7 +198,7 @@ public class HomeController : WsmController
     [HttpPost]
     public ActionResult UpdateLastAccessTime()
     {
-        HttpContext.Session.SetString("LastAccessTime", DateTime.Now.ToString());
+        HttpContext.Session.SetString("LastAccessTime", DateTime.Now.ToString("o", CultureInfo.InvariantCulture));
         return Json(new { success = true });
     }
 }
