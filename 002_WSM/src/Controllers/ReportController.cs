@@ -396,12 +396,12 @@ public class ReportController : WsmController
                     
                 } else if (individualWorkspaceLogs.Count > 1 && individualWorkspaceLogs.Count % 2 != 0)
                 {
-                    if (individualWorkspaceLogs.LastOrDefault().Creation)
+                    if (object.ReferenceEquals(log, individualWorkspaceLogs.LastOrDefault()) && individualWorkspaceLogs.LastOrDefault().Creation)
                     {
                         creationCount++;
                         creationCounted.Add(log.WorkspaceId);
                     }
-                    else
+                    else if (object.ReferenceEquals(log, individualWorkspaceLogs.LastOrDefault()))
                     {
                         deletionCount++;
                         deletionCounted.Add(log.WorkspaceId);
