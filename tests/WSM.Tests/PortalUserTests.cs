@@ -34,7 +34,7 @@ public class PortalUserTests(PortalFixture portal)
     {
         var before = portal.Db().Roles.Count();
         // Role/Create hands the empty name to RoleManager, whose validator refuses it; AddRole skips a missing name.
-        Assert.Equal("/Role", (await portal.Post("/Role/Create", "/Role/Create", ("Role.Name", ""))).Path());
+        Assert.Equal("/Role/Create", (await portal.Post("/Role/Create", "/Role/Create", ("Role.Name", ""))).Path());
         Assert.Equal("/RoleManager", (await portal.Post("/RoleManager", "/RoleManager/AddRole")).Path());
         await portal.Post("/RoleManager", "/RoleManager/AddRole", ("roleName", "  "));
         Assert.Equal(before, portal.Db().Roles.Count());

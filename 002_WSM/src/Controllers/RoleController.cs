@@ -1,9 +1,11 @@
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc;
 using WSM.ViewModels.Role;
 
 namespace WSM.Controllers;
 
+[Authorize(Policy = "Permissions.Navigation.Security")]
 public class RoleController : Controller
 {
     private readonly RoleManager<IdentityRole> roleManager;
@@ -30,7 +32,17 @@ public class RoleController : Controller
     [ValidateAntiForgeryToken]
     public async Task<IActionResult> Create(CreateViewModel model)
     {
-        await roleManager.CreateAsync(model.Role);
+        IdentityResult result = await roleManager.CreateAsync(model.Role);
+        if (!result.Succeeded)
+        {
+            foreach (IdentityError error in result.Errors)
+            {
+                ModelState.AddModelError(string.Empty, error.Description);
+            }
+
+            return View(model);
+        }
+
         return RedirectToAction("Index");
     }
 }
