@@ -38,7 +38,15 @@ public class RoleManagerController : Controller
     [HttpPost]
     public async Task<IActionResult> AddRole(string roleName)
     {
-        if (roleName != null) _ = await _roleManager.CreateAsync(new IdentityRole(roleName.Trim()));
+        if (roleName != null)
+        {
+            var result = await _roleManager.CreateAsync(new IdentityRole(roleName.Trim()));
+            if (!result.Succeeded)
+            {
+                foreach (var error in result.Errors) ModelState.AddModelError(string.Empty, error.Description);
+                return View("Index", await _roleManager.Roles.ToListAsync());
+            }
+        }
 
         return RedirectToAction("Index");
     }
