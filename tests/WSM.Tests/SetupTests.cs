@@ -34,7 +34,11 @@ public class SetupTests(PortalFixture portal)
     public async Task ImportDatabaseRunsMigrationSqlWhichOnlySqlServerRuns()
     {
         Assert.True(File.Exists(Path.Combine(portal.Services.GetRequiredService<IWebHostEnvironment>().ContentRootPath, "Migration.sql")));
-        var html = await (await portal.Anonymous.PostAsync("/Setup/ImportDatabase", PortalFixture.Form(("OldDatabaseName", "Portal"), ("NewDatabaseName", portal.Database)))).Content.ReadAsStringAsync();
+        var form = PortalFixture.Form(("OldDatabaseName", "Portal"), ("NewDatabaseName", portal.Database));
+        // Once configured, only a super admin imports or migrates.
+        Assert.Equal("/Identity/Account/AccessDenied", (await portal.Anonymous.PostAsync("/Setup/ImportDatabase", form)).Path());
+        Assert.Equal("/Identity/Account/AccessDenied", (await portal.Anonymous.GetAsync("/Setup/MigrateDatabase")).Path());
+        var html = await (await portal.Client.PostAsync("/Setup/ImportDatabase", form)).Content.ReadAsStringAsync();
         Assert.Contains("There was a problem importing the data", html);
         await using var db = portal.Db();
         Assert.Equal(portal.Configuration.AutoDeleteEnabledDate, (await db.PortalConfiguration.SingleAsync()).AutoDeleteEnabledDate);

@@ -102,7 +102,7 @@ namespace WSM.Controllers
             }
             catch 
             {
-                model.PortalConfigured = true;
+                model.PortalConfigured = false;
             }
 
             return PartialView(model);
@@ -312,7 +312,7 @@ namespace WSM.Controllers
                 using (LdapConnection connection = new LdapConnection(serverPath))
                 {
                     connection.Credential = credentials;
-                    connection.AuthType = AuthType.Basic;
+                    connection.AuthType = AuthType.Negotiate;
                     connection.Bind();
 
                     SearchRequest seraReq = new SearchRequest(
@@ -336,7 +336,7 @@ namespace WSM.Controllers
         {
             try
             {
-                AmazonSecurityTokenServiceClient stsClient = new AmazonSecurityTokenServiceClient();
+                using AmazonSecurityTokenServiceClient stsClient = new AmazonSecurityTokenServiceClient();
                 var getCallerIdentityResponse = await stsClient.GetCallerIdentityAsync(new Amazon.SecurityToken.Model.GetCallerIdentityRequest());
                 return getCallerIdentityResponse.Account;
             }
@@ -416,6 +416,14 @@ namespace WSM.Controllers
 
                         await _userManager.AddToRoleAsync(user, "SuperAdmin");
                     }
+                    else
+                    {
+                        foreach (var error in createResult.Errors)
+                        {
+                            ModelState.AddModelError(string.Empty, error.Description);
+                        }
+                        return PartialView("Authentication", model);
+                    }
                     return RedirectToAction("Authentication");
                 }
             }
@@ -429,7 +437,7 @@ namespace WSM.Controllers
 
             try
             {
-                DirectoryEntry appPool = new DirectoryEntry("IIS://localhost/W3SVC/AppPools/" + appPoolName);
+                using DirectoryEntry appPool = new DirectoryEntry("IIS://localhost/W3SVC/AppPools/" + appPoolName);
                 appPool.Invoke("Recycle", null);
                 appPool.CommitChanges();
                 appPool.Close();
@@ -473,8 +481,28 @@ namespace WSM.Controllers
             }
         }
 
+        private async Task<bool> IsSetupLocked()
+        {
+            if (User.Identity?.IsAuthenticated == true && User.IsInRole("SuperAdmin"))
+            {
+                return false;
+            }
+            try
+            {
+                return await _configurationService.GetConfiguration() != null;
+            }
+            catch
+            {
+                return false;
+            }
+        }
+
         public async Task<IActionResult> MigrateDatabase()
         {
+            if (await IsSetupLocked())
+            {
+                return Forbid();
+            }
             var runner = new MigrationRunner(_env);
             var result = await runner.RunMigrationAsync(_databaseSettings.ConnectionString);
 
@@ -493,6 +521,10 @@ namespace WSM.Controllers
 
         public async Task<IActionResult> ImportDatabase(DatabaseViewModel model)
         {
+            if (await IsSetupLocked())
+            {
+                return Forbid();
+            }
             try
             {
                 var runner = new DataImportRunner(_env, _contextFactory);
@@ -542,7 +574,7 @@ namespace WSM.Controllers
             }
             catch
             {
-                model.PortalConfigured = true;
+                model.PortalConfigured = false;
             }
 
             return PartialView("Database", model);
