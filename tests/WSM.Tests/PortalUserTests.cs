@@ -120,6 +120,16 @@ public class PortalUserTests(PortalFixture portal)
     }
 
     [Fact]
+    public async Task AUserWithoutTheUsersPermissionGivesHimselfNoRole()
+    {
+        var (user, client) = await UserSeed.SignedIn(portal);
+        var token = PortalFixture.Token(await client.GetStringAsync("/"));
+        var response = await client.PostAsync("/User/AddRoleToUser", PortalFixture.Form(("UserId", user.Id), ("RoleId", "SuperAdmin"), ("__RequestVerificationToken", token)));
+        Assert.Equal("/Identity/Account/AccessDenied", response.Path());
+        Assert.False(portal.Db().UserRoles.Any(r => r.UserId == user.Id));
+    }
+
+    [Fact]
     public async Task ResetUserPasswordLeadsToTheResetPageWhereANewPasswordIsSet()
     {
         var email = Email();

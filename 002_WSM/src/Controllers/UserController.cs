@@ -79,6 +79,10 @@ namespace WSM.Controllers
 		{
 			var user = await _userManager.GetUserAsync(this.User);
 			var user2 = await _userManager.FindByIdAsync(id);
+			if(user2 is null)
+			{
+				return NotFound();
+			}
 			var userRoles = await _userManager.GetRolesAsync(user2);
 
 			DetailsViewModel model = new DetailsViewModel
@@ -95,6 +99,7 @@ namespace WSM.Controllers
 
 		[HttpPost]
 		[ValidateAntiForgeryToken]
+		[Authorize(Policy = "Permissions.Users.Modify")]
 		public async Task<IActionResult> AddRoleToUser(string userId, string roleId)
 		{
 			var user = await _userManager.FindByIdAsync(userId);
@@ -140,6 +145,10 @@ namespace WSM.Controllers
 			string emailConfirmationToken = await _userManager.GenerateEmailConfirmationTokenAsync(user);
 
 			var result = await _userManager.ConfirmEmailAsync(user, emailConfirmationToken);
+			if(!result.Succeeded)
+			{
+				TempData["Status"] = "Error: User Email Could Not Be Confirmed";
+			}
 
 			return RedirectToAction("Details", "User", new { id = userId });
 		}
@@ -148,6 +157,10 @@ namespace WSM.Controllers
 		public async Task<IActionResult> ResetUserPassword(string id)
 		{
 			var user = await _userManager.FindByIdAsync(id);
+			if(user is null)
+			{
+				return NotFound();
+			}
 			var code = await _userManager.GeneratePasswordResetTokenAsync(user);
 			return RedirectToPage("/Account/ResetPassword", new { area = "Identity", code = WebEncoders.Base64UrlEncode(Encoding.UTF8.GetBytes(code)) });
 		}
@@ -155,6 +168,10 @@ namespace WSM.Controllers
 		public async Task<IActionResult> RemoveUser(string id)
 		{
 			var user = await _userManager.FindByIdAsync(id);
+			if(user is null)
+			{
+				return NotFound();
+			}
 
 			await _userManager.DeleteAsync(user);
 
