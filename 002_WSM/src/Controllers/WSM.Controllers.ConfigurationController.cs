@@ -163,9 +163,9 @@ namespace WSM.Controllers
             catch (Exception ex)
             {
                 ModelState.AddModelError("", ex.Message);
-                return Json(new { success = true, errors = ModelStateErrors() });
+                return Json(new { success = false, errors = ModelStateErrors() });
             }
-            return Json(new { success = true, errors = ModelStateErrors() });
+            return Json(new { success = false, errors = ModelStateErrors() });
         }
 
         public async Task<IActionResult> AddTagValue(int id)
@@ -198,9 +198,9 @@ namespace WSM.Controllers
             catch (Exception ex)
             {
                 ModelState.AddModelError("", ex.Message);
-                return Json(new { success = true, errors = ModelStateErrors() });
+                return Json(new { success = false, errors = ModelStateErrors() });
             }
-            return Json(new { success = true, errors = ModelStateErrors() });
+            return Json(new { success = false, errors = ModelStateErrors() });
         }
 
         public async Task<IActionResult> AutoProvision()
@@ -300,7 +300,7 @@ namespace WSM.Controllers
                 CustomPasswords = customPasswords
             };
 
-            if (id != null && id != 0)
+            if (id != null && id != 0 && customPasswords.Any(x => x.Id == id))
             {
                 var customPassword = customPasswords.FirstOrDefault(x => x.Id == id);
 
@@ -804,6 +804,8 @@ namespace WSM.Controllers
                         Mode = model.Profile.Mode,
                         EncryptRoot = model.Profile.EncryptRoot,
                         EncryptUser = model.Profile.EncryptUser,
+                        AutoDeleteSafetyDays = model.Profile.AutoDeleteSafetyDays,
+                        AutoDeleteDays = model.Profile.AutoDeleteDays,
                         UpdateTime = DateTime.Now
                     };
                     await _configurationService.AddAutoProvisionProfile(profile);
