@@ -11,6 +11,7 @@ using Microsoft.EntityFrameworkCore;
 using Models;
 using Models.Context;
 using System.Linq;
+using System.Security.Cryptography;
 
 namespace WSM.Data
 {
@@ -48,11 +49,20 @@ namespace WSM.Data
                 if (user == null)
                 {
 
-                    var result = await userManager.CreateAsync(defaultUser, "ChangeMe-Placeholder1");
+                    var initialPassword = GenerateInitialPassword();
+                    var result = await userManager.CreateAsync(defaultUser, initialPassword);
+                    if (result.Succeeded)
+                        Console.WriteLine($"Initial password for {defaultUser.Email}: {initialPassword}");
                     await userManager.AddToRoleAsync(defaultUser, "SuperAdmin");
                 }
 
             }
+        }
+
+        // Random part plus one character from each class the default password rules ask for.
+        private static string GenerateInitialPassword()
+        {
+            return Convert.ToBase64String(RandomNumberGenerator.GetBytes(24)) + "aA1!";
         }
 
         //Seed Default Data
