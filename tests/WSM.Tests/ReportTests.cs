@@ -74,7 +74,7 @@ public class ReportTests(PortalFixture portal)
         // With no filter at all every user's rows are paged.
         Assert.True((int)(await Json("/Report/UserActivityJson", ("PageNumber", "1"), ("RecordsDisplayed", "3")))["totalRecords"] >= 5);
         var breakdown = await Get($"/Report/UserActivityBreakdown?username={user}&date=2024-03-05");
-        Assert.Equal(new[] { "LoggedOff</td><td>09:00</td><td>09:00:00", "Active</td><td>09:00</td><td>03:00:00", "Idle</td><td>12:00</td><td>00:30:00", "Active</td><td>12:30</td><td>11:30:00" },
+        Assert.Equal(new[] { "LoggedOff</td><td>00:00</td><td>09:00:00", "Active</td><td>09:00</td><td>03:00:00", "Idle</td><td>12:00</td><td>00:30:00", "Active</td><td>12:30</td><td>11:30:00" },
             Regex.Matches(breakdown, "<tr><td>(.*?)</td></tr>").Select(m => m.Groups[1].Value));
     }
 

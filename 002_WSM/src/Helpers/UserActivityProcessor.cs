@@ -44,7 +44,7 @@ namespace WSM.Helpers
                 metrics.Add(new ActivityMetric
                 {
                     ActivityType = firstActivityType,
-                    ActivityStart = firstActivity.ActivityTime,
+                    ActivityStart = startDate,
                     Duration = timeFromStartToFirst
                 });
             }
