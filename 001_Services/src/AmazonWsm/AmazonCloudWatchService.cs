@@ -591,7 +591,6 @@ namespace Services.AmazonWsm
             // StartQuery only starts the query. Results must be polled until the status is
             // Complete.
             var getQueryResultResponse = await cli.GetQueryResultsAsync(getQueryResultRequest);
-            int ctr = 0;
             int sleeptime = 100;
             // Polls every 100 ms while the query is scheduled or running, and stops once the
             // query reaches a final status.
@@ -599,7 +598,6 @@ namespace Services.AmazonWsm
             {
                 await Task.Delay(sleeptime);
                 getQueryResultResponse = await cli.GetQueryResultsAsync(getQueryResultRequest);
-                ++ctr;
             }
 
             foreach (var rf in getQueryResultResponse.Results)

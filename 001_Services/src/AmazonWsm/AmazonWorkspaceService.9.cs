@@ -44,8 +44,6 @@ namespace Services.AmazonWsm
                     return "Bad Request";
                 }
 
-                wsname = ws.WorkSpId;
-
                 using WindowsIdentity wid = System.Security.Principal.WindowsIdentity.GetCurrent();
 
                 try
