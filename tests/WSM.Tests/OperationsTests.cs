@@ -12,7 +12,7 @@ using WSM.Data;
 
 namespace WSM.Tests;
 
-/// <summary>Issue 17: task queue, schedules, manual update runs and the developer test endpoints.</summary>
+/// <summary>Task queue, schedules, manual update runs and the developer test endpoints.</summary>
 [Collection("portal")]
 public class OperationsTests(PortalFixture portal) : IAsyncLifetime
 {

@@ -6,7 +6,7 @@ using WSM.Helpers;
 
 namespace WSM.Tests;
 
-/// <summary>Issue 11: portal users, roles and permissions.</summary>
+/// <summary>Portal users, roles and permissions.</summary>
 [Collection("portal")]
 public class PortalUserTests(PortalFixture portal)
 {
