@@ -77,8 +77,8 @@ namespace Services.AmazonWsm
                                 // which can differ from the primary's.
                                 AmazonWorkSpacesClient newClient = await GetWorkSpaceClient(secondaryWs.Account, secondaryWs.Region);
                                 List<TerminateRequest> terminateRequests = new() { new TerminateRequest() { WorkspaceId = secondaryWs.WorkSpId } };
-                                TerminateWorkspacesRequest reboot = new() { TerminateWorkspaceRequests = terminateRequests };
-                                TerminateWorkspacesResponse standbyResponse = await newClient.TerminateWorkspacesAsync(reboot);
+                                TerminateWorkspacesRequest terminateRequest = new() { TerminateWorkspaceRequests = terminateRequests };
+                                TerminateWorkspacesResponse standbyResponse = await newClient.TerminateWorkspacesAsync(terminateRequest);
                                 if (standbyResponse.HttpStatusCode != HttpStatusCode.OK || standbyResponse.FailedRequests?.Count > 0)
                                 {
                                     throw new Exception("Standby WorkSpace not terminated " + secondaryWs.WorkSpId + " " + standbyResponse.FailedRequests?.FirstOrDefault()?.ErrorMessage);
@@ -250,11 +250,11 @@ namespace Services.AmazonWsm
                         // does.
                         AmazonWorkSpacesClient newClient = await GetWorkSpaceClient(workSpace.Account, workSpace.Region);
                         List<TerminateRequest> terminateRequests = new() { new TerminateRequest() { WorkspaceId = workSpace.WorkSpId } };
-                        TerminateWorkspacesRequest reboot = new() { TerminateWorkspaceRequests = terminateRequests };
-                        TerminateWorkspacesResponse describe = await newClient.TerminateWorkspacesAsync(reboot);
-                        if (describe.FailedRequests?.Count > 0)
+                        TerminateWorkspacesRequest terminateRequest = new() { TerminateWorkspaceRequests = terminateRequests };
+                        TerminateWorkspacesResponse terminateResponse = await newClient.TerminateWorkspacesAsync(terminateRequest);
+                        if (terminateResponse.FailedRequests?.Count > 0)
                         {
-                            return "Error Terminating WorkSpace " + workSpace.WorkSpId + " " + describe.FailedRequests[0].ErrorMessage;
+                            return "Error Terminating WorkSpace " + workSpace.WorkSpId + " " + terminateResponse.FailedRequests[0].ErrorMessage;
                         }
                         if (string.IsNullOrEmpty(username))
                         {
@@ -263,7 +263,7 @@ namespace Services.AmazonWsm
 
                         // Database cleanup happens only on an OK response. Any other status skips
                         // it, keeps the row, and returns the status name at the end.
-                        if (describe.HttpStatusCode == HttpStatusCode.OK)
+                        if (terminateResponse.HttpStatusCode == HttpStatusCode.OK)
                         {
                             // just in case this is secondary -  need to clear secondary binding on primary otherwise can't terminate it
                             if (workSpace.SecondaryWorkSpace)
@@ -494,7 +494,7 @@ namespace Services.AmazonWsm
                                 return "Error Removing WorkSpace " + workSpace.WorkSpId + " " + ex.Message;
                             }
                         }
-                        return describe.HttpStatusCode.ToString();
+                        return terminateResponse.HttpStatusCode.ToString();
                     }
                     catch (Exception ex)
                     {

@@ -516,11 +516,11 @@ public partial class AmazonWorkspaceService : IAmazonWorkspaceService
 
                 // The terminate call is sent before any cleanup. The cleanup failures below do not
                 // reverse it.
-                var describe = await client.TerminateWorkspacesAsync(rq);
-                if (describe.FailedRequests != null && describe.FailedRequests.Count > 0)
+                var terminateResponse = await client.TerminateWorkspacesAsync(rq);
+                if (terminateResponse.FailedRequests != null && terminateResponse.FailedRequests.Count > 0)
                 {
-                    _amazonCoreService.WriteToFile("Terminate WorkSpace Failed " + workspace.WorkSpId + " " + describe.FailedRequests[0].ErrorMessage + " " + DateTime.Now.ToString());
-                    return "Error Terminating WorkSpace " + workspace.WorkSpId + " " + describe.FailedRequests[0].ErrorMessage;
+                    _amazonCoreService.WriteToFile("Terminate WorkSpace Failed " + workspace.WorkSpId + " " + terminateResponse.FailedRequests[0].ErrorMessage + " " + DateTime.Now.ToString());
+                    return "Error Terminating WorkSpace " + workspace.WorkSpId + " " + terminateResponse.FailedRequests[0].ErrorMessage;
                 }
 
                 // Outside an HTTP request, for example from a background job, the auditor is
@@ -677,7 +677,7 @@ public partial class AmazonWorkspaceService : IAmazonWorkspaceService
                 }
                 // Reports the AWS terminate call's HTTP status, not the result of the cleanup
                 // steps.
-                return describe.HttpStatusCode.ToString();
+                return terminateResponse.HttpStatusCode.ToString();
             }
             catch (Amazon.WorkSpaces.AmazonWorkSpacesException ex)
             {
