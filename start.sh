@@ -11,5 +11,5 @@ export ConnectionStrings__DefaultConnection="Host=127.0.0.1;Port=5432;Database=$
 export AWS_ENDPOINT_URL=http://127.0.0.1:5000 AWS_ACCESS_KEY_ID=test AWS_SECRET_ACCESS_KEY=test AWS_REGION=eu-west-1
 export WSM_AWS_STANDIN=${WSM_AWS_STANDIN:-$PWD/stubs/aws-standin.json}
 export SSL_CERT_FILE=${TMPDIR:-/tmp}/wsm-licence/ca-bundle.pem
-cd 002_WSM/src
+cd WSM
 exec dotnet run --urls "http://127.0.0.1:${WSM_PORT:-5080}" "$@"

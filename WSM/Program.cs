@@ -75,7 +75,7 @@ services.Configure<RequestLocalizationOptions>(options => options.SetDefaultCult
 services.AddControllersWithViews();
 services.AddRazorPages();
 
-// Services of 001_Services, as their constructors ask for them.
+// Services of the Services project, as their constructors ask for them.
 services.AddTransient<IConfigurationService, ConfigurationService>();
 services.AddTransient<IUserService, UserService>();
 services.AddTransient<ILoggingService, LoggingService>();
