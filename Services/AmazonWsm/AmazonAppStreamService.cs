@@ -514,7 +514,7 @@ namespace Services.AmazonWsm
                                                     db.SaveChanges();
                                                 }
                                             }
-                                            catch { }
+                                            catch { db.ChangeTracker.Clear(); }
                                             list.Add(listitem);
                                         }
                                         j++;

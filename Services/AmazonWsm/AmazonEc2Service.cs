@@ -63,7 +63,7 @@ namespace Services.AmazonWsm
 						// master uses the default credentials.
 						if (!account.MasterAccount)
 						{
-							SessionAWSCredentials sessioncreds = await _amazonCoreService.AssumeRole(account.AccountId, account.RoleToAssum);
+							SessionAWSCredentials sessioncreds = await _amazonCoreService.AssumeRole(account.AccountId, account.RoleToAssum) ?? throw new InvalidOperationException("Unable to assume role for account " + account.AccountId);
 
 							ec2Client.Dispose();
 							ec2Client = new AmazonEC2Client(sessioncreds, clientConfig);
