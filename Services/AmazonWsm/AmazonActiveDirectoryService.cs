@@ -526,9 +526,8 @@ namespace Services.AmazonWsm
                     if (!awsaccount.MasterAccount)
                     {
                         var result = await _amazonCoreService.AssumeRole(awsaccount.AccountId, awsaccount.RoleToAssum);
-                        var assumedClient = new AmazonKeyManagementServiceClient(result, clientConfig);
                         client.Dispose();
-                        client = assumedClient;
+                        client = new AmazonKeyManagementServiceClient(result, clientConfig);
                     }
                 }
             }

@@ -396,15 +396,18 @@ public class ReportController : WsmController
                     
                 } else if (individualWorkspaceLogs.Count > 1 && individualWorkspaceLogs.Count % 2 != 0)
                 {
-                    if (object.ReferenceEquals(log, individualWorkspaceLogs.LastOrDefault()) && individualWorkspaceLogs.LastOrDefault().Creation)
+                    if (object.ReferenceEquals(log, individualWorkspaceLogs.LastOrDefault()))
                     {
-                        creationCount++;
-                        creationCounted.Add(log.WorkspaceId);
-                    }
-                    else if (object.ReferenceEquals(log, individualWorkspaceLogs.LastOrDefault()))
-                    {
-                        deletionCount++;
-                        deletionCounted.Add(log.WorkspaceId);
+                        if (log.Creation)
+                        {
+                            creationCount++;
+                            creationCounted.Add(log.WorkspaceId);
+                        }
+                        else
+                        {
+                            deletionCount++;
+                            deletionCounted.Add(log.WorkspaceId);
+                        }
                     }
                     
                 } else if (log.Deletion)
