@@ -268,7 +268,7 @@ namespace Services
                                         new List<string> { "STARTING", "STOPPING", "RESTORING", "REBUILDING", "REBOOTING", "PENDING", "UPDATING" }.Contains(x.State) ? $"<span class='badge bg-warning text-dark'>{x.State}</span>" :
                                         new List<string> { "UNHEALTHY", "ADMIN_MAINTENANCE", "ERROR", "IMPAIRED", "MAINTENANCE", "SUSPENDED", "TERMINATED", "TERMINATING" }.Contains(x.State) ? $"<span class='badge bg-danger text-white'>{x.State}</span>" :
                                         x.State,
-                                LastActivity = x.LastConnect.Value.ToString("dd/MM/yyyy HH:mm:ss"),
+                                LastActivity = x.LastConnect.HasValue ? x.LastConnect.Value.ToString("dd/MM/yyyy HH:mm:ss") : null,
                                 DirectoryId = x.DirectoryId,
                                 Updated = x.Updatetime.ToString("dd/MM/yyyy HH:mm:ss"),
                                 Protocol = x.Protocol,
@@ -338,7 +338,7 @@ namespace Services
                     BundleId = x.BundleId,
                     State = x.State,
 
-                    LastActivity = x.LastConnect.Value.ToString("dd/MM/yyyy HH:mm:ss"),
+                    LastActivity = x.LastConnect.HasValue ? x.LastConnect.Value.ToString("dd/MM/yyyy HH:mm:ss") : null,
                     DirectoryId = x.DirectoryId,
                     Updated = x.Updatetime.ToString("dd/MM/yyyy HH:mm:ss"),
                     Protocol = x.Protocol,

@@ -223,7 +223,7 @@ public partial class AmazonWorkspaceService : IAmazonWorkspaceService
                         var existingRecord = context.DirectoryWorkspaces.Where(y =>
                             y.WorkSpId == x.WorkSpId && y.Email != null && !y.SecondaryWorkSpace &&
                             y.LastConnect.HasValue &&
-                            y.LastConnect.Value.AddDays(autoDeleteDays) >
+                            y.LastConnect.Value.AddDays(autoDeleteDays) <
                             DateTime.Today).ToList(); //These have a registered Email we use to contact user.
 
                         // Profile workspaces with no matching record are skipped, which also skips
@@ -234,10 +234,9 @@ public partial class AmazonWorkspaceService : IAmazonWorkspaceService
 
                     //Check if this Directory is SIMPLE AD
                     var directory = context.Directories.FirstOrDefault(y => y.DirectoryId == x.DirectoryId);
-                    // Simple AD directories are never scheduled. A workspace whose directory row
-                    // is missing throws here, outside the inner try, and ends the whole run in the
-                    // outer catch.
-                    if (directory.DirectoryType == "SIMPLE_AD") continue; //Skip This user
+                    // Simple AD directories are never scheduled, nor a workspace whose directory row
+                    // is missing, as its type is not known.
+                    if (directory == null || directory.DirectoryType == "SIMPLE_AD") continue; //Skip This user
 
                     try
                     {

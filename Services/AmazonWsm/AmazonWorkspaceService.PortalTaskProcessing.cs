@@ -234,7 +234,7 @@ namespace Services.AmazonWsm
                                     if (bundle == null)
                                     {
                                         _loggingService.CreateAudit("Service", "Bundle Name invalid", null, task.UserName);
-                                        break;
+                                        continue;
                                     }
                                     AmazonWorkSpacesClient taskClient = await GetWorkSpaceClient(task.Account, directory.DirectoryRegion);
                                     var workspaceProperties = new WorkspaceProperties
@@ -353,6 +353,7 @@ namespace Services.AmazonWsm
                                             task.UpdateTime = DateTime.Now;
                                             task.WorkSpaceCreated = true;
                                             task.Step = 4;
+                                            await db.SaveChangesAsync();
                                             _amazonCoreService.WriteToFile("New WorkSpace Create " + task.workspaceid + " " + DateTime.Now.ToString());
                                         }
                                        
@@ -509,14 +510,14 @@ namespace Services.AmazonWsm
                                             task.Completed = true;
                                             task.UpdateTime = DateTime.Now;
                                             await db.SaveChangesAsync();
-                                            break;
+                                            continue;
                                         }
                                         else
                                         {
                                             task.Completed = true;
                                             task.UpdateTime = DateTime.Now;
                                             await db.SaveChangesAsync();
-                                            break;
+                                            continue;
                                         }
                                     }
                                     catch (Exception ex)
@@ -526,7 +527,7 @@ namespace Services.AmazonWsm
                                         task.UpdateTime = DateTime.Now;
                                         await db.SaveChangesAsync();
                                         _amazonCoreService.WriteToFile("Task Not Completed " + ex.Message + " " + DateTime.Now.ToString());
-                                        break;
+                                        continue;
                                     }
                                 }
                                 if (task.Step == 200 && !task.Completed)
@@ -540,7 +541,10 @@ namespace Services.AmazonWsm
                                     try
                                     {
                                         var workspaceId = task.WorkSpaceDirectoryId.Value;
-                                        RebootWorkspace(workspaceId);
+                                        await RebootWorkspace(workspaceId);
+                                        task.Completed = true;
+                                        task.UpdateTime = DateTime.Now;
+                                        db.SaveChanges();
                                     }
                                     catch (Exception ex)
                                     {

@@ -121,14 +121,14 @@ public class ActiveDirectoryValidator
     private PrincipalContext GetPrincipalContext(PortalConfiguration settings)
     {
         // In forest mode the directory account whose NetBios matches the configured name supplies
-        // server and credentials, and no container is given; otherwise the default user OU on the
-        // current user's domain is used.
+        // server and credentials; otherwise the current user's domain is used. Both bind to the
+        // default user OU.
         if (settings.Forest)
         {
             var directory = _dbContext.DirectoryAccounts.FirstOrDefault(x => x.NetBios == settings.NetBiosName);
             // Throws a null reference when no directory account matches, which the caller reports
             // as a failed test.
-            return new PrincipalContext(ContextType.Domain, directory.NetBios, directory.Account, directory.PasswordDecrypted);
+            return new PrincipalContext(ContextType.Domain, directory.NetBios, settings.DefaultUserOU, directory.Account, directory.PasswordDecrypted);
 
         }
 

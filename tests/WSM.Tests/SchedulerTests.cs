@@ -236,18 +236,26 @@ public class SchedulerTests
         await ContextSeed.SeedEmailTemplates(Factory);
         var dir = await Directory("d-" + Id());
         var longAgo = DateTime.Today.AddDays(-3300);
-        var unused = await portal.Row("ws-" + Id(), w => { w.DirectoryId = dir.DirectoryId; w.Email = w.WorkSpId + "@corp.example"; w.LastConnect = longAgo; });
+        Task<DirectoryWorkspace> Unused(string directoryId, int? profile = null) => portal.Row("ws-" + Id(), w => { w.DirectoryId = directoryId; w.Email = w.WorkSpId + "@corp.example"; w.LastConnect = longAgo; w.ApProfileId = profile; });
+        // A workspace whose directory row is missing is passed over, and the rest are still checked.
+        var noDirectory = await Unused("d-" + Id());
+        var unused = await Unused(dir.DirectoryId);
         var neverUsed = await portal.Row("ws-" + Id(), w => { w.DirectoryId = dir.DirectoryId; w.Email = w.WorkSpId + "@corp.example"; w.CreateDate = longAgo; });
+        // A profile's own days decide: past them the workspace is scheduled, short of them it is not.
+        async Task<int> Profile(int days) => (await portal.Add(new AutoProvision { AutoDeleteDays = days, AutoDeleteSafetyDays = 28, UpdateTime = DateTime.Now })).Id;
+        var pastProfile = await Unused(dir.DirectoryId, await Profile(3200));
+        var shortOfProfile = await Unused(dir.DirectoryId, await Profile(3400));
         // A task whose workspace row is gone doesn't stop the check.
         await portal.Add(new PortalTask { Step = 600, WorkSpaceDirectoryId = -1, ActionDateTime = DateTime.Today.AddDays(1), UpdateTime = DateTime.Now });
         await AutoDelete();
 
         using var db = portal.Db();
-        foreach (var w in new[] { unused, neverUsed })
+        foreach (var w in new[] { unused, neverUsed, pastProfile })
         {
             Assert.Equal(DateTime.Today.AddDays(28), db.PortalTasks.Single(t => t.WorkSpaceDirectoryId == w.DirectoryWorkspaceId && t.Step == 600).ActionDateTime);
             Assert.Contains(PortalFixture.MailTo(w.Email), m => m.Contains("Termination Scheduled"));
         }
+        Assert.False(db.PortalTasks.Any(t => t.WorkSpaceDirectoryId == noDirectory.DirectoryWorkspaceId || t.WorkSpaceDirectoryId == shortOfProfile.DirectoryWorkspaceId));
     }
 
     [Fact]
@@ -289,9 +297,11 @@ public class SchedulerTests
             for (var i = 0; i < 3 && !Completed(id); i++) await jobs.CheckTasks();
         }
 
-        // A run of CheckTasks stops at some steps (e.g. a rebuild's Step 100): tasks other tests left open go first.
+        // Tasks other tests left open go first.
         await portal.Db().PortalTasks.Where(t => !t.Completed).ExecuteDeleteAsync();
         var user = "task" + Id();
+        // A task naming an unknown bundle stays open and the tasks after it still run.
+        var unknownBundle = await portal.Add(NewTask(3, t => { t.UserCreated = t.CreateWorkpace = true; t.BundleId = "wsb-unknown00"; t.UserName = "none" + Id(); }));
         var create = await portal.Add(NewTask(3, t => { t.UserCreated = t.CreateWorkpace = true; t.BundleId = "wsb-std4x7k2m"; t.RunningMode = "AUTO_STOP"; t.UserName = user; t.Email = user + "@corp.example"; }));
         await portal.Add(new TaskTag { TaskId = create.Id, TagName = "CostCenter", TagValue = "42" });
         var rebootId = await NewWorkspace("boot" + Id());
@@ -315,8 +325,9 @@ public class SchedulerTests
         {
             var row = db.DirectoryWorkspaces.Single(w => w.WorkSpId == created.WorkspaceId);
             Assert.Equal("CostCenter", db.Tags.Single(t => t.DirectoryWorkspaceId == row.DirectoryWorkspaceId).TagName);
-            // Nothing ever completes a reboot task: it would reboot at every run.
-            db.Remove(reboot);
+            // The reboot task is closed (CheckTasks drops closed tasks at its next run).
+            Assert.False(db.PortalTasks.Any(t => t.Id == reboot.Id && !t.Completed));
+            db.Remove(db.PortalTasks.Single(t => t.Id == unknownBundle.Id));
             await db.SaveChangesAsync();
         }
     }
