@@ -107,42 +107,56 @@ public class PermissionController : Controller
         return allPermissions;
     }
 
+    [HttpPost]
+    [ValidateAntiForgeryToken]
     public async Task AddAccount(string roleId, string account)
     {
         var role = await _roleManager.FindByIdAsync(roleId);
         await ClaimsHelper.AddAccountClaim(_roleManager, role, account);
     }
 
+    [HttpPost]
+    [ValidateAntiForgeryToken]
     public async Task AddRegion(string roleId, string region)
     {
         var role = await _roleManager.FindByIdAsync(roleId);
         await ClaimsHelper.AddRegionClaim(_roleManager, role, region);
     }
 
+    [HttpPost]
+    [ValidateAntiForgeryToken]
     public async Task AddDirectory(string roleId, string directoryId)
     {
         var role = await _roleManager.FindByIdAsync(roleId);
         await ClaimsHelper.AddDirectoryClaim(_roleManager, role, directoryId);
     }
 
+    [HttpPost]
+    [ValidateAntiForgeryToken]
     public async Task RemoveAccount(string roleId, string account)
     {
         var role = await _roleManager.FindByIdAsync(roleId);
         await ClaimsHelper.RemoveAccountClaim(_roleManager, role, account);
     }
 
+    [HttpPost]
+    [ValidateAntiForgeryToken]
     public async Task RemoveRegion(string roleId, string region)
     {
         var role = await _roleManager.FindByIdAsync(roleId);
         await ClaimsHelper.RemoveRegionClaim(_roleManager, role, region);
     }
 
+    [HttpPost]
+    [ValidateAntiForgeryToken]
     public async Task RemoveDirectory(string roleId, string directoryId)
     {
         var role = await _roleManager.FindByIdAsync(roleId);
         await ClaimsHelper.RemoveDirectoryClaim(_roleManager, role, directoryId);
     }
 
+    [HttpPost]
+    [ValidateAntiForgeryToken]
     public async Task<IActionResult> Update(PermissionResponse model)
     {
         if (model.RoleClaims != null)

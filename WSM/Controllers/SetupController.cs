@@ -431,8 +431,12 @@ namespace WSM.Controllers
             return PartialView("Authentication", model);
         }
 
-        public IActionResult Restart()
+        public async Task<IActionResult> Restart()
         {
+            if (await IsSetupLocked())
+            {
+                return Forbid();
+            }
             string appPoolName = "PortalCore";
 
             try

@@ -16,6 +16,7 @@ using WSM.ViewModels.User;
 
 namespace WSM.Controllers
 {
+	[Authorize(Policy = "Permissions.Navigation.Security")]
 	public class UserController : Controller
 	{
 		private readonly RoleManager<IdentityRole> _roleManager;
@@ -112,6 +113,9 @@ namespace WSM.Controllers
 			return RedirectToAction("Details", new { id = userId });
 		}
 
+		[HttpPost]
+		[ValidateAntiForgeryToken]
+		[Authorize(Policy = "Permissions.Users.Modify")]
 		public async Task<IActionResult> RemoveRoleFromUser(string userId, string roleId)
 		{
 			var user = await _userManager.FindByIdAsync(userId);
@@ -165,6 +169,8 @@ namespace WSM.Controllers
 			return RedirectToPage("/Account/ResetPassword", new { area = "Identity", code = WebEncoders.Base64UrlEncode(Encoding.UTF8.GetBytes(code)) });
 		}
 
+		[HttpPost]
+		[ValidateAntiForgeryToken]
 		public async Task<IActionResult> RemoveUser(string id)
 		{
 			var user = await _userManager.FindByIdAsync(id);
@@ -178,6 +184,8 @@ namespace WSM.Controllers
 			return RedirectToAction("Index");
 		}
 
+		[HttpPost]
+		[ValidateAntiForgeryToken]
 		public async Task InviteUser(string emailAddress)
 		{
 			var config = await _configurationService.GetConfiguration();

@@ -334,77 +334,84 @@ namespace WSM.Controllers
                     this.ModelState.AddModelError(string.Empty, ex.Message);
                     _amazonCoreService.WriteToFile("Error Adding User " + model.UserName + ex.Message);
                 }
-                try
+                if (ModelState.IsValid)
                 {
-                    if (model.AutoProvision)
+                    try
                     {
-                        using (Context.WsmContext db = _dbContextFactory.CreateDbContext())
+                        if (model.AutoProvision)
                         {
-                            var pp = db.AutoProvision.Find(model.ProfileId);
-                            var hasWorkspace = db.DirectoryWorkspaces.Where(x => x.Username == model.UserName && x.DirectoryId == pp.DirectoryId && x.Account == pp.AccountId).Any();
-                            if (!hasWorkspace)
+                            using (Context.WsmContext db = _dbContextFactory.CreateDbContext())
                             {
-                                await _amazonWorkspaceService.AutoProvisionWorkSpace(model.UserName, pp.DirectoryId, pp.BundleId, pp.Mode, pp.EncryptRoot, pp.EncryptUser, pp.Id, db);
+                                var pp = db.AutoProvision.Find(model.ProfileId);
+                                var hasWorkspace = db.DirectoryWorkspaces.Where(x => x.Username == model.UserName && x.DirectoryId == pp.DirectoryId && x.Account == pp.AccountId).Any();
+                                if (!hasWorkspace)
+                                {
+                                    await _amazonWorkspaceService.AutoProvisionWorkSpace(model.UserName, pp.DirectoryId, pp.BundleId, pp.Mode, pp.EncryptRoot, pp.EncryptUser, pp.Id, db);
 
+                                }
                             }
                         }
+                        else
+                        {
+                            AmazonWorkSpacesClient wsmClient = new AmazonWorkSpacesClient(Amazon.RegionEndpoint.GetBySystemName(model.RegionId));
+
+                            var workspacesRequest = new List<WorkspaceRequest>();
+                            WorkspaceProperties properties = new WorkspaceProperties
+                            {
+                                ComputeTypeName = (Amazon.WorkSpaces.Compute)model.Type,
+                                RunningMode = (Amazon.WorkSpaces.RunningMode)model.Mode
+
+                            };
+                            if (model.EncryptRoot || model.EncryptUser)
+                            {
+                                workspacesRequest.Add(new WorkspaceRequest()
+                                {
+                                    BundleId = model.BundleId,
+                                    DirectoryId = model.DirectoryId,
+                                    UserName = model.UserName,
+                                    WorkspaceProperties = properties,
+                                    VolumeEncryptionKey = "alias/aws/workspaces",
+                                    RootVolumeEncryptionEnabled = model.EncryptRoot,
+                                    UserVolumeEncryptionEnabled = model.EncryptUser
+
+                                });
+                            }
+                            else
+                            {
+                                workspacesRequest.Add(new WorkspaceRequest()
+                                {
+                                    BundleId = model.BundleId,
+                                    DirectoryId = model.DirectoryId,
+                                    UserName = model.UserName,
+                                    WorkspaceProperties = properties
+
+                                });
+                            }
+                            var response = new CreateWorkspacesRequest();
+                            response.Workspaces = workspacesRequest;
+                            var workspaceResult = await wsmClient.CreateWorkspacesAsync(response);
+                            var result = workspaceResult;
+                            string lastError = "";
+                            if (result.FailedRequests.Count >= 1)
+                            {
+                                var err = result.FailedRequests.FirstOrDefault();
+                                lastError = err.ErrorMessage;
+                                this.ModelState.AddModelError(string.Empty, lastError);
+                            }
+                            else
+                            {
+                                AddAudit("Create WorkSpace", result.PendingRequests.FirstOrDefault().WorkspaceId, model.UserName);
+                            }
+                        }
+                        if (ModelState.IsValid)
+                        {
+                            return Json(new { Valid = true });
+                        }
                     }
-                    else
+                    catch (Exception ex)
                     {
-                        AmazonWorkSpacesClient wsmClient = new AmazonWorkSpacesClient(Amazon.RegionEndpoint.GetBySystemName(model.RegionId));
-
-                        var workspacesRequest = new List<WorkspaceRequest>();
-                        WorkspaceProperties properties = new WorkspaceProperties
-                        {
-                            ComputeTypeName = (Amazon.WorkSpaces.Compute)model.Type,
-                            RunningMode = (Amazon.WorkSpaces.RunningMode)model.Mode
-
-                        };
-                        if (model.EncryptRoot || model.EncryptUser)
-                        {
-                            workspacesRequest.Add(new WorkspaceRequest()
-                            {
-                                BundleId = model.BundleId,
-                                DirectoryId = model.DirectoryId,
-                                UserName = model.UserName,
-                                WorkspaceProperties = properties,
-                                VolumeEncryptionKey = "alias/aws/workspaces",
-                                RootVolumeEncryptionEnabled = model.EncryptRoot,
-                                UserVolumeEncryptionEnabled = model.EncryptUser
-
-                            });
-                        }
-                        else
-                        {
-                            workspacesRequest.Add(new WorkspaceRequest()
-                            {
-                                BundleId = model.BundleId,
-                                DirectoryId = model.DirectoryId,
-                                UserName = model.UserName,
-                                WorkspaceProperties = properties
-
-                            });
-                        }
-                        var response = new CreateWorkspacesRequest();
-                        response.Workspaces = workspacesRequest;
-                        var workspaceResult = await wsmClient.CreateWorkspacesAsync(response);
-                        var result = workspaceResult;
-                        string lastError = "";
-                        if (result.FailedRequests.Count >= 1)
-                        {
-                            var err = result.FailedRequests.FirstOrDefault();
-                            lastError = err.ErrorMessage;
-                        }
-                        else
-                        {
-                            AddAudit("Create WorkSpace", result.PendingRequests.FirstOrDefault().WorkspaceId, model.UserName);
-                        }
+                        this.ModelState.AddModelError(string.Empty, ex.Message);
                     }
-                    return Json(new { Valid = true });
-                }
-                catch (Exception ex)
-                {
-                    this.ModelState.AddModelError(string.Empty, ex.Message);
                 }
             }
 
@@ -736,8 +743,8 @@ namespace WSM.Controllers
                         EmailSent = false,
                         Email = email,
 
-                        Surname = user2.LastName,
-                        FirstName = user2.FirstName,
+                        Surname = user2?.LastName,
+                        FirstName = user2?.FirstName,
                         Initiator = User.Identity.Name,
 
                         InitiatorEmail = whoAmI,
@@ -808,6 +815,10 @@ namespace WSM.Controllers
                 string search = searchQuery.Substring(searchQuery.LastIndexOf("\\") + 1);
                 PrincipalContext context = new PrincipalContext(ContextType.Domain, netbios, account, password);
                 UserPrincipal user = UserPrincipal.FindByIdentity(context, search);
+                if (user == null)
+                {
+                    return null;
+                }
                 ADUser myUser = new ADUser()
                 {
                     UserName = netbios + "\\" + user.SamAccountName,

@@ -548,6 +548,17 @@ namespace WSM.Controllers
         {
             var ws = _workspaceService.GetWorkspaceByWorkSpId(model.Id);
             var status = "Bad Request";
+            // The same policies that the user view offers each action under.
+            var actionPolicies = new Dictionary<string, string>
+            {
+                { "STOP", "Permissions.WorkSpace.StopStart" }, { "START", "Permissions.WorkSpace.StopStart" },
+                { "REBOOT", "Permissions.WorkSpace.Restart" }, { "RESTORE", "Permissions.WorkSpace.Restore" },
+                { "REBUILD", "Permissions.WorkSpace.Rebuild" }
+            };
+            if (actionPolicies.TryGetValue(model.Action ?? "", out var policy) && !await UserHasPolicyAsync(policy))
+            {
+                return Json(new { valid = false, error = "Not permitted to run this action" });
+            }
             try
             {
                 switch (model.Action)
@@ -625,6 +636,7 @@ namespace WSM.Controllers
         }
 
         [HttpPost]
+        [Authorize(Policy = "Permissions.WorkSpace.Terminate")]
         public async Task<IActionResult> ScheduleWorkspaceTermination(ScheduleWorkspaceTerminationViewModel model)
         {
             var ws = _workspaceService.GetWorkspace(model.DirectoryWorkspaceId);
@@ -660,6 +672,9 @@ namespace WSM.Controllers
 
         }
 
+        [HttpPost]
+        [ValidateAntiForgeryToken]
+        [Authorize(Policy = "Permissions.WorkSpace.Terminate")]
         public async Task<IActionResult> TerminateWorkspace(int id)
         {
             var username = User.Identity.Name;
@@ -669,6 +684,7 @@ namespace WSM.Controllers
         }
 
         [HttpGet]
+        [Authorize(Policy = "Permissions.WorkSpace.View")]
         public async Task<IActionResult> ViewWorkspaceDetailsByName(string id)
         {
             var workspace = _workspaceService.GetWorkspaceByWorkSpId(id);
@@ -937,8 +953,8 @@ namespace WSM.Controllers
                 var city = new Models.Dto.City
                 {
                     Title = resultObject.city,
-                    Latitude = resultObject.lon,
-                    Longitude = resultObject.lat
+                    Latitude = resultObject.lat,
+                    Longitude = resultObject.lon
                 };
                 return PartialView(city);
             }
@@ -1060,6 +1076,21 @@ namespace WSM.Controllers
             if (model.ConfirmString != "CONFIRM")
             {
                 return Json(new { Valid = false, Errors = "Confirmation not correct" });
+            }
+
+            // The same policies that ProcessSelected offers each action under.
+            var actionPolicies = new Dictionary<int, string>
+            {
+                { 0, "Permissions.WorkSpace.StopStart" }, { 1, "Permissions.WorkSpace.StopStart" },
+                { 2, "Permissions.WorkSpace.ChangeMode" }, { 3, "Permissions.WorkSpace.ChangeMode" },
+                { 4, "Permissions.WorkSpace.Restart" }, { 5, "Permissions.WorkSpace.Rebuild" },
+                { 6, "Permissions.WorkSpace.Restore" }, { 7, "Permissions.WorkSpace.Terminate" },
+                { 8, "Permissions.WorkSpace.Migrate" }, { 9, "Permissions.WorkSpace.ChangeType" },
+                { 10, "Permissions.WorkSpace.ChangeType" }, { 11, "Permissions.WorkSpace.Terminate" }
+            };
+            if (actionPolicies.TryGetValue(model.SelectedAction, out var policy) && !await UserHasPolicyAsync(policy))
+            {
+                return Json(new { Valid = false, Errors = "Not permitted to run this action" });
             }
 
             var actionMap = new Dictionary<int, Func<int, Task>>

@@ -57,11 +57,12 @@ public class PortalUserTests(PortalFixture portal)
     public async Task PermissionUpdateSavesTickedPermissionsAndTheRoleSeesOnlyThosePages()
     {
         var role = await portal.Role(Permissions.Users.Modify);
+        var page = $"/Permission?roleId={role.Id}";
         foreach (var action in new[] { "AddAccount", "AddRegion" })
-            await portal.Client.GetAsync($"/Permission/{action}?roleId={role.Id}&account=123456789012&region=eu-west-1");
-        var index = await portal.Client.PostAsync("/Permission/Update", PortalFixture.Form(("RoleId", role.Id),
+            await portal.Post(page, $"/Permission/{action}?roleId={role.Id}&account=123456789012&region=eu-west-1");
+        var index = await portal.Post(page, "/Permission/Update", ("RoleId", role.Id),
             ("RoleClaims[0].Value", Permissions.Navigation.Workspaces), ("RoleClaims[0].Selected", "true"),
-            ("RoleClaims[1].Value", Permissions.Navigation.Update), ("RoleClaims[1].Selected", "false")));
+            ("RoleClaims[1].Value", Permissions.Navigation.Update), ("RoleClaims[1].Selected", "false"));
         Assert.Contains("Permissions updated for " + role.Name, await index.Content.ReadAsStringAsync());
         Assert.Equal(["Account:123456789012", "Permission:" + Permissions.Navigation.Workspaces, "Region:eu-west-1"],
             portal.Db().RoleClaims.Where(c => c.RoleId == role.Id).Select(c => c.ClaimType + ":" + c.ClaimValue).OrderBy(c => c).ToList());
@@ -81,7 +82,7 @@ public class PortalUserTests(PortalFixture portal)
         var outside = await portal.Workspace("d-2222222222");
         var scope = $"roleId={role.Id}&account=123456789012&region=eu-west-1&directoryId=d-1111111111";
         foreach (var action in new[] { "AddAccount", "AddRegion", "AddDirectory", "AddDirectory" })
-            await portal.Client.GetAsync($"/Permission/{action}?{scope}");
+            await portal.Post($"/Permission?roleId={role.Id}", $"/Permission/{action}?{scope}");
         Assert.Equal(["Account:123456789012", "Directory:d-1111111111", "Permission:" + Permissions.Navigation.Workspaces, "Region:eu-west-1"],
             portal.Db().RoleClaims.Where(c => c.RoleId == role.Id).Select(c => c.ClaimType + ":" + c.ClaimValue).OrderBy(c => c).ToList());
 
@@ -92,7 +93,7 @@ public class PortalUserTests(PortalFixture portal)
         Assert.DoesNotContain(outside.WorkSpId, csv);
 
         foreach (var action in new[] { "RemoveAccount", "RemoveRegion", "RemoveDirectory" })
-            await portal.Client.GetAsync($"/Permission/{action}?{scope}");
+            await portal.Post($"/Permission?roleId={role.Id}", $"/Permission/{action}?{scope}");
         Assert.Equal(["Permission"], portal.Db().RoleClaims.Where(c => c.RoleId == role.Id).Select(c => c.ClaimType).ToList());
     }
 
@@ -115,7 +116,7 @@ public class PortalUserTests(PortalFixture portal)
         var role = await portal.Role();
         var details = await portal.Post($"/User/Details/{id}", "/User/AddRoleToUser", ("UserId", id), ("RoleId", role.Name));
         Assert.Contains($"<td>{role.Name}</td>", await details.Content.ReadAsStringAsync());
-        var html = await portal.Client.GetStringAsync($"/User/RemoveRoleFromUser?userId={id}&roleId={role.Name}");
+        var html = await (await portal.Post($"/User/Details/{id}", $"/User/RemoveRoleFromUser?userId={id}&roleId={role.Name}")).Content.ReadAsStringAsync();
         Assert.Contains("No roles have been assigned", html);
     }
 
@@ -127,6 +128,30 @@ public class PortalUserTests(PortalFixture portal)
         var response = await client.PostAsync("/User/AddRoleToUser", PortalFixture.Form(("UserId", user.Id), ("RoleId", "SuperAdmin"), ("__RequestVerificationToken", token)));
         Assert.Equal("/Identity/Account/AccessDenied", response.Path());
         Assert.False(portal.Db().UserRoles.Any(r => r.UserId == user.Id));
+    }
+
+    [Fact]
+    public async Task PortalUserAndRoleChangesTakeThePostOfTheirPageAndTheSecurityPermission()
+    {
+        var role = await portal.Role();
+        var id = await portal.User(Email(), role.Name);
+        var to = Email();
+        // A plain GET, as a link on another site makes, changes nothing.
+        foreach (var url in new[] { $"/Permission/AddAccount?roleId={role.Id}&account=123456789012", $"/Permission/Update?RoleId={role.Id}&RoleClaims[0].Value={Permissions.Navigation.Admin}&RoleClaims[0].Selected=true",
+            $"/User/RemoveRoleFromUser?userId={id}&roleId={role.Name}", $"/User/RemoveUser?id={id}", $"/User/InviteUser?emailAddress={to}" })
+            Assert.Equal(HttpStatusCode.MethodNotAllowed, (await portal.Client.GetAsync(url)).StatusCode);
+        Assert.False(portal.Db().RoleClaims.Any(c => c.RoleId == role.Id));
+        Assert.True(portal.Db().UserRoles.Any(r => r.UserId == id));
+        Assert.Empty(PortalFixture.MailTo(to));
+
+        // A signed-in user without the security permission neither sees the portal users nor removes or invites one.
+        var (_, client) = await UserSeed.SignedIn(portal, [Permissions.Navigation.Workspaces]);
+        var token = PortalFixture.Token(await client.GetStringAsync("/"));
+        Assert.Equal("/Identity/Account/AccessDenied", (await client.GetAsync("/User")).Path());
+        foreach (var (url, field) in new[] { ($"/User/RemoveUser?id={id}", ("id", id)), ("/User/InviteUser", ("emailAddress", to)) })
+            Assert.Equal("/Identity/Account/AccessDenied", (await client.PostAsync(url, PortalFixture.Form(field, ("__RequestVerificationToken", token)))).Path());
+        Assert.True(portal.Db().Users.Any(u => u.Id == id));
+        Assert.Empty(PortalFixture.MailTo(to));
     }
 
     [Fact]
@@ -155,7 +180,7 @@ public class PortalUserTests(PortalFixture portal)
     public async Task RemoveUserDeletesTheUser()
     {
         var id = await portal.User(Email());
-        Assert.Equal("/User", (await portal.Client.GetAsync($"/User/RemoveUser?id={id}")).Path());
+        Assert.Equal("/User", (await portal.Post("/User", $"/User/RemoveUser?id={id}")).Path());
         Assert.False(portal.Db().Users.Any(u => u.Id == id));
     }
 
@@ -163,7 +188,7 @@ public class PortalUserTests(PortalFixture portal)
     public async Task InviteUserMailsTheRegisterLinkThroughTheSmtpServer()
     {
         var to = Email();
-        (await portal.Client.GetAsync($"/User/InviteUser?emailAddress={to}")).EnsureSuccessStatusCode();
+        (await portal.Post("/User", "/User/InviteUser", ("emailAddress", to))).EnsureSuccessStatusCode();
         var mail = Assert.Single(PortalFixture.MailTo(to));
         Assert.Contains("Subject: WorkSpaces Manager Invitation", mail);
         Assert.Contains("/Identity/Account/Register", mail.Replace("=\n", ""));

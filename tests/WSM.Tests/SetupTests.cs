@@ -162,7 +162,9 @@ public class SetupTests(PortalFixture portal)
     [Fact]
     public async Task RestartAnswersTheCodesOwnErrorOffWindows()
     {
-        var response = await portal.Anonymous.GetAsync("/Setup/Restart");
+        // Once the portal is configured, only a super admin restarts it.
+        Assert.Equal("/Identity/Account/AccessDenied", (await portal.Anonymous.GetAsync("/Setup/Restart")).Path());
+        var response = await portal.Client.GetAsync("/Setup/Restart");
         Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
         Assert.Contains("Failed to recycle app pool", await response.Content.ReadAsStringAsync());
     }

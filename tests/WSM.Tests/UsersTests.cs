@@ -68,33 +68,18 @@ public class UsersTests(PortalFixture portal)
     }
 
     [Fact]
-    public async Task AddUserCreatesTheWorkspaceAfterTheDirectoryFails()
+    public async Task AddUserStopsAtTheDirectoryAndRequestsNoWorkspace()
     {
         await Sample.Resources(portal);
         Assert.Contains(">corp.example.com<", await Client.GetAsync("/Users/AddUser").Html());
         Assert.Contains("\"directoryId\":\"d-2222222222\"", await Client.GetAsync($"/Users/GetDirectoriesForAccount?accountId={Sample.Account}&regionId={Sample.Region}").Html());
 
         var user = Sample.Name();
-        var answer = await Post("/Users/AddUser", ("UserName", user), ("FirstName", "Ann"), ("LastName", "Lee"), ("Password", "Secret-123"),
+        var html = await Post("/Users/AddUser", ("UserName", user), ("FirstName", "Ann"), ("LastName", "Lee"), ("Password", "Secret-123"),
             ("AccountId", Sample.Account), ("RegionId", Sample.Region), ("DirectoryId", Sample.Directory), ("BundleId", "wsb-std4x7k2m"),
-            ("Type", "PERFORMANCE"), ("Mode", "AUTO_STOP")).Json();
-        Assert.True(answer.GetProperty("valid").GetBoolean());
-        var created = await Sample.OfUser(user);
-        Assert.Equal(("wsb-std4x7k2m", "PERFORMANCE", "AUTO_STOP"), (created.BundleId, created.WorkspaceProperties.ComputeTypeName.Value, created.WorkspaceProperties.RunningMode.Value));
-    }
-
-    [Fact]
-    public async Task AddUserWithProfileSkipsAUserWhoHasAWorkspace()
-    {
-        // The profile's own provisioning (AutoProvisionWorkSpace) is not reached: the user has a WorkSpace.
-        var ws = await Sample.Workspace(portal);
-        await using var db = portal.Db();
-        var profile = new AutoProvision { AccountId = Sample.Account, Region = Sample.Region, DirectoryId = Sample.Directory, BundleId = "wsb-std4x7k2m", GroupName = "WorkSpaceUsers", Mode = "AUTO_STOP" };
-        db.AutoProvision.Add(profile);
-        await db.SaveChangesAsync();
-        var answer = await Post("/Users/AddUser", ("UserName", ws.Username), ("AutoProvision", "true"), ("ProfileId", $"{profile.Id}")).Json();
-        Assert.True(answer.GetProperty("valid").GetBoolean());
-        Assert.Single((await Sample.Aws.DescribeWorkspacesAsync(new() { DirectoryId = Sample.Directory })).Workspaces, w => "CORP\\" + w.UserName == ws.Username);
+            ("Type", "PERFORMANCE"), ("Mode", "AUTO_STOP")).Html();
+        Assert.Contains(NotSupported, html);
+        Assert.Null(await Sample.OfUser(user));
     }
 
     [Fact]

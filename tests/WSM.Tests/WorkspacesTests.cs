@@ -9,6 +9,7 @@ using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Models;
+using Models.Authentication;
 using System.Security.Claims;
 
 namespace WSM.Tests.Workspaces;
@@ -81,6 +82,10 @@ public class WorkspacesTests(PortalFixture portal)
     Task<HttpResponseMessage> Post(string url, params (string, string)[] fields) => Client.PostAsync(url, PortalFixture.Form(fields));
 
     static JsonElement Rows(JsonElement answer) => answer.GetProperty("result");
+
+    // Terminates through the form of a details page (by default the workspace's own).
+    Task<HttpResponseMessage> Terminate(DirectoryWorkspace ws, DirectoryWorkspace page = null) =>
+        portal.Post($"/Workspaces/ViewWorkspaceDetails/{(page ?? ws).DirectoryWorkspaceId}", $"/Workspaces/TerminateWorkspace/{ws.DirectoryWorkspaceId}");
 
     [Fact]
     public async Task InventoryIsSearchedSortedAndPaged()
@@ -257,7 +262,7 @@ public class WorkspacesTests(PortalFixture portal)
     public async Task TerminateStopsAtTheWindowsOnlyComputerCleanUp()
     {
         var ws = await Sample.Workspace(portal);
-        Assert.Contains("JsonWorkspaceData", await Client.GetAsync($"/Workspaces/TerminateWorkspace/{ws.DirectoryWorkspaceId}").Html());
+        Assert.Contains("JsonWorkspaceData", await Terminate(ws).Html());
         Assert.Null(await Sample.Find(ws.WorkSpId));
         // The account is AD integrated: the computer object clean-up (PrincipalContext) can't run here, so
         // the method returns before the row is removed and the deletion logged.
@@ -274,8 +279,8 @@ public class WorkspacesTests(PortalFixture portal)
         await SetDisableDeleteComputerObject(true);
         try
         {
-            await Client.GetAsync($"/Workspaces/TerminateWorkspace/{ws.DirectoryWorkspaceId}").Html();
-            await Client.GetAsync($"/Workspaces/TerminateWorkspace/{gone.DirectoryWorkspaceId}");
+            await Terminate(gone, page: ws);
+            await Terminate(ws).Html();
         }
         finally
         {
@@ -353,6 +358,29 @@ public class WorkspacesTests(PortalFixture portal)
         Assert.True(await Bulk(11, ("TerminationDate", "2031-05-04T10:30")));
         Assert.True(await Bulk(7));
         await Expect(w => w, null);
+    }
+
+    [Fact]
+    public async Task ActionsOutsideTheUsersPermissionsAreRefused()
+    {
+        var ws = await Sample.Workspace(portal);
+        Assert.Equal(HttpStatusCode.MethodNotAllowed, (await Client.GetAsync($"/Workspaces/TerminateWorkspace/{ws.DirectoryWorkspaceId}")).StatusCode);
+
+        var (_, client) = await UserSeed.SignedIn(portal, [Permissions.Navigation.Workspaces, Permissions.WorkSpace.StopStart]);
+        var token = PortalFixture.Token(await client.GetStringAsync("/"));
+        Task<HttpResponseMessage> Post(string url, params (string, string)[] fields) => client.PostAsync(url, PortalFixture.Form([.. fields, ("__RequestVerificationToken", token)]));
+        foreach (var action in new[] { 5, 6, 7 })
+        {
+            var answer = await Post("/Workspaces/BulkProcess", ("SelectedAction", $"{action}"), ("ConfirmString", "CONFIRM"), ("WorkSpacesToProcess", $"{ws.DirectoryWorkspaceId}")).Json();
+            Assert.False(answer.GetProperty("valid").GetBoolean());
+        }
+        Assert.False((await Post("/Workspaces/ModifyWorkspace", ("Id", ws.WorkSpId), ("Action", "REBUILD")).Json()).GetProperty("valid").GetBoolean());
+        Assert.Equal("/Identity/Account/AccessDenied", (await Post($"/Workspaces/TerminateWorkspace/{ws.DirectoryWorkspaceId}")).Path());
+        Assert.Equal("/Identity/Account/AccessDenied", (await Post("/Workspaces/ScheduleWorkspaceTermination", ("DirectoryWorkspaceId", $"{ws.DirectoryWorkspaceId}"), ("TerminationDate", "2031-05-04T10:30"))).Path());
+        Assert.Equal("/Identity/Account/AccessDenied", (await client.GetAsync($"/Workspaces/ViewWorkspaceDetailsByName/{ws.WorkSpId}")).Path());
+        Assert.Equal("AVAILABLE", (await Sample.Find(ws.WorkSpId)).State.Value);
+        Assert.True((await Post("/Workspaces/BulkProcess", ("SelectedAction", "0"), ("ConfirmString", "CONFIRM"), ("WorkSpacesToProcess", $"{ws.DirectoryWorkspaceId}")).Json()).GetProperty("valid").GetBoolean());
+        Assert.Equal("STOPPED", (await Sample.Find(ws.WorkSpId)).State.Value);
     }
 
     [Fact]
