@@ -160,7 +160,7 @@ namespace Services.AmazonWsm
                                         var newUserOU = ldapPath;
                                         if (!string.IsNullOrEmpty(task.CreateOU))
                                         {
-                                            newUserOU = task.CreateOU.Replace(" ", "").Trim();
+                                            newUserOU = task.CreateOU.Trim();
                                         }
                                         PrincipalContext newUserContext = new PrincipalContext(ContextType.Domain, domain, newUserOU, admin, password);
                                         UserPrincipal newUser = new UserPrincipal(newUserContext, task.UserName, task.Password, true)

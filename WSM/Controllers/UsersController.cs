@@ -1054,7 +1054,7 @@ namespace WSM.Controllers
                     try
                     {
                         newUser.Save();
-                        result = UpdateTask(thistask);
+                        result = UpdateTask(thistask, context, domain);
                     }
                     catch (Exception ex)
                     {
@@ -1158,7 +1158,7 @@ namespace WSM.Controllers
             return builder.ToString();
         }
 
-        public int UpdateTask(int id)
+        private int UpdateTask(int id, PrincipalContext context, string domain)
         {
             try
             {
@@ -1167,9 +1167,8 @@ namespace WSM.Controllers
                 {
                     var task = db.PortalTasks.Find(id);
                     
-                    string upn = System.Environment.UserDomainName + "\\" + task.UserName;
+                    string upn = domain + "\\" + task.UserName;
 
-                    PrincipalContext context = new PrincipalContext(ContextType.Domain, System.Environment.UserDomainName);
                     UserPrincipal user = UserPrincipal.FindByIdentity(context, upn);
                     if (user != null)
                     {
